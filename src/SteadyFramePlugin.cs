@@ -79,7 +79,7 @@ namespace SteadyFrame {
                 },
             });
             Modules.Add(Terrain = new("Terrain", "SteadyFrame.Terrain", Cfg.TerrainModule, conflicts: ["MidnightsFX.ValheimCommunityPatch", "dev.ontrigger.vpo", "com.Skarif.ValheimPerformanceOverhaul_WATER"]));
-            Modules.Add(Structures = new("Structures", "SteadyFrame.Structures", Cfg.StructuresModule));
+            Modules.Add(Structures = new("Structures", "SteadyFrame.Structures", Cfg.StructuresModule) { ResetState = SupportLookups.ResetState });
             Modules.Add(Grass = new("Grass", "SteadyFrame.Vegetation", Cfg.GrassModule) {
                 ResetState = () => {
                     GrassDraw.ResetState();
@@ -146,7 +146,7 @@ namespace SteadyFrame {
 
         private void OnDestroy() {
             // The summary is written without a flush because the process may be going down.
-            Verification.Summary(flush: false);
+            Verification.Summary(false);
             foreach (var m in Modules)
                 m.Uninstall();
         }

@@ -78,7 +78,8 @@ namespace SteadyFrame.Core
                     // A class with no Harmony attributes yields null and gets no entry, so helper
                     // types in the namespace never count against a feature.
                     var patched = Harmony.CreateClassProcessor(t).Patch();
-                    if (patched != null)
+                    // Lib.Harmony answers such a class with an empty list rather than null.
+                    if (patched != null && (patched.Count > 0 || HarmonyMethodExtensions.GetFromType(t).Count > 0))
                     {
                         _applied[t] = patched.Count > 0;
                     }

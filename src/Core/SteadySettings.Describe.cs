@@ -59,7 +59,7 @@ namespace SteadyFrame.Core
         // Verification entries in the file only (Verification.cs).
         public readonly Verification VerifyUnchangedMeshes, VerifyIdlePass, VerifyUnload;
         public readonly Verification VerifyGrassDraw, VerifyGpuGrass, VerifyGpuGrassBuffers, VerifyMistSnapshot, VerifyLeanSave;
-        public readonly Verification VerifyDungeonSpawn;
+        public readonly Verification VerifyDungeonSpawn, VerifySupportLookups;
 
         /// <summary>
         /// Composite keys made from the Modules section name and another section's name. Each is
@@ -219,6 +219,8 @@ namespace SteadyFrame.Core
                 "At each world save, writes every saved object from the game's full copy of the world's data and from the lean copy of the saved objects only, and compares the bytes.");
             VerifyDungeonSpawn = new Verification(cfg, "Dungeon spawn signature",
                 "Logs a hash of every spawned dungeon (rooms and every object in them) so a run with the spawn budget and a run without it can be compared; it does not change how dungeons are placed.");
+            VerifySupportLookups = new Verification(cfg, "Support lookups",
+                "Runs the game's owner and own-collider lookups for building support and compares them with the cached ones.");
         }
     }
 }

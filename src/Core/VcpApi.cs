@@ -84,6 +84,17 @@ namespace SteadyFrame.Core
         }
 
         /// <summary>
+        /// Whether VCP reports the fix as known but not running: neither 0 (cannot say) nor active.
+        /// </summary>
+        internal static bool KnownIdle(string fixId)
+        {
+            var state = FixState(fixId);
+            return state != 0 && state != StateActive;
+        }
+
+        internal static bool KnownIdle(Patch patch) => VcpTakeover.FixOf(patch) is string fix && KnownIdle(fix);
+
+        /// <summary>
         /// Whether VCP will accept a request to disable the fix, given its rules.
         /// </summary>
         internal static bool CanDisable(string fixId)

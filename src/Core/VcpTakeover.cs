@@ -208,6 +208,8 @@ namespace SteadyFrame.Core
 						replaceNow.Add(h);  // share refused: VCP's fix is turned off instead
 					}
 				}
+				// Read before any class is removed, since a removal makes Ready false for its partners too.
+				var wentIn = yieldNow.ToDictionary(h => h, h => h.Ready());
 				foreach (Handover h in yieldNow)
 				{
 					module.Remove(h.Yield!);
@@ -218,7 +220,7 @@ namespace SteadyFrame.Core
 					// goes together with RemoveSweepPacingPatch, which stays VCP's".
 					string verdict = !h.Wanted(cfg) ? "\"" + h.Setting
 						+ "\" is off; turning it on takes effect after a restart"
-						: !h.Ready() ? "SteadyFrame's \"" + h.Setting + "\" did not go in"
+						: !wentIn[h] ? "SteadyFrame's \"" + h.Setting + "\" did not go in"
 						: h.Idle?.Invoke() is String refusal ? refusal
 						: VcpApi.CanDisable(h.Fix) ? "it goes together with " + string.Join(", ",
 							yieldNow.Where(k => !ReferenceEquals(k, h) && k.Yield == h.Yield).Select(k => k.Fix)) + ", which stays VCP's"
@@ -236,6 +238,14 @@ namespace SteadyFrame.Core
 			}
 		}
 
+        // The VCP fix a patch belongs to: the name of the outermost type declaring the patch method.
+        internal static string? FixOf(Patch patch)
+        {
+            var type = patch.PatchMethod?.DeclaringType;
+            while (type?.DeclaringType != null) type = type.DeclaringType;
+            return type?.Name;
+        }
+
         // Whether a VCP patch still counts as active against SteadyFrame's: not for fixes that
         // coexist, were kept, are settled, or that VCP reports idle.
 		internal static bool StillActive(MethodBase original, Patch patch, bool postfix,
@@ -244,7 +254,7 @@ namespace SteadyFrame.Core
 			// A patch counts as active without the VCP API, or when VcpApi cannot tie it to a fix.
 			// A postfix on any method named Shutdown never counts.
 			if (!VcpApi.Available) return true;
-            if (VcpApi.FixOf(patch) is not String fix) return true;
+            if (FixOf(patch) is not String fix) return true;
 			if (Coexisting.Contains(fix)) return false;
 			if (Kept.Contains(fix)) return false;
 			if (settled != null && settled.Contains(fix)) return false;

@@ -86,6 +86,7 @@ namespace SteadyFrame.SceneStreaming
         /// </summary>
         static readonly ForeignPatches ListsExtended = new ForeignPatches(
             new System.Reflection.MethodBase[] { AccessTools.Method(typeof(ZDOMan), "FindSectorObjects") });
+        internal static bool ListsExtendedByOthers => ListsExtended.Present;
 
         [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.AddToSector))]
         static class Patch_AddToSector

@@ -60,7 +60,7 @@ namespace SteadyFrame.SceneStreaming
             if (budget <= 0) return vanilla;
 
             // The 0.01 ms floor keeps the division finite when the cost is still 0 or unmeasured.
-            double msPerObject = System.Math.Max(0.01, ObjectLoading.SpawnCost.MsPerObject);
+            double msPerObject = System.Math.Max(0.01, Transitions.ObjectLoading.SpawnCost.MsPerObject);
             int afford = (int)(budget / msPerObject);
             // Example: a 4 ms budget at 0.3 ms per object affords 13 (truncated). With cap 10 and
             // vanilla 40 the limit is 13. At 0.05 ms per object it affords 80, which is cut to 40.

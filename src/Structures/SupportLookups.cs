@@ -13,7 +13,7 @@ namespace SteadyFrame.Structures;
 internal static class SupportLookups
 {
     private static bool Active
-        => SteadyFramePlugin.Cfg != null && SteadyFramePlugin.Cfg.Enabled.Value && SteadyFramePlugin.Cfg.SupportLookups.Value;
+        => SteadyFramePlugin.Cfg != null && SteadyFramePlugin.Cfg.Enabled.Value && SteadyFramePlugin.Cfg.StructuresModule.Value;
 
     public static WearNTear OwnerOf(Component collider)
     {

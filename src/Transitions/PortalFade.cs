@@ -46,6 +46,7 @@ namespace SteadyFrame.Transitions
         public static Vector3 LastTarget { get; private set; }
         public static bool HasTarget { get; private set; }
         public static int Warms { get; private set; }
+        public static int Approach { get; private set; } // raised each time a portal becomes the chosen one
 
         public static void Consider(TeleportWorld portal)
         {
@@ -96,6 +97,7 @@ namespace SteadyFrame.Transitions
                 if (_chosen != null && _chosen && d >= _chosenDist * SwitchMargin) return;
                 _chosen = portal;
                 _chosenDist = d;
+                Approach++;
             }
 
             // Terrain is requested once per destination; a move of more than 0.1 m (0.01 squared)

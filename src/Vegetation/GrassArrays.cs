@@ -110,7 +110,7 @@ namespace SteadyFrame.Vegetation
                 Disabled.Remove(r);
                 // When inactive, or when the pool already has 512 arrays, the array is dropped and
                 // left to the garbage collector.
-                if (Active && Pool.Count < MaxPooled) Pool.Push(array);
+                if (Active && _mainThread >= 0 && Pool.Count < MaxPooled) Pool.Push(array);
             }
             // Cleared so the next tick starts with an empty list.
             Released.Clear();
@@ -146,7 +146,8 @@ namespace SteadyFrame.Vegetation
                     SteadyFramePlugin.Log.LogError($"[grass] InstanceRenderer constructor has {allocations.Count} " +
                         "instance array allocations (expected 1); grass arrays are allocated the game's way");
                     // The unchanged list keeps the game's allocation, so Rent is never called and
-                    // Reused stays zero.
+                    // Reused stays zero; -1 also keeps Tick from pooling arrays nothing rents.
+                    _mainThread = -1;
                     return code;
                 }
 

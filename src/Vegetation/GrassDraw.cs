@@ -1,11 +1,11 @@
 /*
- * Caches the camera and transform reads that the grass update repeats for every renderer.
+ * Caches the camera, frustum and transform reads that the grass update repeats for every renderer.
  * Patch_Pass opens a pass only when MonoUpdatersExtra.CustomUpdate runs over the
  * InstanceRenderer.Instances list while the feature is on. At the start of each pass it clears the
  * cached camera and position, and its finalizer closes the pass. The patched
- * InstanceRenderer.CustomUpdate calls PassCamera, CameraPosition and OwnTransform instead of its
- * own reads. With no pass open, each of them does the live read. The camera and position are
- * cached for one pass only, while a renderer's transform is kept until the renderer is disabled.
+ * InstanceRenderer.CustomUpdate calls PassCamera, Inside, CameraPosition and OwnTransform instead of its
+ * own reads. With no pass open, each of them does the live read. The camera, position and frustum
+ * planes are cached for one pass only, while a renderer's transform is kept until it is disabled.
  */
 using System;
 using System.Collections.Generic;
@@ -26,11 +26,12 @@ namespace SteadyFrame.Vegetation
     internal static class GrassDraw
     {
         /// <summary>
-        /// The two "have" flags are cleared at each pass start, so the first read in a pass is
+        /// The "have" flags are cleared at each pass start, so the first read in a pass is
         /// always live.
         /// </summary>
-        static bool _inPass, _verify, _haveCamera, _havePosition;
+        static bool _inPass, _verify, _haveCamera, _havePosition, _havePlanes;
         static Camera _camera;
+        static Plane _p0, _p1, _p2, _p3, _p4, _p5;
         static Vector3 _cameraPosition;
         /// <summary>
         /// This starts at 0, so the first verifying pass logs at once.
@@ -120,6 +121,35 @@ namespace SteadyFrame.Vegetation
             return transform;
         }
 
+        // The frustum test against the main camera's six planes, read once per pass.
+        public static bool Inside(BoundingSphere b)
+        {
+            if (!_inPass) return Utils.InsideMainCamera(b);
+            if (!_havePlanes)
+            {
+                var planes = Utils.GetMainCameraFrustumPlanes();
+                // Without a set of six planes each test falls back to the game's own for this pass.
+                if (planes == null || planes.Length != 6) return Utils.InsideMainCamera(b);
+                _p0 = planes[0]; _p1 = planes[1]; _p2 = planes[2];
+                _p3 = planes[3]; _p4 = planes[4]; _p5 = planes[5];
+                _havePlanes = true;
+            }
+            var center = b.position;
+            // Outside when the centre lies more than the radius behind any plane; written as
+            // !(d < limit) so that a NaN distance counts as inside.
+            float limit = -b.radius;
+            bool inside = !(_p0.GetDistanceToPoint(center) < limit) && !(_p1.GetDistanceToPoint(center) < limit)
+                && !(_p2.GetDistanceToPoint(center) < limit) && !(_p3.GetDistanceToPoint(center) < limit)
+                && !(_p4.GetDistanceToPoint(center) < limit) && !(_p5.GetDistanceToPoint(center) < limit);
+            if (_verify)
+            {
+                bool now = Utils.InsideMainCamera(b);
+                Compare(now == inside, $"frustum test at {b.position} r={b.radius}: game {now}");
+                return now;
+            }
+            return inside;
+        }
+
         // Reports each comparison to the verification setting.
         static void Compare(bool agreed, string detail)
         {
@@ -149,9 +179,9 @@ namespace SteadyFrame.Vegetation
                 _inPass = true;
                 // Read on every pass, so changing the setting takes effect at once
                 _verify = SteadyFramePlugin.Cfg.VerifyGrassDraw.On;
-                // Both flags are reset so that this pass reads the camera and its position live
-                // the first time.
-                _haveCamera = _havePosition = false;
+                // The flags are reset so that this pass reads the camera, its position and the
+                // frustum live the first time.
+                _haveCamera = _havePosition = _havePlanes = false;
                 // Nulled so CameraPosition cannot match a camera from an earlier pass.
                 _camera = null;
                 LeanPasses++;
@@ -190,6 +220,7 @@ namespace SteadyFrame.Vegetation
                 // place.
                 var code = new List<CodeInstruction>(instructions);
                 var getMainCamera = AccessTools.Method(typeof(Utils), "GetMainCamera");
+                var insideMainCamera = AccessTools.Method(typeof(Utils), "InsideMainCamera", new[] { typeof(BoundingSphere) });
                 var transform = AccessTools.PropertyGetter(typeof(Component), "transform");
                 var position = AccessTools.PropertyGetter(typeof(Transform), "position");
 
@@ -197,11 +228,12 @@ namespace SteadyFrame.Vegetation
                 // the camera. viaParam collects reads of this.transform.position.
                 var viaLocal = new List<int>();     // <load camera local>, get_transform, get_position
                 var viaParam = new List<int>();     // ldarg this,           get_transform, get_position
-                int cameraCalls = 0;
+                int cameraCalls = 0, insideCalls = 0;
                 for (int i = 0; i < code.Count; i++)
                 {
                     // GetMainCamera calls are only counted here; they are rewritten later.
                     if (code[i].Calls(getMainCamera)) cameraCalls++;
+                    else if (code[i].Calls(insideMainCamera)) insideCalls++;
                     else if (code[i].Calls(transform) && i > 0 && i + 1 < code.Count && code[i + 1].Calls(position))
                     {
                         // Any local-load form counts. Argument 0 is the renderer itself.
@@ -210,13 +242,14 @@ namespace SteadyFrame.Vegetation
                     }
                 }
 
-                // One camera read and two of each position read; any other shape is left alone.
-                if (cameraCalls != 1 || viaLocal.Count != 2 || viaParam.Count != 2)
+                // One camera read, one frustum test and two of each position read; any other shape
+                // is left alone.
+                if (cameraCalls != 1 || insideCalls != 1 || viaLocal.Count != 2 || viaParam.Count != 2)
                 {
                     // An unchanged list leaves the whole method as the game's. The other patches
                     // in this class still run, but nothing calls the helpers.
                     SteadyFramePlugin.Log.LogError($"[grass] InstanceRenderer.CustomUpdate has {cameraCalls} " +
-                        $"camera reads, {viaLocal.Count}/{viaParam.Count} camera/own position reads (expected 1, 2/2); " +
+                        $"camera reads, {insideCalls} frustum tests, {viaLocal.Count}/{viaParam.Count} camera/own position reads (expected 1, 1, 2/2); " +
                         "grass draw pass unchanged");
                     return code;
                 }
@@ -227,6 +260,11 @@ namespace SteadyFrame.Vegetation
                     // stack exactly where GetMainCamera was.
                     c.opcode = OpCodes.Call;
                     c.operand = AccessTools.Method(typeof(GrassDraw), nameof(PassCamera));
+                }
+                // The frustum test: InsideMainCamera becomes Inside, which takes the same sphere.
+                else if (c.Calls(insideMainCamera)) {
+                    c.opcode = OpCodes.Call;
+                    c.operand = AccessTools.Method(typeof(GrassDraw), nameof(Inside));
                 }
 
                 // The camera's position: get_transform becomes CameraPosition, get_position is dropped.

@@ -20,6 +20,7 @@ using System.Text;
 using System.Threading;
 using BepInEx.Logging;
 using HarmonyLib;
+using SteadyFrame.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Logger = BepInEx.Logging.Logger;

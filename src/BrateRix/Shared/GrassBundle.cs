@@ -10,6 +10,10 @@ internal static class GrassBundle
   /// The snapshot shader from the same bundle.
   internal static Shader Snapshot { get; private set; }
   internal static ComputeShader Kernels { get; private set; }
+  /// The far-grass shade shader from the same bundle.
+  internal static Shader OwnShade { get; private set; }
+  /// Whether the grass shader has a motion vector pass of its own, which carries the blades' sway.
+  internal static bool SwayMotion { get; private set; }
 
   private static AssetBundle _bundle;
 
@@ -40,10 +44,14 @@ internal static class GrassBundle
     Shader = _bundle.LoadAsset<Shader>("Assets/Shaders/Grass.shader");
     Snapshot = _bundle.LoadAsset<Shader>("Assets/Shaders/GrassSnapshot.shader");
     Kernels = _bundle.LoadAsset<ComputeShader>("Assets/Shaders/GrassGpu.compute");
-    // The snapshot shader is not required for the bundle to count as loaded, so it may be null.
+    OwnShade = _bundle.LoadAsset<Shader>("Assets/Shaders/GrassOwnShade.shader");
+    // The snapshot and own-shade shaders are not required for the bundle to count as loaded, so they may be null.
     if (Shader == null || Kernels == null) return $"shader or kernels missing from {file}";
     if (!Shader.isSupported)
       return $"grass shader not supported on {SystemInfo.graphicsDeviceType}";
+    var probe = new Material(Shader);
+    SwayMotion = probe.FindPass("MotionVectors") >= 0;
+    Object.Destroy(probe);
     return null;
   }
 
@@ -55,5 +63,7 @@ internal static class GrassBundle
     Shader = null;
     Snapshot = null;
     Kernels = null;
+    OwnShade = null;
+    SwayMotion = false;
   }
 }

@@ -46,6 +46,25 @@ namespace SteadyFrame.Transitions.ObjectLoading
         }
     }
 
+    /// <summary>
+    /// Milliseconds the game takes per object it creates, measured around each creation and
+    /// smoothed; 0 until the first one.
+    /// </summary>
+    [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.CreateObject))]
+    internal static class SpawnCost
+    {
+        public static double MsPerObject { get; private set; }
+
+        private static void Prefix(out long __state) => __state = System.Diagnostics.Stopwatch.GetTimestamp();
+
+        private static void Postfix(long __state, GameObject __result)
+        {
+            if (__result == null) return;
+            double ms = (System.Diagnostics.Stopwatch.GetTimestamp() - __state) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            MsPerObject = MsPerObject <= 0 ? ms : MsPerObject * 0.9 + ms * 0.1;
+        }
+    }
+
     [HarmonyPatch(typeof(ZNetScene), "CreateObjects")]
     internal static class Patch_ZNetScene_CreateObjects_LoadingLimit
     {

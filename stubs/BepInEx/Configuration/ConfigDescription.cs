@@ -1,0 +1,20 @@
+// Stand-in for BepInEx's ConfigDescription: a setting's text, acceptable values and tags (read by a
+// configuration manager).
+namespace BepInEx.Configuration
+{
+    public class ConfigDescription
+    {
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description;
+            AcceptableValues = acceptableValues;
+            Tags = tags ?? new object[0];
+        }
+
+        public string Description { get; }
+
+        public AcceptableValueBase AcceptableValues { get; }
+
+        public object[] Tags { get; }
+    }
+}

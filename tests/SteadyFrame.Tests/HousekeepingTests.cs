@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using SteadyFrame.Housekeeping;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SteadyFrame.Tests
+{
+    [Collection(PluginCollection.Name)]
+    public sealed class HousekeepingTests
+    {
+        private readonly PluginFixture _f;
+
+        public HousekeepingTests(PluginFixture f)
+        {
+            _f = f;
+        }
+
+        private static Core.SteadySettings Cfg => SteadyFramePlugin.Cfg;
+
+        private static void SetStatic(Type type, string field, object value) =>
+            type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+
+        // H1
+        [Fact]
+        public void NestedPackageIsWrittenWithTheGamesBytes()
+        {
+            var inner = new ZPackage();
+            inner.Write(7);
+            inner.Write(new string('x', 300)); // the stream's buffer is longer than its data
+            inner.Write(new Vector3(1f, 2f, 3f));
+            var outer = new ZPackage();
+            outer.Write(1L);
+            outer.Write(inner);
+            var game = new ZPackage();
+            game.Write(1L);
+            game.Write(inner.GetArray());
+            Assert.Equal(game.GetArray(), outer.GetArray());
+            var write = AccessTools.Method(typeof(ZPackage), nameof(ZPackage.Write), new[] { typeof(ZPackage) });
+            Assert.Contains(Harmony.GetPatchInfo(write).Prefixes, p => p.owner.StartsWith(SteadyFramePlugin.Guid));
+        }
+
+        // H2
+        [Fact]
+        public void CollisionDataReuseFollowsTheSettingLive()
+        {
+            try
+            {
+                StandInLoop.Frame();
+                Assert.True(Physics.reuseCollisionCallbacks);
+                Cfg.ReuseCollisionCallbacks.Value = false;
+                StandInLoop.Frame();
+                Assert.False(Physics.reuseCollisionCallbacks);
+            }
+            finally
+            {
+                Cfg.ReuseCollisionCallbacks.Value = true;
+            }
+        }
+
+        // H3
+        [Fact]
+        public void LoadingEndsWhenAWaitingObjectWasDestroyedUntold()
+        {
+            var scene = ZNetScene.instance;
+            var point = ZNet.instance.GetReferencePosition();
+            for (int i = 0; i < 600 && !scene.IsAreaReady(point); i++) StandInLoop.Frame();
+            var lost = Man.CreateNewZDO(point, "rock".GetHashCode());
+            for (int i = 0; i < 60 && !lost.Created; i++) StandInLoop.Frame();
+            Object.DestroyImmediate(scene.m_instances[lost].gameObject);
+            var waiting = Man.CreateNewZDO(point, "rock".GetHashCode());
+            int mark = _f.Log.Mark();
+            try
+            {
+                Assert.False(scene.IsAreaReady(point));
+                Man.DestroyZDO(waiting);
+                Assert.True(scene.IsAreaReady(point));
+                Assert.True(_f.Log.Has(mark, "counted it as present"));
+            }
+            finally
+            {
+                Man.DestroyZDO(waiting);
+                Man.DestroyZDO(lost);
+                scene.m_instances.Remove(lost);
+            }
+        }
+
+        // H4
+        [Fact]
+        public void TarPitDestroyedBeforeItsArraysExistDoesNotThrow()
+        {
+            int mark = _f.Log.Mark();
+            Object.DestroyImmediate(new GameObject("tar pit", typeof(LiquidVolume)));
+            Assert.False(_f.Log.Has(mark, "NativeArray"));
+            Cfg.Enabled.Value = false;
+            try
+            {
+                Object.DestroyImmediate(new GameObject("tar pit", typeof(LiquidVolume)));
+                Assert.True(_f.Log.Has(mark, "NativeArray"));
+            }
+            finally
+            {
+                Cfg.Enabled.Value = true;
+            }
+        }
+
+        // H5
+        [Fact]
+        public void ProjectileWithoutDirectionGetsTheIdentityRotation()
+        {
+            var go = new GameObject("arrow", typeof(Projectile));
+            go.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            StandInLoop.Frame();
+            Assert.True(go.transform.rotation == Quaternion.identity);
+            Assert.False(_f.Log.Has(0, "Projectile.FixedUpdate"));
+            Object.DestroyImmediate(go);
+        }
+
+        // H6
+        [Fact]
+        public void ContainerLinesAreDroppedAndSendFailuresLoggedOncePerTenSeconds()
+        {
+            SetStatic(typeof(LogSpam), "_nextSendFailure", 0f);
+            int mark = _f.Log.Mark();
+            var chest = new GameObject("chest", typeof(Container)).GetComponent<Container>();
+            chest.m_items = 3;
+            chest.RPC_RequestOpen(1L, 2L);
+            chest.RPC_RequestStack(1L, 2L);
+            chest.RPC_RequestTakeAll(1L, 2L);
+            Assert.Equal((2L, 0), (chest.m_user, chest.m_items));
+            Assert.False(_f.Log.Has(mark, "wants to"));
+
+            var socket = new ZSteamSocket();
+            for (int i = 0; i < 3; i++) socket.Send(new ZPackage());
+            Assert.Single(_f.Log.Since(mark), l => l.Contains("Failed to send data"));
+            SetStatic(typeof(LogSpam), "_nextSendFailure", 0f); // ten seconds later
+            socket.Send(new ZPackage());
+            Assert.True(_f.Log.Has(mark, "Failed to send data k_EResultNoConnection (3 times in the last 10 s)"));
+            Object.DestroyImmediate(chest.gameObject);
+        }
+
+        // H7
+        [Fact]
+        public void MistIsPlacedAsTheGamePlacesIt()
+        {
+            var misters = new[] { (0f, 30f), (20f, 10f), (45f, 15f) }.Select(m =>
+            {
+                var mister = new GameObject("mist area", typeof(Mister)).GetComponent<Mister>();
+                mister.transform.position = new Vector3(m.Item1, 0f, 0f);
+                mister.m_radius = m.Item2;
+                return mister;
+            }).ToList();
+            var mist = new GameObject("mist", typeof(ParticleMist)).GetComponent<ParticleMist>();
+            int mark = _f.Log.Mark();
+            try
+            {
+                StandInLoop.Frame();
+                int snapshot = mist.m_placed;
+                Cfg.MistSnapshot.Value = false;
+                StandInLoop.Frame();
+                Assert.Equal(mist.m_placed, snapshot);
+                Assert.NotEqual(0, snapshot);
+                Cfg.MistSnapshot.Value = true;
+                SetVerify(Cfg.VerifyMistSnapshot, true);
+                StandInLoop.Frame();
+                Core.Verification.Summary();
+                Assert.True(_f.Log.Has(mark, "[verify] Mist emission lookups: "));
+                Assert.False(_f.Log.Has(mark, "DIVERGED"));
+            }
+            finally
+            {
+                Cfg.MistSnapshot.Value = true;
+                SetVerify(Cfg.VerifyMistSnapshot, false);
+                Object.DestroyImmediate(mist.gameObject);
+                misters.ForEach(m => Object.DestroyImmediate(m.gameObject));
+            }
+        }
+
+        internal static void SetVerify(Core.Verification check, bool on) =>
+            ((BepInEx.Configuration.ConfigEntry<bool>)typeof(Core.Verification)
+                .GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(check)).Value = on;
+
+        private static ZDOMan Man => ZDOMan.instance ?? new ZDOMan(1L);
+
+        private static byte[] SaveWorld()
+        {
+            Man.PrepareSave();
+            var bytes = new MemoryStream();
+            Man.SaveAsync(new BinaryWriter(bytes));
+            return bytes.ToArray();
+        }
+
+        private static (ZDO Kept, ZDO Dropped) SavedAndUnsaved()
+        {
+            var kept = Man.CreateNewZDO(new Vector3(5f, 0f, 5f), 1);
+            kept.Persistent = true;
+            var dropped = Man.CreateNewZDO(new Vector3(6f, 0f, 5f), 1);
+            ZDOExtraData.Set(kept.m_uid, 11, 1.5f);
+            ZDOExtraData.Set(dropped.m_uid, 11, 2.5f);
+            kept.SetConnection(ZDOExtraData.ConnectionType.Portal, dropped.m_uid);
+            return (kept, dropped);
+        }
+
+        // H8
+        [Fact]
+        public void WorldSaveCopiesOnlyTheObjectsItWritesWithTheSameBytes()
+        {
+            var (kept, dropped) = SavedAndUnsaved();
+            int mark = _f.Log.Mark();
+            try
+            {
+                var lean = SaveWorld();
+                Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(kept.m_uid));
+                Assert.False(ZDOExtraData.s_saveFloats.ContainsKey(dropped.m_uid));
+                SetVerify(Cfg.VerifyLeanSave, true);
+                Assert.Equal(SaveWorld(), lean);
+                Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(dropped.m_uid));
+                Assert.True(_f.Log.Has(mark, "write the same bytes as from the game's copy"));
+                Assert.False(_f.Log.Has(mark, "DIVERGED"));
+            }
+            finally
+            {
+                SetVerify(Cfg.VerifyLeanSave, false);
+                Man.DestroyZDO(kept);
+                Man.DestroyZDO(dropped);
+            }
+        }
+
+        private static int _regenerateFaults;
+
+        private static void FailOnce()
+        {
+            if (_regenerateFaults-- > 0) throw new InvalidOperationException("broken connection data");
+        }
+
+        [Fact]
+        public void LeanSaveCopyFallsBackToTheGamesCopyForGoodAfterAFailure()
+        {
+            var (kept, dropped) = SavedAndUnsaved();
+            var harmony = new Harmony("tests.housekeeping.faults");
+            harmony.Patch(AccessTools.Method(typeof(ZDOExtraData), nameof(ZDOExtraData.RegenerateConnectionHashData)),
+                new HarmonyMethod(typeof(HousekeepingTests), nameof(FailOnce)));
+            int mark = _f.Log.Mark();
+            try
+            {
+                _regenerateFaults = 1;
+                var first = SaveWorld();
+                Assert.True(_f.Log.Has(mark, "lean save copy failed, the game copies everything from now on"));
+                Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(dropped.m_uid));
+                Assert.Equal(first, SaveWorld());
+                Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(dropped.m_uid));
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+                SetStatic(typeof(LeanSaveCopy), "_failed", false);
+                Man.DestroyZDO(kept);
+                Man.DestroyZDO(dropped);
+            }
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using SteadyFrame.Structures;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SteadyFrame.Tests
+{
+    [Collection(PluginCollection.Name)]
+    public sealed class StructuresTests
+    {
+        private readonly PluginFixture _f;
+
+        public StructuresTests(PluginFixture f)
+        {
+            _f = f;
+        }
+
+        // A piece whose collider sits on a child, as the game's pieces have them.
+        private static (WearNTear Piece, Collider Collider) Piece(string name)
+        {
+            var go = new GameObject(name);
+            var child = new GameObject(name + " collider");
+            child.transform.SetParent(go.transform, false);
+            var collider = child.AddComponent<Collider>();
+            return (go.AddComponent<WearNTear>(), collider);
+        }
+
+        // B1
+        [Fact]
+        public void SupportFindsTheSameOwnersThroughTheCache()
+        {
+            var ground = new GameObject("ground", typeof(Collider));
+            var floor = Piece("floor");
+            var wall = Piece("wall");
+            var beam = Piece("beam");
+            floor.Piece.m_below.Add(ground.GetComponent<Collider>());
+            wall.Piece.m_below.AddRange(new[] { floor.Collider, wall.Collider });
+            beam.Piece.m_beside.Add(wall.Collider);
+            int mark = _f.Log.Mark();
+            try
+            {
+                for (int i = 0; i < 3; i++) StandInLoop.Frame();
+                Assert.Equal((100f, 90f, 70f), (floor.Piece.m_support, wall.Piece.m_support, beam.Piece.m_support));
+                Assert.Equal(new[] { null, floor.Piece, wall.Piece },
+                    new[] { floor.Piece.m_supporter, wall.Piece.m_supporter, beam.Piece.m_supporter });
+                HousekeepingTests.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, true);
+                StandInLoop.Frame();
+                Core.Verification.Summary();
+                Assert.True(_f.Log.Has(mark, "[verify] Support lookups: "));
+                Assert.False(_f.Log.Has(mark, "DIVERGED"));
+                Assert.False(_f.Log.Has(0, "support lookups unchanged"));
+            }
+            finally
+            {
+                HousekeepingTests.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
+                foreach (var go in new[] { ground, floor.Piece.gameObject, wall.Piece.gameObject, beam.Piece.gameObject })
+                    Object.DestroyImmediate(go);
+            }
+        }
+
+        [Fact]
+        public void DestroyedCollidersAreSweptWhenTheCacheFills()
+        {
+            SupportLookups.ResetState();
+            var colliders = Enumerable.Range(0, 8192).Select(i => new GameObject("c", typeof(Collider)).GetComponent<Collider>()).ToList();
+            colliders.ForEach(c => SupportLookups.OwnerOf(c));
+            colliders.Take(8000).ToList().ForEach(c => Object.DestroyImmediate(c.gameObject));
+            var next = new GameObject("next", typeof(Collider));
+            SupportLookups.OwnerOf(next.GetComponent<Collider>());
+            var owners = (IDictionary)typeof(SupportLookups).GetField("Owners", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(193, owners.Count);
+            colliders.Skip(8000).ToList().ForEach(c => Object.DestroyImmediate(c.gameObject));
+            Object.DestroyImmediate(next);
+            SupportLookups.ResetState();
+        }
+    }
+}
