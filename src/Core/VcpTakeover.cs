@@ -239,7 +239,7 @@ namespace SteadyFrame.Core
 		}
 
         // The VCP fix a patch belongs to: the name of the outermost type declaring the patch method.
-        internal static string? FixOf(Patch patch)
+        internal static string FixOf(Patch patch)
         {
             var type = patch.PatchMethod?.DeclaringType;
             while (type?.DeclaringType != null) type = type.DeclaringType;

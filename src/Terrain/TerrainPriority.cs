@@ -17,10 +17,6 @@ namespace SteadyFrame.Terrain
         private static readonly Dictionary<Vector2s, HeightmapBuilder.HMBuildData> Warmed =
             new Dictionary<Vector2s, HeightmapBuilder.HMBuildData>();
 
-        internal static int Requested { get; private set; }
-        internal static int Promoted { get; private set; }
-        internal static int Harvested { get; private set; }
-
         internal static bool On => SteadyFramePlugin.Terrain != null && SteadyFramePlugin.Terrain.Installed;
 
         // The 3×3 zones around the destination's zone.
@@ -61,7 +57,6 @@ namespace SteadyFrame.Terrain
                          !builder.IsTerrainReady(centre, shape.m_width, shape.m_scale, false))
                 {
                     builder.RequestTerrain(centre, shape.m_width, shape.m_scale, false);
-                    Requested++;
                 }
             }
         }
@@ -81,7 +76,6 @@ namespace SteadyFrame.Terrain
                 {
                     queue.RemoveAt(i);
                     queue.Insert(front, data);
-                    Promoted++;
                 }
                 front++;
             }
@@ -103,7 +97,6 @@ namespace SteadyFrame.Terrain
                     ZoneSystem.instance.m_zones.ContainsKey(zone)) continue;
                 Warmed[zone] = ready[i];
                 ready.RemoveAt(i);
-                Harvested++;
             }
         }
     }

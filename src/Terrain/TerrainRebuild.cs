@@ -13,16 +13,12 @@ namespace SteadyFrame.Terrain
         private static readonly List<Heightmap> Held = new List<Heightmap>();
         private static readonly Queue<Heightmap> CatchUp = new Queue<Heightmap>();
 
-        internal static int Deferred { get; private set; }
-        internal static int Flushed { get; private set; }
-
         // In the frame the load ends: every held rebuild runs now, or joins the catch-up queue.
         internal static void Flush()
         {
             foreach (Heightmap map in Held)
             {
                 if (map == null) continue;
-                Flushed++;
                 if (Tuning.CatchUpRebuilds > 0) CatchUp.Enqueue(map);
                 else map.Regenerate();
             }
@@ -46,11 +42,7 @@ namespace SteadyFrame.Terrain
             static bool Prefix(Heightmap __instance)
             {
                 if (!Tuning.DeferTerrainRebuilds || !LoadMode.Active || __instance.m_collisionMesh == null) return true;
-                if (!Held.Contains(__instance))
-                {
-                    Held.Add(__instance);
-                    Deferred++;
-                }
+                if (!Held.Contains(__instance)) Held.Add(__instance);
                 __instance.m_dirty = false;
                 return false;
             }

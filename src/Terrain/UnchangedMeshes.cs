@@ -17,8 +17,6 @@ namespace SteadyFrame.Terrain
         /// </summary>
         private static readonly ConditionalWeakTable<Heightmap, float[][]> BuiltFrom = new ConditionalWeakTable<Heightmap, float[][]>();
 
-        internal static int Kept { get; private set; }
-
         static bool Enabled => SteadyFramePlugin.Cfg != null && SteadyFramePlugin.Cfg.Enabled.Value &&
                                SteadyFramePlugin.Cfg.KeepUnchangedMeshes.Value;
 
@@ -30,11 +28,7 @@ namespace SteadyFrame.Terrain
             if (!Enabled || map == null || mesh == null || !BuiltFrom.TryGetValue(map, out var from) ||
                 !Same(from[kind], map.m_heights))
                 return true;
-            if (!SteadyFramePlugin.Cfg.VerifyUnchangedMeshes.On)
-            {
-                Kept++;
-                return false;
-            }
+            if (!SteadyFramePlugin.Cfg.VerifyUnchangedMeshes.On) return false;
             kept = mesh;
             return true;
         }

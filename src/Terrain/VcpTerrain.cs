@@ -19,10 +19,6 @@ namespace SteadyFrame.Terrain
         /// </summary>
         private static readonly HashSet<Vector2s> Pending = new HashSet<Vector2s>();
 
-        internal static int PrioritySets { get; private set; }
-        internal static int Submitted { get; private set; }
-        internal static int GhostPauses { get; private set; }
-
         internal static void Tick()
         {
             bool loop = TerrainPriority.On && VcpApi.TerrainLoopActive;
@@ -38,21 +34,17 @@ namespace SteadyFrame.Terrain
             Pending.UnionWith(TerrainPriority.Zones(LoadMode.Target));
             if (!VcpApi.SetTerrainPriority(new List<Vector2s>(Pending))) return;
             _claimed = true;
-            PrioritySets++;
             if (VcpApi.SkipGhostZonesSupported)
             {
                 VcpApi.SetSkipGhostZones(true);
                 _ghostPaused = true;
-                GhostPauses++;
             }
         }
 
         // Hands kept ground back to VCP's loop, which applies it; false when that loop is not running.
         internal static bool Submit(HeightmapBuilder.HMBuildData data)
         {
-            if (!VcpApi.TerrainLoopActive || !VcpApi.SubmitTerrain(data)) return false;
-            Submitted++;
-            return true;
+            return VcpApi.TerrainLoopActive && VcpApi.SubmitTerrain(data);
         }
 
         private static void Built(HeightmapBuilder.HMBuildData data)

@@ -14,11 +14,6 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        LinuxPlayer = 13,
-        OSXEditor = 0,
-        WindowsEditor = 7,
-        LinuxEditor = 16
+        LinuxPlayer = 13
     }
 }

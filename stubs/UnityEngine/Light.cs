@@ -17,7 +17,6 @@ namespace UnityEngine
 
     public enum LightShadows
     {
-        None,
-        Soft = 2
+        None
     }
 }

@@ -27,7 +27,6 @@ namespace UnityEngine
             return m;
         }
 
-        public static float Floor(float f) => (float)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;

@@ -59,10 +59,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)StandInLoop.Clone(original, null, null, default);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandInLoop.Clone(original, parent, null, default);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)StandInLoop.Clone(original, null, position, rotation);
 
@@ -73,7 +69,6 @@ namespace UnityEngine
     [System.Flags]
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 61
     }
 }

@@ -13,13 +13,11 @@ namespace UnityEngine
     public enum ShadowQuality
     {
         Disable,
-        HardOnly,
-        All
+        All = 2
     }
 
     public enum ColorSpace
     {
-        Gamma,
-        Linear
+        Linear = 1
     }
 }

@@ -46,8 +46,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
             => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public Vector3 eulerAngles
         {
             get
@@ -76,7 +74,12 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             var f = forward.normalized;
-            if (f == Vector3.zero) return identity;
+            if (f == Vector3.zero)
+            {
+                // Unity answers a zero direction with identity and says so in the log.
+                Debug.Log("Look rotation viewing vector is zero");
+                return identity;
+            }
             var r = Vector3.Cross(upwards, f);
             if (r.sqrMagnitude < 1E-12f) return FromToRotation(Vector3.forward, f);
             r = r.normalized;
@@ -116,9 +119,6 @@ namespace UnityEngine
             }
             return q.normalized;
         }
-
-        internal static Quaternion FromMatrix(Matrix4x4 m)
-            => FromBasis(((Vector3)m.GetColumn(0)).normalized, ((Vector3)m.GetColumn(1)).normalized, ((Vector3)m.GetColumn(2)).normalized);
 
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {

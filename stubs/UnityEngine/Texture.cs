@@ -39,8 +39,6 @@ namespace UnityEngine.Rendering
 {
     public enum TextureDimension
     {
-        Tex2D = 2,
-        Tex3D = 3,
-        Cube = 4
+        Tex2D = 2
     }
 }

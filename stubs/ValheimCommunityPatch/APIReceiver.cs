@@ -36,7 +36,7 @@ namespace ValheimCommunityPatch
             foreach (var method in Harmony.GetAllPatchedMethods().ToList())
             {
                 var info = Harmony.GetPatchInfo(method);
-                foreach (var patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).ToList())
+                foreach (var patch in info.Prefixes.ToList())
                     if (patch.owner == Guid && patch.PatchMethod.DeclaringType.Name == fix) harmony.Unpatch(method, patch.PatchMethod);
             }
             States[fix] = TurnedOff;

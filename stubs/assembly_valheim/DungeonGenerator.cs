@@ -1,4 +1,4 @@
-// Stand-in for the game's DungeonGenerator: lays out a dungeon's rooms from a seed taken from its
+// Stand-in for the game's DungeonGenerator (assembly_valheim): lays out a dungeon's rooms from a seed taken from its
 // zone and places them all in the same call, each a copy of a room prefab with its pieces.
 using System.Collections.Generic;
 using UnityEngine;

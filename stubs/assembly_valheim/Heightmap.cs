@@ -11,28 +11,12 @@ public class Heightmap : MonoBehaviour
     {
         None = 0,
         Meadows = 1,
-        Swamp = 2,
-        Mountain = 4,
         BlackForest = 8,
-        Plains = 16,
-        AshLands = 32,
-        DeepNorth = 64,
-        Ocean = 128,
-        Mistlands = 256,
     }
 
     public enum BiomeIndex : byte
     {
         None,
-        Meadows,
-        Swamp,
-        Mountain,
-        BlackForest,
-        Plains,
-        AshLands,
-        DeepNorth,
-        Ocean,
-        Mistlands,
     }
 
     public static List<Heightmap> s_heightmaps = new List<Heightmap>();
@@ -145,7 +129,7 @@ public class Heightmap : MonoBehaviour
         int row = m_width + 1;
         float half = m_width * m_scale * 0.5f;
         Vector3 p = transform.position;
-        return new Vector3(p.x - half + i % row * m_scale, i < m_heights.Count ? m_heights[i] : 0f, p.z - half + i / row * m_scale);
+        return new Vector3(p.x - half + i % row * m_scale, m_heights[i], p.z - half + i / row * m_scale);
     }
 
     public bool IsPointInside(Vector3 point, float radius)

@@ -1,4 +1,4 @@
-// Stand-in for the game's Room: a dungeon room prefab (its pieces are its children) and its size.
+// Stand-in for the game's Room (assembly_valheim): a dungeon room prefab (its pieces are its children) and its size.
 using UnityEngine;
 
 public class Room : MonoBehaviour

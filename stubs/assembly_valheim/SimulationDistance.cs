@@ -1,4 +1,4 @@
-// Stand-in for the game's SimulationDistance: the near square/circle of zones around the player
+// Stand-in for the game's SimulationDistance (assembly_valheim): the near square/circle of zones around the player
 // and the distant band beyond it, by level.
 public struct SimulationDistance : System.IEquatable<SimulationDistance>
 {

@@ -1,4 +1,4 @@
-// Stand-in for the game's Utils: small math helpers.
+// Stand-in for the game's Utils (assembly_valheim): small math helpers, the main camera and its view.
 using UnityEngine;
 
 public static class Utils

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZDO: one world object's data (prefab, position, flags, owner), filed in
+// Stand-in for the game's ZDO (assembly_valheim): one world object's data (prefab, position, flags, owner), filed in
 // its zone's sector by ZDOMan.
 using UnityEngine;
 
@@ -7,8 +7,7 @@ public class ZDO
     public enum ObjectType
     {
         Default,
-        Prioritized,
-        Solid,
+        Solid = 2,
         Terrain,
     }
 
@@ -43,7 +42,6 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public Vector2s GetSector() => m_sector;
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => ZDOExtraData.GetConnectionZDOID(m_uid, type);
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => ZDOExtraData.SetConnection(m_uid, type, target);

@@ -8,8 +8,7 @@ public static class ZDOExtraData
 {
     public enum ConnectionType : byte
     {
-        None,
-        Portal,
+        Portal = 1,
     }
 
     public static Dictionary<ZDOID, BinarySearchDictionary<int, float>> s_floats = new Dictionary<ZDOID, BinarySearchDictionary<int, float>>();

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZDOID: the id of a world object, its creator's session and a running number.
+// Stand-in for the game's ZDOID (assembly_valheim): the id of a world object, its creator's session and a running number.
 public struct ZDOID : System.IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0u);
@@ -11,8 +11,6 @@ public struct ZDOID : System.IEquatable<ZDOID>
 
     public long UserID { get; }
     public uint ID { get; }
-
-    public bool IsNone() => UserID == 0L && ID == 0u;
 
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);

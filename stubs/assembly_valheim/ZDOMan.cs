@@ -1,4 +1,4 @@
-// Stand-in for the game's ZDOMan: holds every ZDO by id and by sector (zone), creates and destroys
+// Stand-in for the game's ZDOMan (assembly_valheim): holds every ZDO by id and by sector (zone), creates and destroys
 // them and finds those around a zone for the scene's pass.
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZNetScene: each frame creates instances (a prefab clone with a ZNetView)
+// Stand-in for the game's ZNetScene (assembly_valheim): each frame creates instances (a prefab clone with a ZNetView)
 // for the ZDOs in range of the reference position, nearest first and a limited number a pass, and
 // destroys the instances whose ZDOs left the range.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZNetView: ties a scene object to its ZDO; an instance the scene creates
+// Stand-in for the game's ZNetView (assembly_valheim): ties a scene object to its ZDO; an instance the scene creates
 // for a ZDO registers itself in Awake.
 using UnityEngine;
 
@@ -18,8 +18,6 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
-
-    public bool IsValid() => m_zdo != null;
 
     public void ResetZDO()
     {

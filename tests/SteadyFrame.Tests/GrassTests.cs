@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using BrateRix.Shared;
 using HarmonyLib;
 using SteadyFrame.Core;
@@ -185,8 +184,6 @@ namespace SteadyFrame.Tests
             site.BuildAll();
             var renderers = InstanceRenderer.Instances.Count;
             Assert.True(renderers > 9);
-            var verify = Get<ConfigEntry<bool>>(typeof(Verification), "_enabled", Cfg.VerifyGrassDraw);
-            var passes = GrassDraw.LeanPasses;
             var updaters = new List<IMonoUpdater>();
             (int reads, List<(Mesh, Material, int)> draws) Pass(bool on)
             {
@@ -205,23 +202,19 @@ namespace SteadyFrame.Tests
                 // The game asks for the camera twice a renderer (its own read and the frustum test); the
                 // lean pass once each for the whole pass.
                 Assert.Equal(2 * (renderers - 1), game.reads - cached.reads);
-                Assert.Equal(passes + 1, GrassDraw.LeanPasses);
-                var transforms = Get<Dictionary<InstanceRenderer, Transform>>(typeof(GrassDraw), "Transforms");
-                Assert.All(InstanceRenderer.Instances, r => Assert.Same(((InstanceRenderer)r).transform, transforms[(InstanceRenderer)r]));
 
-                verify.Value = true;
-                var checks = Get<long>(typeof(Verification), "_checks", Cfg.VerifyGrassDraw);
-                var diverged = Get<long>(typeof(Verification), "_divergences", Cfg.VerifyGrassDraw);
-                var verified = Pass(true);
-                Assert.Equal(game.draws, verified.draws);
-                Assert.True(verified.reads >= 2 * renderers);
-                Assert.True(Get<long>(typeof(Verification), "_checks", Cfg.VerifyGrassDraw) >= checks + 4 * renderers);
-                Assert.Equal(diverged, Get<long>(typeof(Verification), "_divergences", Cfg.VerifyGrassDraw));
+                // Under the check the game's reads are made and compared with the kept ones.
+                HousekeepingTests.SetVerify(Cfg.VerifyGrassDraw, true);
+                var mark = _f.Log.Mark();
+                Assert.Equal(game.draws, Pass(true).draws);
+                Verification.Summary();
+                Assert.True(_f.Log.Has(mark, "[verify] Lean grass draw pass: "));
+                Assert.False(_f.Log.Has(mark, "DIVERGED"));
             }
             finally
             {
                 Cfg.GrassDraw.Value = lean;
-                verify.Value = false;
+                HousekeepingTests.SetVerify(Cfg.VerifyGrassDraw, false);
             }
         }
 
@@ -235,7 +228,6 @@ namespace SteadyFrame.Tests
             site.BuildAll();
             var old = new HashSet<Matrix4x4[]>(site.Clutter.m_patches.Values
                 .SelectMany(p => p.m_objects.Select(o => o.GetComponent<InstanceRenderer>().m_instances)));
-            var reused = GrassArrays.Reused;
             // Out of range, the old patches are freed after two seconds, their renderers destroyed.
             site.Look(Site.At + new Vector3(100f, 0f, 0f));
             for (var i = 0; i < 12; i++)
@@ -245,13 +237,18 @@ namespace SteadyFrame.Tests
             site.BuildAll();
             var now = InstanceRenderer.Instances.Cast<InstanceRenderer>().Where(r => old.Contains(r.m_instances)).ToList();
             Assert.NotEmpty(now);
-            Assert.True(GrassArrays.Reused >= reused + now.Count);
             Assert.All(now, r => Assert.All(r.m_instances.Skip(r.m_instanceCount), m => Assert.Equal(default, m)));
         }
 
-        // G4
+        private static int _walks;
+
+        private static void Walked() => _walks++;
+
+        // G4: the game walks every patch in range each frame (GeneratePatches); the kept list walks
+        // none while nothing changes, builds the same patches nearest first and frees those left
+        // behind two seconds later.
         [Fact]
-        public void SharedPatchKeepingInstallsOnceAndFollowsTheRadius()
+        public void SharedPatchKeepingInstallsOnceAndWalksOnlyWhatChanges()
         {
             // A second add-on offers its copy too and holds the election again: SteadyFrame's stays the one.
             var installs = 0;
@@ -267,8 +264,6 @@ namespace SteadyFrame.Tests
             }
             Assert.Equal(0, installs);
             Assert.Equal(SteadyFramePlugin.Name, AppDomain.CurrentDomain.GetData(PatchesSlot + ".elected"));
-            var update = AccessTools.Method(typeof(ClutterSystem), nameof(ClutterSystem.UpdateGrass));
-            Assert.Equal(2, Harmony.GetPatchInfo(update).Prefixes.Count(p => p.owner == PatchesSlot));
 
             using var site = new Site();
             var cs = site.Clutter;
@@ -285,7 +280,20 @@ namespace SteadyFrame.Tests
             }
             Assert.True(rings.Count > 9);
             Assert.Equal(rings.OrderBy(r => r), rings);
-            Assert.All(cs.m_patches.Keys, p => Assert.True(Utils.DistanceXZ(cs.GetVegPatchCenter(p), Site.At) <= cs.m_distance));
+
+            var spy = new Harmony("steadyframe.tests.walks");
+            spy.Patch(AccessTools.Method(typeof(ClutterSystem), nameof(ClutterSystem.GeneratePatches)), postfix: new HarmonyMethod(typeof(GrassTests), nameof(Walked)));
+            _walks = 0;
+            try
+            {
+                for (var i = 0; i < 3; i++)
+                    StandInLoop.Frame();
+            }
+            finally
+            {
+                spy.UnpatchAll(spy.Id);
+            }
+            Assert.Equal(0, _walks);
 
             // Three patches over, the cells left behind stay for two seconds and are freed then.
             var moved = Site.At + new Vector3(24f, 0f, 0f);

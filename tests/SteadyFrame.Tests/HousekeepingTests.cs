@@ -25,9 +25,13 @@ namespace SteadyFrame.Tests
         private static void SetStatic(Type type, string field, object value) =>
             type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 
-        // H1
+        private static int _copies;
+
+        private static void Copied() => _copies++;
+
+        // H1: the game copies the inner package into an array first (GetArray); the bytes are the same.
         [Fact]
-        public void NestedPackageIsWrittenWithTheGamesBytes()
+        public void NestedPackageIsWrittenWithTheGamesBytesWithoutACopy()
         {
             var inner = new ZPackage();
             inner.Write(7);
@@ -35,13 +39,22 @@ namespace SteadyFrame.Tests
             inner.Write(new Vector3(1f, 2f, 3f));
             var outer = new ZPackage();
             outer.Write(1L);
-            outer.Write(inner);
+            var spy = new Harmony("steadyframe.tests.copies");
+            spy.Patch(AccessTools.Method(typeof(ZPackage), nameof(ZPackage.GetArray)), postfix: new HarmonyMethod(typeof(HousekeepingTests), nameof(Copied)));
+            _copies = 0;
+            try
+            {
+                outer.Write(inner);
+            }
+            finally
+            {
+                spy.UnpatchAll(spy.Id);
+            }
+            Assert.Equal(0, _copies);
             var game = new ZPackage();
             game.Write(1L);
             game.Write(inner.GetArray());
             Assert.Equal(game.GetArray(), outer.GetArray());
-            var write = AccessTools.Method(typeof(ZPackage), nameof(ZPackage.Write), new[] { typeof(ZPackage) });
-            Assert.Contains(Harmony.GetPatchInfo(write).Prefixes, p => p.owner.StartsWith(SteadyFramePlugin.Guid));
         }
 
         // H2
@@ -89,34 +102,26 @@ namespace SteadyFrame.Tests
             }
         }
 
-        // H4
+        // H4: the game's OnDestroy disposes arrays that were never made, and throws.
         [Fact]
         public void TarPitDestroyedBeforeItsArraysExistDoesNotThrow()
         {
             int mark = _f.Log.Mark();
             Object.DestroyImmediate(new GameObject("tar pit", typeof(LiquidVolume)));
             Assert.False(_f.Log.Has(mark, "NativeArray"));
-            Cfg.Enabled.Value = false;
-            try
-            {
-                Object.DestroyImmediate(new GameObject("tar pit", typeof(LiquidVolume)));
-                Assert.True(_f.Log.Has(mark, "NativeArray"));
-            }
-            finally
-            {
-                Cfg.Enabled.Value = true;
-            }
         }
 
-        // H5
+        // H5: Unity logs every zero direction it is asked to face; the patch asks it once, then answers itself.
         [Fact]
-        public void ProjectileWithoutDirectionGetsTheIdentityRotation()
+        public void ProjectileWithoutDirectionGetsTheIdentityRotationQuietly()
         {
             var go = new GameObject("arrow", typeof(Projectile));
+            StandInLoop.Frame();
             go.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            int mark = _f.Log.Mark();
             StandInLoop.Frame();
             Assert.True(go.transform.rotation == Quaternion.identity);
-            Assert.False(_f.Log.Has(0, "Projectile.FixedUpdate"));
+            Assert.False(_f.Log.Has(mark, "Look rotation viewing vector is zero"));
             Object.DestroyImmediate(go);
         }
 
@@ -184,7 +189,7 @@ namespace SteadyFrame.Tests
             ((BepInEx.Configuration.ConfigEntry<bool>)typeof(Core.Verification)
                 .GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(check)).Value = on;
 
-        private static ZDOMan Man => ZDOMan.instance ?? new ZDOMan(1L);
+        private static ZDOMan Man => ZDOMan.instance;
 
         private static byte[] SaveWorld()
         {

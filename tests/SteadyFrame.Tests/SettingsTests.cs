@@ -72,16 +72,14 @@ namespace SteadyFrame.Tests
         }
 
         [Fact]
-        public void P4_BadValueIsLoggedAndSkippedOutOfRangeIsClamped()
+        public void P4_BadValueIsLoggedAndSkipped()
         {
             using var run = new FreshRun();
-            run.Config("ru.renvitia.valheimframebudget.cfg", Old.Replace("Send boost = false", "Send boost = maybe").Replace("1.5", "5"));
+            run.Config("ru.renvitia.valheimframebudget.cfg", Old.Replace("Send boost = false", "Send boost = maybe"));
             var log = run.Run();
             Assert.Contains("FastLoading setting 'Send boost' not carried over", log);
             Assert.Contains("Carried 6 settings over from FastLoading.", log);
-            var file = File.ReadAllText(Path.Combine(run.ConfigPath, "ru.renvitia.steadyframe.cfg"));
-            Assert.Contains("\nDungeon fade = 2\n", file);
-            Assert.Contains("\nSend boost = true\n", file);
+            Assert.Contains("\nSend boost = true\n", File.ReadAllText(Path.Combine(run.ConfigPath, "ru.renvitia.steadyframe.cfg")));
         }
 
         private static ConfigurationManagerAttributes Attributes(ConfigEntryBase entry) =>

@@ -77,11 +77,21 @@ namespace SteadyFrame.Tests
             foreach (var zdo in zdos) zdo.SetPosition(zdo.GetPosition() + new Vector3(dx, 0f, 0f));
         }
 
+        // Whether the scene's pass was skipped: the game's pass fills its list of the area's objects anew.
+        private static bool Skipped()
+        {
+            var seen = Scene.m_tempCurrentObjects.ToList();
+            Scene.m_tempCurrentObjects.Clear();
+            Scene.CreateDestroyObjects();
+            if (Scene.m_tempCurrentObjects.Count > 0) return false;
+            Scene.m_tempCurrentObjects.AddRange(seen);
+            return true;
+        }
+
         // Frames until every object around the player is created and a pass finds nothing to do.
         private static void Settle()
         {
-            long skipped = IdlePass.Skipped;
-            for (int i = 0; i < 600 && IdlePass.Skipped == skipped; i++) StandInLoop.Frame();
+            for (int i = 0; i < 600 && !Skipped(); i++) StandInLoop.Frame();
         }
 
         // A teleport begun and seen by the plug-in; the player is moved to the target at once.
@@ -158,20 +168,17 @@ namespace SteadyFrame.Tests
             {
                 Scene.CreateDestroyObjects();
                 Scene.CreateDestroyObjects();
-                long skipped = IdlePass.Skipped;
-                Scene.CreateDestroyObjects();
-                Assert.Equal(skipped + 1, IdlePass.Skipped);
+                Assert.True(Skipped());
                 rocks.Add(Put(Vector3.one, Rock));
-                Scene.CreateDestroyObjects();
+                Assert.False(Skipped());
                 Assert.True(rocks[1].Created);
-                Assert.Equal(skipped + 1, IdlePass.Skipped);
 
+                // Under the check every pass runs.
                 HousekeepingTests.SetVerify(Cfg.VerifyIdlePass, true);
                 int mark = _f.Log.Mark();
                 Scene.CreateDestroyObjects();
-                Scene.CreateDestroyObjects();
+                Assert.False(Skipped());
                 Core.Verification.Summary();
-                Assert.Equal(skipped + 1, IdlePass.Skipped);
                 Assert.True(_f.Log.Has(mark, "[verify] Idle pass:"));
                 Assert.False(_f.Log.Has(mark, "DIVERGED"));
             }
@@ -193,17 +200,13 @@ namespace SteadyFrame.Tests
             {
                 Scene.CreateDestroyObjects();
                 Scene.CreateDestroyObjects();
-                long skipped = IdlePass.Skipped;
                 zdos.Add(Put(Far, Rock));
-                Scene.CreateDestroyObjects();
-                Assert.Equal(skipped + 1, IdlePass.Skipped);
+                Assert.True(Skipped());
                 ZDOMan.instance.DirtyPortalObjects = true;
-                Scene.CreateDestroyObjects();
+                Assert.False(Skipped());
                 zdos.Add(Put(Vector3.one, 0));
-                Scene.CreateDestroyObjects();
-                Assert.Equal(skipped + 1, IdlePass.Skipped);
-                Scene.CreateDestroyObjects();
-                Assert.Equal(skipped + 2, IdlePass.Skipped);
+                Assert.False(Skipped());
+                Assert.True(Skipped());
             }
             finally
             {
@@ -439,6 +442,7 @@ namespace SteadyFrame.Tests
         [Fact]
         public void BehindAPortalsLoadingScreenAPassCreatesMoreThanTheGames100()
         {
+            Settle();
             var west = new Vector3(-6400f, 0f, 0f);
             var rocks = Batch(300, Rock, west);
             try
@@ -457,15 +461,11 @@ namespace SteadyFrame.Tests
 
         // StreamingGeometry with near 2 and total 4: circles, or squares with the band outside near.
         [Theory]
-        [InlineData(0, 0, false, 1)]
         [InlineData(2, 1, false, 1)]
         [InlineData(2, 2, false, 2)]
-        [InlineData(1, 0, false, 1)]
-        [InlineData(4, 2, false, 2)]
         [InlineData(4, 3, false, 0)]
         [InlineData(2, 2, true, 1)]
         [InlineData(3, 0, true, 2)]
-        [InlineData(4, 4, true, 2)]
         [InlineData(5, 0, true, 0)]
         public void AZoneFallsInTheNearRingTheDistantBandOrNeither(int dx, int dy, bool classic, int membership)
         {

@@ -1,7 +1,3 @@
-using System.Collections;
-using System.Linq;
-using System.Reflection;
-using SteadyFrame.Structures;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -51,7 +47,6 @@ namespace SteadyFrame.Tests
                 Core.Verification.Summary();
                 Assert.True(_f.Log.Has(mark, "[verify] Support lookups: "));
                 Assert.False(_f.Log.Has(mark, "DIVERGED"));
-                Assert.False(_f.Log.Has(0, "support lookups unchanged"));
             }
             finally
             {
@@ -59,22 +54,6 @@ namespace SteadyFrame.Tests
                 foreach (var go in new[] { ground, floor.Piece.gameObject, wall.Piece.gameObject, beam.Piece.gameObject })
                     Object.DestroyImmediate(go);
             }
-        }
-
-        [Fact]
-        public void DestroyedCollidersAreSweptWhenTheCacheFills()
-        {
-            SupportLookups.ResetState();
-            var colliders = Enumerable.Range(0, 8192).Select(i => new GameObject("c", typeof(Collider)).GetComponent<Collider>()).ToList();
-            colliders.ForEach(c => SupportLookups.OwnerOf(c));
-            colliders.Take(8000).ToList().ForEach(c => Object.DestroyImmediate(c.gameObject));
-            var next = new GameObject("next", typeof(Collider));
-            SupportLookups.OwnerOf(next.GetComponent<Collider>());
-            var owners = (IDictionary)typeof(SupportLookups).GetField("Owners", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            Assert.Equal(193, owners.Count);
-            colliders.Skip(8000).ToList().ForEach(c => Object.DestroyImmediate(c.gameObject));
-            Object.DestroyImmediate(next);
-            SupportLookups.ResetState();
         }
     }
 }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using SteadyFrame.Terrain;
-using SteadyFrame.Transitions.ZoneLoading;
 using UnityEngine;
 using ValheimCommunityPatch;
 using Xunit;
@@ -62,7 +60,12 @@ namespace SteadyFrame.Tests
             StandInLoop.Frame();
         }
 
-        private static List<Vector2s> Block(Vector3 target) => TerrainPriority.Zones(target);
+        // The destination's zone and the eight around it.
+        private static List<Vector2s> Block(Vector3 target)
+        {
+            var c = ZoneSystem.GetZone(target);
+            return Enumerable.Range(0, 9).Select(i => new Vector2s(c.x + i % 3 - 1, c.y + i / 3 - 1)).ToList();
+        }
 
         // The collision mesh of a zone's ground, once built.
         private static Mesh Built(Vector2s zone) =>
@@ -142,7 +145,6 @@ namespace SteadyFrame.Tests
                 StandInLoop.Frame();
                 Assert.True(Transitions.LoadMode.Active);
                 Assert.NotSame(collision, map.m_collisionMesh);
-                Assert.Equal(0, TerrainRebuild.Deferred);
             }
             finally
             {
@@ -175,24 +177,24 @@ namespace SteadyFrame.Tests
         }
 
         // R3: near a portal its destination's ground is asked for and kept once built, so the
-        // arrival's zones have their ground at once.
+        // arrival's zones have their ground at once, though other ground built since has filled
+        // the builder's ready list.
         [Fact]
         public void APortalsDestinationGroundIsKeptForTheArrival()
         {
             var target = new Vector3(-3000f, 0f, 3000f);
             var dest = ZDOMan.instance.CreateNewZDO(target, 0);
-            var gate = ZDOMan.instance.CreateNewZDO(Me.transform.position + new Vector3(10f, 0f, 0f), 0);
-            gate.SetConnection(ZDOExtraData.ConnectionType.Portal, dest.m_uid);
-            var portal = new GameObject("terrain test portal");
-            portal.transform.position = gate.GetPosition();
-            portal.AddComponent<ZNetView>().m_zdo = gate;
-            portal.AddComponent<TeleportWorld>();
-            var harvested = TerrainPriority.Harvested;
+            var portal = TransitionsTests.Portal(Me.transform.position + new Vector3(10f, 0f, 0f), dest);
             Vector3? from = null;
             try
             {
-                for (int i = 0; i < 200 && TerrainPriority.Harvested < harvested + 9; i++) StandInLoop.Frame();
-                Assert.Equal(harvested + 9, TerrainPriority.Harvested);
+                StandInLoop.Frame();
+                for (int i = 0; i < 200 && Builder.m_toBuild.Any(d => Block(target).Contains(ZoneSystem.GetZone(d.m_center))); i++)
+                    StandInLoop.Frame();
+                StandInLoop.Frame();
+                // Other ground finished since fills the builder's ready list.
+                for (int i = 0; i < Builder.m_maxReady; i++)
+                    Builder.AddReady(new HeightmapBuilder.HMBuildData(new Vector3(6000f + 64f * i, 0f, 3000f), 16, 4f, false));
                 from = Start(target);
                 // Built one a frame, nine zones would take nine frames.
                 for (int i = 0; i < 3 && Block(target).Any(zone => Built(zone) == null); i++) StandInLoop.Frame();
@@ -201,10 +203,7 @@ namespace SteadyFrame.Tests
             finally
             {
                 if (from != null) Stop(from.Value);
-                Object.DestroyImmediate(portal);
-                ZDOMan.instance.DestroyZDO(dest);
-                ZDOMan.instance.DestroyZDO(gate);
-                Builder.m_toBuild.Clear();
+                TransitionsTests.Drop(portal, dest);
             }
         }
 
@@ -246,12 +245,10 @@ namespace SteadyFrame.Tests
             var target = new Vector3(0f, 0f, 9000f);
             var centre = ZoneSystem.GetZone(target);
             int Around() => ZoneSystem.instance.m_zones.Keys.Count(z => System.Math.Abs(z.x - centre.x) <= 2 && System.Math.Abs(z.y - centre.y) <= 2);
-            var created = ZoneRush.ZonesCreated;
             var from = Start(target);
             try
             {
                 Assert.Equal(25, Around());
-                Assert.Equal(24, ZoneRush.ZonesCreated - created);
             }
             finally
             {
@@ -259,25 +256,25 @@ namespace SteadyFrame.Tests
             }
         }
 
-        // Terrain switched off: the game's way, the ground rebuilt and nothing asked for.
+        // Terrain switched off: the teleport still calls the priority, and the ground keeps the
+        // game's order.
         [Fact]
-        public void WithTheTerrainModuleOffTheGamesWayStays()
+        public void WithTheTerrainModuleOffTheGroundKeepsTheGamesOrder()
         {
-            var map = Ground(new Vector3(3600f, 0f, 3000f));
+            var crowd = new Vector3(6000f, 0f, 0f);
             SteadyFramePlugin.Terrain.Uninstall();
+            Crowd(crowd);
+            var from = Start(new Vector3(-3000f, 0f, 0f));
             try
             {
-                var collision = map.m_collisionMesh;
-                map.Poke(false);
-                Assert.NotSame(collision, map.m_collisionMesh);
-                var queued = Builder.m_toBuild.Count;
-                TerrainPriority.Request(new Vector3(-6000f, 0f, 0f));
-                Assert.Equal(queued, Builder.m_toBuild.Count);
+                for (int i = 0; i < 9; i++) StandInLoop.Frame();
+                Assert.True(Waiting(crowd) < 10);
             }
             finally
             {
+                Stop(from);
                 SteadyFramePlugin.Terrain.Install();
-                Object.DestroyImmediate(map.gameObject);
+                Builder.m_toBuild.Clear();
             }
         }
     }

@@ -107,7 +107,6 @@ namespace SteadyFrame.Tests
         public void ClientArrivalIsHeldUntilItsFloorSettles()
         {
             Ready();
-            int holds = ArrivalFloor.Holds;
             ZNet.instance.m_isServer = false;
             try
             {
@@ -117,8 +116,6 @@ namespace SteadyFrame.Tests
                 Assert.True(Me.IsTeleporting()); // no host confirms: the first wait of 1 s runs
                 StandInLoop.Frame(1f);
                 Assert.False(Me.IsTeleporting());
-                Assert.Equal(holds + 1, ArrivalFloor.Holds);
-                Assert.Equal("stream check, host does not confirm", ArrivalFloor.LastRelease);
             }
             finally
             {
@@ -145,7 +142,6 @@ namespace SteadyFrame.Tests
                     StandInLoop.Frame(5f);
                 }
                 Assert.Equal(3, frames); // released at 15 s
-                Assert.Equal("wait limit", ArrivalFloor.LastRelease);
             }
             finally
             {
@@ -215,34 +211,52 @@ namespace SteadyFrame.Tests
             Assert.True(Hud.instance.m_loadingScreen.alpha < 1f);
         }
 
-        // T7
+        // The destination's ground asked for of the builder.
+        private static bool Asked(Vector3 dest) =>
+            HeightmapBuilder.instance.m_toBuild.Any(d => ZoneSystem.GetZone(d.m_center) == ZoneSystem.GetZone(dest));
+
+        // A portal whose gate is at the point and leads to dest.
+        internal static GameObject Portal(Vector3 at, ZDO dest)
+        {
+            var gate = Zdo(at, ZDO.ObjectType.Default);
+            gate.SetConnection(ZDOExtraData.ConnectionType.Portal, dest.m_uid);
+            var portal = new GameObject("portal");
+            portal.transform.position = at;
+            portal.AddComponent<ZNetView>().m_zdo = gate;
+            portal.AddComponent<TeleportWorld>();
+            return portal;
+        }
+
+        // The portal and its objects gone, and what it warmed forgotten.
+        internal static void Drop(GameObject portal, ZDO dest)
+        {
+            var gate = portal.GetComponent<ZNetView>().m_zdo;
+            Object.Destroy(portal);
+            StandInLoop.Frame();
+            PortalWarm.Clear();
+            HeightmapBuilder.instance.m_toBuild.Clear();
+            ZDOMan.instance.DestroyZDO(dest);
+            ZDOMan.instance.DestroyZDO(gate);
+        }
+
+        // T7: 40 m from the player the portal is out of reach; at 10 m its destination's ground is asked for.
         [Fact]
         public void PortalInReachWarmsItsDestination()
         {
             Ready();
-            var dest = Zdo(new Vector3(3000f, 10f, 3000f), ZDO.ObjectType.Default);
-            var gate = Zdo(Me.transform.position + new Vector3(10f, 0f, 0f), ZDO.ObjectType.Default);
-            gate.SetConnection(ZDOExtraData.ConnectionType.Portal, dest.m_uid);
-            var portal = new GameObject("portal");
-            portal.transform.position = gate.GetPosition();
-            portal.AddComponent<ZNetView>().m_zdo = gate;
-            portal.AddComponent<TeleportWorld>();
-            int warms = PortalWarm.Warms;
+            var dest = Zdo(new Vector3(5000f, 10f, 5000f), ZDO.ObjectType.Default);
+            var portal = Portal(Me.transform.position + new Vector3(40f, 0f, 0f), dest);
             try
             {
                 StandInLoop.Frame();
-                Assert.True(PortalWarm.HasTarget);
-                Assert.Equal(dest.GetPosition(), PortalWarm.LastTarget);
-                Assert.Equal(warms + 1, PortalWarm.Warms);
-                portal.transform.position += new Vector3(40f, 0f, 0f);
+                Assert.False(Asked(dest.GetPosition()));
+                portal.transform.position -= new Vector3(30f, 0f, 0f);
                 StandInLoop.Frame();
-                Assert.False(PortalWarm.HasTarget);
+                Assert.True(Asked(dest.GetPosition()));
             }
             finally
             {
-                Object.Destroy(portal);
-                ZDOMan.instance.DestroyZDO(dest);
-                ZDOMan.instance.DestroyZDO(gate);
+                Drop(portal, dest);
             }
         }
 
@@ -303,36 +317,29 @@ namespace SteadyFrame.Tests
                 host.InvokeRoutedRPC(sender, "VFB_ArrivalReady", point);
             });
             var dest = Zdo(new Vector3(3000f, 10f, 3000f), ZDO.ObjectType.Default);
-            var gate = Zdo(Me.transform.position + new Vector3(10f, 0f, 0f), ZDO.ObjectType.Default);
-            gate.SetConnection(ZDOExtraData.ConnectionType.Portal, dest.m_uid);
-            var portal = new GameObject("portal");
-            portal.transform.position = gate.GetPosition();
-            portal.AddComponent<ZNetView>().m_zdo = gate;
-            portal.AddComponent<TeleportWorld>();
+            var portal = Portal(Me.transform.position + new Vector3(10f, 0f, 0f), dest);
             ZNet.instance.m_isServer = false;
             ZRoutedRpc.instance = own;
             try
             {
-                StandInLoop.Frame();
-                StandInLoop.Frame();
-                Assert.True(PortalInterest.ServerConfirms);
+                // The example's portal nearby may have been asked for first: one ask a second.
+                for (int i = 0; i < 30 && !asked.Contains(dest.GetPosition()); i++)
+                {
+                    Thread.Sleep(50);
+                    StandInLoop.Frame();
+                }
                 Assert.Contains(dest.GetPosition(), asked);
                 Assert.True(Me.TeleportTo(Spot(20f), Quaternion.identity, true));
                 StandInLoop.Frame();
                 Assert.Equal(Spot(20f), asked.Last());
-                Assert.False(Me.IsTeleporting());
-                Assert.Equal("confirmed by host", ArrivalFloor.LastRelease);
+                Assert.False(Me.IsTeleporting()); // a client the host does not confirm waits 1 s
             }
             finally
             {
                 ZNet.instance.m_isServer = true;
                 ZNet.instance.m_peers.Remove(server);
                 ZRoutedRpc.instance = was;
-                Object.Destroy(portal);
-                StandInLoop.Frame();
-                PortalWarm.Clear();
-                ZDOMan.instance.DestroyZDO(dest);
-                ZDOMan.instance.DestroyZDO(gate);
+                Drop(portal, dest);
             }
         }
 
@@ -366,7 +373,6 @@ namespace SteadyFrame.Tests
             Assert.True(Me.TeleportTo(Spot(20f), Quaternion.identity, true));
             Arrive();
             float y = Me.transform.position.y;
-            int lifts = ArrivalGround.Lifts;
             var ground = new GameObject("late ground");
             ground.transform.position = Me.transform.position + Vector3.up * 2f;
             var level = ground.AddComponent<TerrainModifier>();
@@ -376,14 +382,13 @@ namespace SteadyFrame.Tests
                 StandInLoop.Frame();
                 StandInLoop.Frame();
                 StandInLoop.Frame();
-                Assert.Equal(lifts + 1, ArrivalGround.Lifts);
                 Assert.Equal(y + 2.1f, Me.transform.position.y, 3);
                 level.m_levelOffset = 3f;
                 level.enabled = false;
                 level.enabled = true;
                 StandInLoop.Frame();
                 StandInLoop.Frame();
-                Assert.Equal(lifts + 1, ArrivalGround.Lifts);
+                Assert.Equal(y + 2.1f, Me.transform.position.y, 3);
             }
             finally
             {

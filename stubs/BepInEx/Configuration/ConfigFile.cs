@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace BepInEx.Configuration
@@ -10,14 +11,13 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-        // Values read from the file whose settings are not bound (yet); kept so a save loses none.
-        private readonly List<(string Section, string Key, string Value)> _orphans = new List<(string, string, string)>();
+        // Values read from the file whose settings are not bound yet.
+        private readonly Dictionary<(string, string), string> _read = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Read();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
@@ -27,13 +27,9 @@ namespace BepInEx.Configuration
             var bound = _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key);
             if (bound != null) return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
-            var read = _orphans.FindIndex(o => o.Section == section && o.Key == key);
-            if (read >= 0)
-            {
-                // A value the file holds but cannot be read as the setting's type leaves the default.
-                try { entry.SetSerializedValue(_orphans[read].Value); } catch (FormatException) { } catch (ArgumentException) { }
-                _orphans.RemoveAt(read);
-            }
+            // A value the file holds but cannot be read as the setting's type leaves the default.
+            if (_read.Remove((section, key), out var text))
+                try { entry.SetSerializedValue(text); } catch (FormatException) { } catch (ArgumentException) { }
             _entries.Add(entry);
             Save();
             return entry;
@@ -49,21 +45,15 @@ namespace BepInEx.Configuration
                 else if (line.Length > 0 && line[0] != '#' && line.IndexOf('=') > 0)
                 {
                     var split = line.IndexOf('=');
-                    _orphans.Add((section, line.Substring(0, split).Trim(), line.Substring(split + 1).Trim()));
+                    _read[(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
                 }
             }
         }
 
         internal void Save()
         {
-            var sections = new List<string>();
-            foreach (var e in _entries)
-                if (!sections.Contains(e.Definition.Section)) sections.Add(e.Definition.Section);
-            foreach (var o in _orphans)
-                if (!sections.Contains(o.Section)) sections.Add(o.Section);
-
             var text = new StringBuilder();
-            foreach (var section in sections)
+            foreach (var section in _entries.Select(e => e.Definition.Section).Distinct())
             {
                 text.Append('[').Append(section).Append("]\n");
                 foreach (var e in _entries)
@@ -78,8 +68,6 @@ namespace BepInEx.Configuration
                         text.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
                     text.Append(e.Definition.Key).Append(" = ").Append(e.GetSerializedValue()).Append('\n');
                 }
-                foreach (var o in _orphans)
-                    if (o.Section == section) text.Append('\n').Append(o.Key).Append(" = ").Append(o.Value).Append('\n');
                 text.Append('\n');
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
