@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using BrateRix.Shared;
 using UnityEngine;
 using Xunit;
@@ -23,8 +22,6 @@ namespace SteadyFrame.Tests
         {
             _f = f;
         }
-
-        private ConfigEntry<bool> Verify(string name) => _f.Loader.Plugins[0].Config.Bind("9 - Verification", name, false);
 
         private static Mesh Blade(string name) => new Mesh
         {
@@ -345,7 +342,6 @@ namespace SteadyFrame.Tests
         [Fact]
         public void ChecksReadTheBuffersBackAndWriteTheirFilesUnderTheCache()
         {
-            var (buffers, images) = (Verify("GPU grass buffers"), Verify("GPU grass"));
             string[] Files(string folder)
             {
                 var path = Path.Combine(Paths.CachePath, "SteadyFrame", folder);
@@ -356,7 +352,8 @@ namespace SteadyFrame.Tests
             try
             {
                 Renderer(Blade("checked blade"), 12, new Vector3(0f, 0f, 60f));
-                buffers.Value = images.Value = true;
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers, true);
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrass, true);
                 StandInLoop.Frame();
                 // Ctrl+Home: the snapshot of the screen and the camera's seven buffers, then the image check of the
                 // next frame, its images kept, and a buffer audit.
@@ -371,7 +368,8 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                buffers.Value = images.Value = false;
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers, false);
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrass, false);
                 Cleanup();
             }
         }
@@ -400,7 +398,6 @@ namespace SteadyFrame.Tests
         [Fact]
         public void TheAuditReportsWhatTheCardHoldsWrong()
         {
-            var buffers = Verify("GPU grass buffers");
             var renderer = Renderer(Blade("audited"), 20, new Vector3(0f, 0f, 80f));
             string Audit()
             {
@@ -415,7 +412,7 @@ namespace SteadyFrame.Tests
             }
             try
             {
-                buffers.Value = true;
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers, true);
                 // The grass around the camera built first, so nothing new is uploaded while the buffers are read.
                 for (var i = 0; i < 80; i++)
                     StandInLoop.Frame();
@@ -432,7 +429,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                buffers.Value = false;
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers, false);
                 Cleanup();
             }
         }
@@ -445,7 +442,6 @@ namespace SteadyFrame.Tests
         [InlineData(true, true, "GPU path on 0.174% (1600 clustered pixels)")]
         public void TheImageCheckCountsOnlyClusteredDifferences(bool grass, bool cluster, string says)
         {
-            var images = Verify("GPU grass");
             Texture2D Picture(Func<int, int, Color32?> at)
             {
                 var picture = new Texture2D(1280, 720, TextureFormat.RGBA32, false);
@@ -466,7 +462,7 @@ namespace SteadyFrame.Tests
             try
             {
                 Renderer(Blade("pictured"), 20, new Vector3(0f, 0f, 30f));
-                images.Value = true;
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrass, true);
                 for (var i = 0; i < 40 && !_f.Log.Has(mark, "[grass] GPU check "); i++)
                     StandInLoop.Frame(1f);
                 Assert.True(_f.Log.Has(mark, says));
@@ -475,7 +471,7 @@ namespace SteadyFrame.Tests
             finally
             {
                 Camera.onPostRender -= paint;
-                images.Value = false;
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrass, false);
                 Cleanup();
             }
         }

@@ -204,7 +204,7 @@ namespace SteadyFrame.Tests
                 Assert.Equal(2 * (renderers - 1), game.reads - cached.reads);
 
                 // Under the check the game's reads are made and compared with the kept ones.
-                HousekeepingTests.SetVerify(Cfg.VerifyGrassDraw, true);
+                PluginFixture.SetVerify(Cfg.VerifyGrassDraw, true);
                 var mark = _f.Log.Mark();
                 Assert.Equal(game.draws, Pass(true).draws);
                 Verification.Summary();
@@ -214,7 +214,7 @@ namespace SteadyFrame.Tests
             finally
             {
                 Cfg.GrassDraw.Value = lean;
-                HousekeepingTests.SetVerify(Cfg.VerifyGrassDraw, false);
+                PluginFixture.SetVerify(Cfg.VerifyGrassDraw, false);
             }
         }
 

@@ -170,7 +170,7 @@ namespace SteadyFrame.Tests
                 Assert.Equal(mist.m_placed, snapshot);
                 Assert.NotEqual(0, snapshot);
                 Cfg.MistSnapshot.Value = true;
-                SetVerify(Cfg.VerifyMistSnapshot, true);
+                PluginFixture.SetVerify(Cfg.VerifyMistSnapshot, true);
                 StandInLoop.Frame();
                 Core.Verification.Summary();
                 Assert.True(_f.Log.Has(mark, "[verify] Mist emission lookups: "));
@@ -179,15 +179,11 @@ namespace SteadyFrame.Tests
             finally
             {
                 Cfg.MistSnapshot.Value = true;
-                SetVerify(Cfg.VerifyMistSnapshot, false);
+                PluginFixture.SetVerify(Cfg.VerifyMistSnapshot, false);
                 Object.DestroyImmediate(mist.gameObject);
                 misters.ForEach(m => Object.DestroyImmediate(m.gameObject));
             }
         }
-
-        internal static void SetVerify(Core.Verification check, bool on) =>
-            ((BepInEx.Configuration.ConfigEntry<bool>)typeof(Core.Verification)
-                .GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(check)).Value = on;
 
         private static ZDOMan Man => ZDOMan.instance;
 
@@ -221,7 +217,7 @@ namespace SteadyFrame.Tests
                 var lean = SaveWorld();
                 Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(kept.m_uid));
                 Assert.False(ZDOExtraData.s_saveFloats.ContainsKey(dropped.m_uid));
-                SetVerify(Cfg.VerifyLeanSave, true);
+                PluginFixture.SetVerify(Cfg.VerifyLeanSave, true);
                 Assert.Equal(SaveWorld(), lean);
                 Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(dropped.m_uid));
                 Assert.True(_f.Log.Has(mark, "write the same bytes as from the game's copy"));
@@ -229,7 +225,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                SetVerify(Cfg.VerifyLeanSave, false);
+                PluginFixture.SetVerify(Cfg.VerifyLeanSave, false);
                 Man.DestroyZDO(kept);
                 Man.DestroyZDO(dropped);
             }

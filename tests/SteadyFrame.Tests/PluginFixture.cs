@@ -39,6 +39,11 @@ namespace SteadyFrame.Tests
             BootLog = Log.Since(0);
         }
 
+        // Switches a hidden verification check on or off, as its entry in the config file would.
+        internal static void SetVerify(Core.Verification check, bool on) =>
+            ((BepInEx.Configuration.ConfigEntry<bool>)typeof(Core.Verification)
+                .GetField("_enabled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(check)).Value = on;
+
         public void Dispose()
         {
             Loader.Shutdown();
@@ -102,6 +107,11 @@ namespace SteadyFrame.Tests
             Assert.True(process.ExitCode == 0, output + error.Result);
             return output + error.Result;
         }
+
+        // Switches a hidden verification check on or off, as its entry in the config file would.
+        internal static void SetVerify(Core.Verification check, bool on) =>
+            ((BepInEx.Configuration.ConfigEntry<bool>)typeof(Core.Verification)
+                .GetField("_enabled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(check)).Value = on;
 
         public void Dispose() => Directory.Delete(Root, true);
     }

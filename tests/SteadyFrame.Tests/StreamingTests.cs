@@ -174,7 +174,7 @@ namespace SteadyFrame.Tests
                 Assert.True(rocks[1].Created);
 
                 // Under the check every pass runs.
-                HousekeepingTests.SetVerify(Cfg.VerifyIdlePass, true);
+                PluginFixture.SetVerify(Cfg.VerifyIdlePass, true);
                 int mark = _f.Log.Mark();
                 Scene.CreateDestroyObjects();
                 Assert.False(Skipped());
@@ -184,7 +184,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                HousekeepingTests.SetVerify(Cfg.VerifyIdlePass, false);
+                PluginFixture.SetVerify(Cfg.VerifyIdlePass, false);
                 rocks.ForEach(Drop);
             }
         }
@@ -231,7 +231,7 @@ namespace SteadyFrame.Tests
 
                 Move(rocks, -640f);
                 for (int i = 0; i < 100 && rocks.Any(z => !z.Created); i++) StandInLoop.Frame();
-                HousekeepingTests.SetVerify(Cfg.VerifyUnload, true);
+                PluginFixture.SetVerify(Cfg.VerifyUnload, true);
                 int mark = _f.Log.Mark();
                 Move(rocks, 640f);
                 Scene.CreateDestroyObjects();
@@ -242,7 +242,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                HousekeepingTests.SetVerify(Cfg.VerifyUnload, false);
+                PluginFixture.SetVerify(Cfg.VerifyUnload, false);
                 rocks.ForEach(Drop);
             }
         }
@@ -352,7 +352,7 @@ namespace SteadyFrame.Tests
         [Fact]
         public void TheSceneTimingsAreLogged()
         {
-            HousekeepingTests.SetVerify(Cfg.VerifyIdlePass, true);
+            PluginFixture.SetVerify(Cfg.VerifyIdlePass, true);
             try
             {
                 Scene.CreateDestroyObjects();
@@ -361,7 +361,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                HousekeepingTests.SetVerify(Cfg.VerifyIdlePass, false);
+                PluginFixture.SetVerify(Cfg.VerifyIdlePass, false);
             }
         }
 
@@ -372,7 +372,7 @@ namespace SteadyFrame.Tests
             Settle();
             var at = new Vector3(-70f, 0f, -70f);
             var zone = ZoneSystem.GetZone(at);
-            HousekeepingTests.SetVerify(Cfg.VerifyDungeonSpawn, true);
+            PluginFixture.SetVerify(Cfg.VerifyDungeonSpawn, true);
             Cfg.DungeonBudgetMs.Value = 0.001f;
             var crypt = Put(at, Crypt);
             try
@@ -402,7 +402,7 @@ namespace SteadyFrame.Tests
             finally
             {
                 Cfg.DungeonBudgetMs.Value = 4f;
-                HousekeepingTests.SetVerify(Cfg.VerifyDungeonSpawn, false);
+                PluginFixture.SetVerify(Cfg.VerifyDungeonSpawn, false);
                 Drop(crypt);
             }
         }

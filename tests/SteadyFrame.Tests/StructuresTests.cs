@@ -42,7 +42,7 @@ namespace SteadyFrame.Tests
                 Assert.Equal((100f, 90f, 70f), (floor.Piece.m_support, wall.Piece.m_support, beam.Piece.m_support));
                 Assert.Equal(new[] { null, floor.Piece, wall.Piece },
                     new[] { floor.Piece.m_supporter, wall.Piece.m_supporter, beam.Piece.m_supporter });
-                HousekeepingTests.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, true);
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, true);
                 StandInLoop.Frame();
                 Core.Verification.Summary();
                 Assert.True(_f.Log.Has(mark, "[verify] Support lookups: "));
@@ -50,7 +50,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
-                HousekeepingTests.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
                 foreach (var go in new[] { ground, floor.Piece.gameObject, wall.Piece.gameObject, beam.Piece.gameObject })
                     Object.DestroyImmediate(go);
             }
