@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
+using SteadyFrame.Core;
 using SteadyFrame.Transitions;
 using UnityEngine;
 
@@ -45,7 +46,7 @@ namespace SteadyFrame.SceneStreaming
         {
             if (Queue.Count == 0 || !SteadyFramePlugin.SceneStreaming.Runs(typeof(DungeonSpread))) return;
             // Switched off live, or a loading screen came up: the rest goes in at once.
-            bool all = !Active || LoadMode.Active;
+            bool all = !Active || LoadMode.Active || LoadingScreen.Covered;
             long start = System.Diagnostics.Stopwatch.GetTimestamp();
             long budget = all ? 0 : (long)(SteadyFramePlugin.Cfg.DungeonBudgetMs.Value * System.Diagnostics.Stopwatch.Frequency / 1000.0);
             do
@@ -96,16 +97,18 @@ namespace SteadyFrame.SceneStreaming
             private static void Prefix()
             {
                 // Decided once for the whole dungeon, so its rooms all go the same way.
-                _spreading = Active && !LoadMode.Active;
+                _spreading = Active && !LoadMode.Active && !LoadingScreen.Covered;
                 _queued = 0;
             }
 
             private static void Postfix(DungeonGenerator __instance)
             {
-                _spreading = false;
                 // Placed by the game in this call: the dungeon is complete now.
                 if (_queued == 0) Sign(__instance);
             }
+
+            // A finalizer so the flag is cleared even when Generate throws.
+            private static void Finalizer() { _spreading = false; }
         }
 
         [HarmonyPatch(typeof(DungeonGenerator), nameof(DungeonGenerator.PlaceRoom))]

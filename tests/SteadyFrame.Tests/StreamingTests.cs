@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using SteadyFrame.SceneStreaming;
 using SteadyFrame.Transitions;
@@ -348,16 +349,23 @@ namespace SteadyFrame.Tests
             }
         }
 
-        // S7
+        // S7: after a timed pass the timings are logged once the minute since the last report is
+        // over, and not again within it.
         [Fact]
         public void TheSceneTimingsAreLogged()
         {
             PluginFixture.SetVerify(Cfg.VerifyIdlePass, true);
             try
             {
+                typeof(SceneTiming).GetField("_nextReport", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+                int mark = _f.Log.Mark();
                 Scene.CreateDestroyObjects();
                 StandInLoop.Frame();
-                Assert.True(_f.Log.Has(0, "[timing] idle pass:"));
+                Assert.True(_f.Log.Has(mark, "[timing] idle pass:"));
+                mark = _f.Log.Mark();
+                Scene.CreateDestroyObjects();
+                StandInLoop.Frame();
+                Assert.False(_f.Log.Has(mark, "[timing]"));
             }
             finally
             {
@@ -390,6 +398,16 @@ namespace SteadyFrame.Tests
                 var spread = Dungeon(crypt).m_placedRooms.Select(r => r.name + r.transform.position).ToList();
                 string signature = Signature(mark);
 
+                // Behind the HUD's loading screen with the player dead (no teleport): all in one frame.
+                Drop(crypt);
+                Me.m_health = 0f;
+                for (int i = 0; i < 10 && !Core.LoadingScreen.Covered; i++) StandInLoop.Frame(0.25f);
+                crypt = Put(at, Crypt);
+                for (int i = 0; i < 30 && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+                Assert.Equal(spread, Dungeon(crypt).m_placedRooms.Select(r => r.name + r.transform.position));
+                Me.m_health = 100f;
+                for (int i = 0; i < 10 && Core.LoadingScreen.Covered; i++) StandInLoop.Frame(0.25f);
+
                 Drop(crypt);
                 Cfg.DungeonBudgetMs.Value = 0f;
                 mark = _f.Log.Mark();
@@ -401,8 +419,36 @@ namespace SteadyFrame.Tests
             }
             finally
             {
+                Me.m_health = 100f;
                 Cfg.DungeonBudgetMs.Value = 4f;
                 PluginFixture.SetVerify(Cfg.VerifyDungeonSpawn, false);
+                Drop(crypt);
+            }
+        }
+
+        // A dungeon whose Generate throws leaves the rooms still queued to be placed and their zone to load.
+        [Fact]
+        public void ADungeonWhoseGenerateThrowsLeavesTheOthersToBePlaced()
+        {
+            Settle();
+            var at = new Vector3(-70f, 0f, -70f);
+            Cfg.DungeonBudgetMs.Value = 0.001f;
+            var crypt = Put(at, Crypt);
+            GameObject broken = null;
+            try
+            {
+                for (int i = 0; i < 30 && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+                // It throws in the next frame, while the crypt's other rooms are queued.
+                broken = new GameObject("broken crypt", typeof(DungeonGenerator));
+                broken.GetComponent<DungeonGenerator>().m_availableRooms = null;
+                for (int i = 0; i < 30 && Dungeon(crypt).m_placedRooms.Count < 6; i++) StandInLoop.Frame();
+                Assert.Equal(6, Dungeon(crypt).m_placedRooms.Count);
+                Assert.True(ZoneSystem.instance.IsZoneLoaded(ZoneSystem.GetZone(at)));
+            }
+            finally
+            {
+                Cfg.DungeonBudgetMs.Value = 4f;
+                Object.Destroy(broken);
                 Drop(crypt);
             }
         }
@@ -438,24 +484,32 @@ namespace SteadyFrame.Tests
             Assert.Contains("[vcp] VCP's DungeonRoomSpreadPatch does this job for the session: \"Dungeon spawn budget\" is off", run.Run());
         }
 
-        // T11
+        // T11: behind a portal's loading screen a pass creates what the spawn budget affords at the
+        // measured cost per object, not the game's 100.
         [Fact]
-        public void BehindAPortalsLoadingScreenAPassCreatesMoreThanTheGames100()
+        public void BehindAPortalsLoadingScreenAPassCreatesWhatTheMeasuredCostAffords()
         {
             Settle();
             var west = new Vector3(-6400f, 0f, 0f);
-            var rocks = Batch(300, Rock, west);
+            // Slow objects at home first, so the cost measured is theirs.
+            var slow = Batch(40, Slow);
+            Settle();
+            var far = Batch(1000, Slow, west);
             try
             {
                 StartTeleport(west, true);
-                for (int i = 0; i < 60 && !rocks.Any(z => z.Created); i++) StandInLoop.Frame();
+                for (int i = 0; i < 60 && !far.Any(z => z.Created); i++) StandInLoop.Frame();
                 Assert.True(LoadMode.Active);
-                Assert.True(rocks.Count(z => z.Created) > 100);
+                int pending = far.Count(z => !z.Created);
+                int limit = (int)(Core.Tuning.SpawnBudgetMs / SpawnCost.MsPerObject);
+                Assert.InRange(limit, 101, pending - 1);
+                Scene.CreateDestroyObjects();
+                Assert.Equal(limit, pending - far.Count(z => !z.Created));
             }
             finally
             {
                 EndTeleport();
-                rocks.ForEach(Drop);
+                slow.Concat(far).ToList().ForEach(Drop);
             }
         }
 
