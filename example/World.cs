@@ -29,6 +29,8 @@ namespace SteadyFrame.Example
         {
             new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             var man = new ZDOMan(1L);
+            // The game gives the host's routed calls the session's id too.
+            ZRoutedRpc.instance.SetUID(ZDOMan.GetSessionID());
             var scene = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
             var prefabs = new GameObject("_NetPrefabs");
             prefabs.SetActive(false);

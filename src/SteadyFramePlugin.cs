@@ -145,7 +145,7 @@ namespace SteadyFrame {
         }
 
         private void OnDestroy() {
-            // The summary is written without a flush because the process may be going down.
+            // The final summary: every check with results, changed since its last report or not.
             Verification.Summary(false);
             foreach (var m in Modules)
                 m.Uninstall();

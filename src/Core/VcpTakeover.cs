@@ -214,7 +214,8 @@ namespace SteadyFrame.Core
 				{
 					module.Remove(h.Yield!);
 					Kept.Add(h.Fix);
-					// Re-evaluates the delegates and takes the first reason that holds. Example:
+					// Re-evaluates the delegates but Ready, read before the removals, and takes the first
+					// reason that holds. Example:
 					// if VCP can disable ZoneDiffRemovalPatch but not RemoveSweepPacingPatch, the
 					// latter reads "VCP cannot turn RemoveSweepPacingPatch off" and the former "it
 					// goes together with RemoveSweepPacingPatch, which stays VCP's".

@@ -351,10 +351,12 @@ namespace SteadyFrame.Tests
             var mark = _f.Log.Mark();
             try
             {
-                Renderer(Blade("checked blade"), 12, new Vector3(0f, 0f, 60f));
+                var renderer = Renderer(Blade("checked blade"), 12, new Vector3(0f, 0f, 60f));
                 PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers, true);
                 PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifyGpuGrass, true);
                 StandInLoop.Frame();
+                // One of the blade's matrices changed on the card: the audit reports it.
+                Shader.StandInGlobalBuffer("_GrassObjectToWorld").SetData(new[] { renderer.m_instances[3].GetRow(0) * 1.01f }, 0, (SlotOf(renderer) + 3) * 3, 1);
                 // Ctrl+Home: the snapshot of the screen and the camera's seven buffers, then the image check of the
                 // next frame, its images kept, and a buffer audit.
                 Input.StandInHold(KeyCode.LeftControl, KeyCode.Home);
@@ -364,7 +366,7 @@ namespace SteadyFrame.Tests
                 Assert.Equal(8, Files("grass-snapshot").Except(before).Count());
                 Assert.True(_f.Log.Has(mark, "images saved on request"));
                 Assert.Equal(4, Files("grass-check").Except(before).Count());
-                Assert.True(_f.Log.Has(mark, "[grass] GPU buffers check frame") || _f.Log.Has(mark, "[verify] GPU grass buffers: DIVERGED"));
+                Assert.Contains("\n  rows: 1\n    patch id", _f.Log.Since(mark).Last(l => l.Contains("[verify] GPU grass buffers: DIVERGED")));
             }
             finally
             {

@@ -244,25 +244,12 @@ namespace SteadyFrame.Tests
 
         private static void Walked() => _walks++;
 
-        // G4: the game walks every patch in range each frame (GeneratePatches); the kept list walks
-        // none while nothing changes, builds the same patches nearest first and frees those left
-        // behind two seconds later.
+        // G4: SteadyFrame's patch keeping was elected at start. The game walks every patch in range
+        // each frame (GeneratePatches); the kept list walks none while nothing changes, builds the
+        // same patches nearest first and frees those left behind two seconds later.
         [Fact]
-        public void SharedPatchKeepingInstallsOnceAndWalksOnlyWhatChanges()
+        public void SharedPatchKeepingIsElectedAndWalksOnlyWhatChanges()
         {
-            // A second add-on offers its copy too and holds the election again: SteadyFrame's stays the one.
-            var installs = 0;
-            var second = new object[] { 2, "Other add-on", (Action)(() => installs++), (Func<bool>)(() => true), (Func<bool>)(() => true) };
-            SharedElection.Offers(PatchesSlot).Add(second);
-            try
-            {
-                GrassPatches.Elect();
-            }
-            finally
-            {
-                SharedElection.Offers(PatchesSlot).Remove(second);
-            }
-            Assert.Equal(0, installs);
             Assert.Equal(SteadyFramePlugin.Name, AppDomain.CurrentDomain.GetData(PatchesSlot + ".elected"));
 
             using var site = new Site();

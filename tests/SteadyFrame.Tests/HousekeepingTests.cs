@@ -148,7 +148,15 @@ namespace SteadyFrame.Tests
             Object.DestroyImmediate(chest.gameObject);
         }
 
-        // H7
+        private static Transform[] _areas;
+        private static int _areaReads;
+
+        private static void PositionRead(Transform __instance)
+        {
+            if (Array.IndexOf(_areas, __instance) >= 0) _areaReads++;
+        }
+
+        // H7: the same mist, with the checks answered from one read of the areas' positions per update.
         [Fact]
         public void MistIsPlacedAsTheGamePlacesIt()
         {
@@ -160,15 +168,27 @@ namespace SteadyFrame.Tests
                 return mister;
             }).ToList();
             var mist = new GameObject("mist", typeof(ParticleMist)).GetComponent<ParticleMist>();
+            _areas = Mister.m_instances.Select(m => m.transform).ToArray();
+            var spy = new Harmony("steadyframe.tests.mistreads");
+            spy.Patch(AccessTools.PropertyGetter(typeof(Transform), nameof(Transform.position)), prefix: new HarmonyMethod(typeof(HousekeepingTests), nameof(PositionRead)));
+            int Reads()
+            {
+                _areaReads = 0;
+                StandInLoop.Frame();
+                return _areaReads;
+            }
             int mark = _f.Log.Mark();
             try
             {
-                StandInLoop.Frame();
+                int snapshotReads = Reads();
                 int snapshot = mist.m_placed;
                 Cfg.MistSnapshot.Value = false;
-                StandInLoop.Frame();
+                int gameReads = Reads();
+                spy.UnpatchAll(spy.Id);
                 Assert.Equal(mist.m_placed, snapshot);
                 Assert.NotEqual(0, snapshot);
+                // The game's checks read every area's position each time; the snapshot once an update.
+                Assert.InRange(snapshotReads, 1, gameReads / 4);
                 Cfg.MistSnapshot.Value = true;
                 PluginFixture.SetVerify(Cfg.VerifyMistSnapshot, true);
                 StandInLoop.Frame();
@@ -178,6 +198,7 @@ namespace SteadyFrame.Tests
             }
             finally
             {
+                spy.UnpatchAll(spy.Id);
                 Cfg.MistSnapshot.Value = true;
                 PluginFixture.SetVerify(Cfg.VerifyMistSnapshot, false);
                 Object.DestroyImmediate(mist.gameObject);

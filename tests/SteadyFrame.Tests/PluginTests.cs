@@ -119,28 +119,46 @@ namespace SteadyFrame.Tests
             Assert.Matches(@"\[verify\] Mist emission lookups: [1-9]\d* checks, 0 divergences", run.Run(10));
         }
 
+        // The support lookups' check, on a collider moved onto another piece after its owner was cached.
         [Fact]
         public void P8_DivergencesLoggedInFullThenEveryHundredthSummaryOnlyWhenChanged()
         {
-            var config = _plugin.Loader.Plugins[0].Config;
-            var check = new Verification(config, "Test check", "Counts what the test reports.");
-            config.Bind("9 - Verification", "Test check", false).Value = true;
+            var wall = new GameObject("wall", typeof(WearNTear)).GetComponent<WearNTear>();
+            var floor = new GameObject("floor", typeof(WearNTear));
+            var shed = new GameObject("shed", typeof(WearNTear));
+            var moved = new GameObject("plank", typeof(Collider));
+            moved.transform.SetParent(floor.transform, false);
+            wall.m_below.Add(moved.GetComponent<Collider>());
             var mark = _plugin.Log.Mark();
-            for (int i = 0; i < 100; i++) check.Diverged("step " + i);
-            var diverged = _plugin.Log.Since(mark).Where(l => l.Contains("[verify] Test check: DIVERGED")).ToList();
-            Assert.Equal(21, diverged.Count);
-            Assert.EndsWith("(100 of 100): step 99", diverged[20]);
+            try
+            {
+                StandInLoop.Frame();
+                moved.transform.SetParent(shed.transform, false);
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, true);
+                for (int i = 0; i < 200 && !_plugin.Log.Has(mark, "DIVERGED (100 of "); i++) StandInLoop.Frame();
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
+                var diverged = _plugin.Log.Since(mark).Where(l => l.Contains("[verify] Support lookups: DIVERGED")).ToList();
+                Assert.Equal(21, diverged.Count);
+                Assert.EndsWith("owner of collider plank: cached floor, game shed", diverged[0]);
+                Assert.Contains("DIVERGED (20 of ", diverged[19]);
+                Assert.Contains("DIVERGED (100 of ", diverged[20]);
 
-            // The periodic summary is due (30 s of real time) at the next frame, and reports changed checks only.
-            var due = typeof(Verification).GetField("_nextSummary", BindingFlags.NonPublic | BindingFlags.Static);
-            due.SetValue(null, 0f);
-            StandInLoop.Frame();
-            Assert.True(_plugin.Log.Has(mark, "[verify] Test check: 100 checks, 100 divergences"));
-            mark = _plugin.Log.Mark();
-            due.SetValue(null, 0f);
-            StandInLoop.Frame();
-            Assert.False(_plugin.Log.Has(mark, "[verify] Test check"));
-            config.Bind("9 - Verification", "Test check", false).Value = false;
+                // The periodic summary is due (30 s of real time) at the next frame, and reports changed checks only.
+                var due = typeof(Verification).GetField("_nextSummary", BindingFlags.NonPublic | BindingFlags.Static);
+                due.SetValue(null, 0f);
+                StandInLoop.Frame();
+                Assert.Matches(@"\[verify\] Support lookups: \d+ checks, 10\d divergences", string.Join("\n", _plugin.Log.Since(mark)));
+                mark = _plugin.Log.Mark();
+                due.SetValue(null, 0f);
+                StandInLoop.Frame();
+                Assert.False(_plugin.Log.Has(mark, "[verify] Support lookups"));
+            }
+            finally
+            {
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
+                foreach (var go in new[] { wall.gameObject, floor, shed, moved })
+                    Object.DestroyImmediate(go);
+            }
         }
 
         [Fact]

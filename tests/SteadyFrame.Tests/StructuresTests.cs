@@ -1,3 +1,7 @@
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using SteadyFrame.Structures;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -24,11 +28,15 @@ namespace SteadyFrame.Tests
             return (go.AddComponent<WearNTear>(), collider);
         }
 
+        private static object Static(string field) =>
+            typeof(SupportLookups).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
         // B1
         [Fact]
         public void SupportFindsTheSameOwnersThroughTheCache()
         {
             var ground = new GameObject("ground", typeof(Collider));
+            var stone = new GameObject("stone", typeof(Collider));
             var floor = Piece("floor");
             var wall = Piece("wall");
             var beam = Piece("beam");
@@ -47,11 +55,26 @@ namespace SteadyFrame.Tests
                 Core.Verification.Summary();
                 Assert.True(_f.Log.Has(mark, "[verify] Support lookups: "));
                 Assert.False(_f.Log.Has(mark, "DIVERGED"));
+                PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
+
+                // The cache filled up to its threshold; the next new collider sweeps out the destroyed ones.
+                var owners = (IDictionary)Static("Owners");
+                var rubble = Enumerable.Range(0, (int)Static("_sweepAt") - owners.Count)
+                    .Select(i => new GameObject("rubble", typeof(Collider)).GetComponent<Collider>()).ToList();
+                floor.Piece.m_below.AddRange(rubble);
+                StandInLoop.Frame();
+                Assert.Equal((int)Static("_sweepAt"), owners.Count);
+                floor.Piece.m_below.RemoveAll(rubble.Contains);
+                rubble.ForEach(c => Object.DestroyImmediate(c.gameObject));
+                floor.Piece.m_below.Add(stone.GetComponent<Collider>());
+                StandInLoop.Frame();
+                Assert.Contains(stone.GetComponent<Collider>(), owners.Keys.Cast<Collider>());
+                Assert.DoesNotContain(owners.Keys.Cast<Collider>(), c => c == null);
             }
             finally
             {
                 PluginFixture.SetVerify(SteadyFramePlugin.Cfg.VerifySupportLookups, false);
-                foreach (var go in new[] { ground, floor.Piece.gameObject, wall.Piece.gameObject, beam.Piece.gameObject })
+                foreach (var go in new[] { ground, stone, floor.Piece.gameObject, wall.Piece.gameObject, beam.Piece.gameObject })
                     Object.DestroyImmediate(go);
             }
         }

@@ -123,7 +123,8 @@ namespace SteadyFrame.Tests
             }
         }
 
-        // T2: supports that keep arriving hold the wait until the 14 s of the game's timer.
+        // T2: supports that keep arriving hold the wait until the 14 s of the game's timer, short
+        // of the game's own 15 s timeout; the arrival is then put on its floor.
         [Fact]
         public void ArrivalWaitIsCappedWhileSupportsKeepArriving()
         {
@@ -134,14 +135,17 @@ namespace SteadyFrame.Tests
             {
                 Assert.True(Me.TeleportTo(Spot(20f), Quaternion.identity, true));
                 StandInLoop.Frame();
-                int frames = 0;
-                for (; frames < 5 && Me.IsTeleporting(); frames++)
+                foreach (float dt in new[] { 5f, 5f, 4.5f })
                 {
-                    added.Add(Zdo(Spot(20f) + new Vector3(frames, 0f, 1f), ZDO.ObjectType.Solid));
+                    Assert.True(Me.IsTeleporting());
+                    added.Add(Zdo(Spot(20f) + new Vector3(added.Count, 0f, 1f), ZDO.ObjectType.Solid));
                     Thread.Sleep(250);
-                    StandInLoop.Frame(5f);
+                    StandInLoop.Frame(dt);
                 }
-                Assert.Equal(3, frames); // released at 15 s
+                Assert.False(Me.IsTeleporting()); // released at 14.5 s
+                Assert.Equal("wait limit", ArrivalFloor.LastRelease);
+                Assert.True(ZoneSystem.instance.FindFloor(Spot(20f), out float floor));
+                Assert.Equal(floor, Me.transform.position.y);
             }
             finally
             {
@@ -332,7 +336,7 @@ namespace SteadyFrame.Tests
                 Assert.True(Me.TeleportTo(Spot(20f), Quaternion.identity, true));
                 StandInLoop.Frame();
                 Assert.Equal(Spot(20f), asked.Last());
-                Assert.False(Me.IsTeleporting()); // a client the host does not confirm waits 1 s
+                Assert.False(Me.IsTeleporting()); // the host confirmed the arrival on its echo: no wait
             }
             finally
             {
