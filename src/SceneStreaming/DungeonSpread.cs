@@ -42,11 +42,14 @@ namespace SteadyFrame.SceneStreaming
             }
         }
 
+        // A portal's loading or the HUD's loading screen fully shown.
+        private static bool BehindLoadingScreen => LoadMode.Active || LoadingScreen.Covered;
+
         internal static void Tick()
         {
             if (Queue.Count == 0 || !SteadyFramePlugin.SceneStreaming.Runs(typeof(DungeonSpread))) return;
             // Switched off live, or a loading screen came up: the rest goes in at once.
-            bool all = !Active || LoadMode.Active || LoadingScreen.Covered;
+            bool all = !Active || BehindLoadingScreen;
             long start = System.Diagnostics.Stopwatch.GetTimestamp();
             long budget = all ? 0 : (long)(SteadyFramePlugin.Cfg.DungeonBudgetMs.Value * System.Diagnostics.Stopwatch.Frequency / 1000.0);
             do
@@ -97,7 +100,7 @@ namespace SteadyFrame.SceneStreaming
             private static void Prefix()
             {
                 // Decided once for the whole dungeon, so its rooms all go the same way.
-                _spreading = Active && !LoadMode.Active && !LoadingScreen.Covered;
+                _spreading = Active && !BehindLoadingScreen;
                 _queued = 0;
             }
 

@@ -108,11 +108,6 @@ namespace SteadyFrame.Tests
             return output + error.Result;
         }
 
-        // Switches a hidden verification check on or off, as its entry in the config file would.
-        internal static void SetVerify(Core.Verification check, bool on) =>
-            ((BepInEx.Configuration.ConfigEntry<bool>)typeof(Core.Verification)
-                .GetField("_enabled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(check)).Value = on;
-
         public void Dispose() => Directory.Delete(Root, true);
     }
 }

@@ -114,6 +114,12 @@ namespace SteadyFrame.Tests
         private static DungeonGenerator Dungeon(ZDO zdo) =>
             Scene.m_instances.TryGetValue(zdo, out var view) && view != null ? view.GetComponent<DungeonGenerator>() : null;
 
+        // Frames until the dungeon's first rooms are placed.
+        private static void FirstRooms(ZDO crypt, int frames = 30)
+        {
+            for (int i = 0; i < frames && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+        }
+
         private string Signature(int mark) =>
             Regex.Match(string.Join("\n", _f.Log.Since(mark).Where(l => l.Contains("[verify] dungeon"))), "signature (\\w+)").Groups[1].Value;
 
@@ -403,7 +409,7 @@ namespace SteadyFrame.Tests
                 Me.m_health = 0f;
                 for (int i = 0; i < 10 && !Core.LoadingScreen.Covered; i++) StandInLoop.Frame(0.25f);
                 crypt = Put(at, Crypt);
-                for (int i = 0; i < 30 && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+                FirstRooms(crypt);
                 Assert.Equal(spread, Dungeon(crypt).m_placedRooms.Select(r => r.name + r.transform.position));
                 Me.m_health = 100f;
                 for (int i = 0; i < 10 && Core.LoadingScreen.Covered; i++) StandInLoop.Frame(0.25f);
@@ -412,7 +418,7 @@ namespace SteadyFrame.Tests
                 Cfg.DungeonBudgetMs.Value = 0f;
                 mark = _f.Log.Mark();
                 crypt = Put(at, Crypt);
-                for (int i = 0; i < 30 && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+                FirstRooms(crypt);
                 Assert.Equal(spread, Dungeon(crypt).m_placedRooms.Select(r => r.name + r.transform.position));
                 Assert.Equal(signature, Signature(mark));
                 Assert.NotEmpty(signature);
@@ -437,7 +443,7 @@ namespace SteadyFrame.Tests
             GameObject broken = null;
             try
             {
-                for (int i = 0; i < 30 && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+                FirstRooms(crypt);
                 // It throws in the next frame, while the crypt's other rooms are queued.
                 broken = new GameObject("broken crypt", typeof(DungeonGenerator));
                 broken.GetComponent<DungeonGenerator>().m_availableRooms = null;
@@ -463,7 +469,7 @@ namespace SteadyFrame.Tests
             try
             {
                 StartTeleport(north, true);
-                for (int i = 0; i < 60 && Dungeon(crypt)?.m_placedRooms?.Count is null or 0; i++) StandInLoop.Frame();
+                FirstRooms(crypt, 60);
                 Assert.Equal(6, Dungeon(crypt).m_placedRooms.Count);
             }
             finally

@@ -59,11 +59,12 @@ namespace SteadyFrame.Tests
 
                 // The cache filled up to its threshold; the next new collider sweeps out the destroyed ones.
                 var owners = (IDictionary)Static("Owners");
-                var rubble = Enumerable.Range(0, (int)Static("_sweepAt") - owners.Count)
+                int sweepAt = (int)Static("_sweepAt");
+                var rubble = Enumerable.Range(0, sweepAt - owners.Count)
                     .Select(i => new GameObject("rubble", typeof(Collider)).GetComponent<Collider>()).ToList();
                 floor.Piece.m_below.AddRange(rubble);
                 StandInLoop.Frame();
-                Assert.Equal((int)Static("_sweepAt"), owners.Count);
+                Assert.Equal(sweepAt, owners.Count);
                 floor.Piece.m_below.RemoveAll(rubble.Contains);
                 rubble.ForEach(c => Object.DestroyImmediate(c.gameObject));
                 floor.Piece.m_below.Add(stone.GetComponent<Collider>());
