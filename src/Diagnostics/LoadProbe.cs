@@ -164,6 +164,8 @@ internal static class LoadProbe
             _extraCalls[i].Clear();
         }
         _peakInstances = _peakCap = 0;
+        // A repeat is a zone built twice within this load.
+        lock (_builtLock) _builtZones.Clear();
         TerrainRebuild.ResetRun();
         CountZdos();
         // The phase opens last so callbacks do not add into counters still being cleared.

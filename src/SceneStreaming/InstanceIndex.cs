@@ -178,7 +178,9 @@ namespace SteadyFrame.SceneStreaming
             {
                 // A ZDO not yet in the index is left to AddInstance or Reconcile, so sector moves
                 // of unloaded ZDOs do not add them.
-                if (zdo != null && ZoneOf.ContainsKey(zdo)) File(zdo, ZoneSystem.IndexToSector(sectorIndex.Sector));
+                // Outside the zones it goes under sector zero, as ZoneOfZdo files it.
+                if (zdo != null && ZoneOf.ContainsKey(zdo))
+                    File(zdo, ZoneSystem.IndexToSector(OutsideZones(zdo) ? ZoneSystem.SectorZero.Sector : sectorIndex.Sector));
             }
         }
 

@@ -78,8 +78,9 @@ namespace SteadyFrame.SceneStreaming
                 System.Reflection.MethodInfo to = AccessTools.Method(typeof(LoadRange), nameof(ForStreaming));
                 if (from == null || to == null) { SteadyFramePlugin.Log.LogError("[portal] GetSyncedSimulationDistance unavailable; narrow range disabled"); return code; }
                 int count = 0;
+                // A call already swapped to ForStreaming by another copy of this patch counts too.
                 foreach (CodeInstruction i in code)
-                    if ((i.opcode == System.Reflection.Emit.OpCodes.Call || i.opcode == System.Reflection.Emit.OpCodes.Callvirt) && i.operand as System.Reflection.MethodInfo == from) count++;
+                    if ((i.opcode == System.Reflection.Emit.OpCodes.Call || i.opcode == System.Reflection.Emit.OpCodes.Callvirt) && (i.operand as System.Reflection.MethodInfo == from || i.operand as System.Reflection.MethodInfo == to)) count++;
                 // The replacement is made only when exactly one call is found, so an unexpected
                 // method body is left unchanged instead of half patched.
                 if (count != 1) { SteadyFramePlugin.Log.LogError($"[portal] expected one GetSyncedSimulationDistance call in CreateDestroyObjects, found {count}; narrow range disabled"); return code; }

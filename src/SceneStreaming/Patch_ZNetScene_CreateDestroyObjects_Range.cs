@@ -27,8 +27,10 @@ namespace SteadyFrame.SceneStreaming
             int calls = 0;
             foreach (CodeInstruction ins in code)
             {
+                // A call already swapped to ForStreaming by the patch in LoadRange counts too.
                 if ((ins.opcode == OpCodes.Call || ins.opcode == OpCodes.Callvirt)
-                    && ins.operand as System.Reflection.MethodInfo == syncedDistance)
+                    && (ins.operand as System.Reflection.MethodInfo == syncedDistance
+                        || ins.operand as System.Reflection.MethodInfo == streamingRange))
                 {
                     calls++;
                 }
