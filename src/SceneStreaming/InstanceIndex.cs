@@ -174,13 +174,12 @@ namespace SteadyFrame.SceneStreaming
         [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.AddToSector))]
         static class Patch_AddToSector
         {
-            static void Postfix(ZDO zdo, ZoneSystem.SectorIndex sectorIndex)
+            static void Postfix(ZDO zdo)
             {
                 // A ZDO not yet in the index is left to AddInstance or Reconcile, so sector moves
-                // of unloaded ZDOs do not add them.
-                // Outside the zones it goes under sector zero, as ZoneOfZdo files it.
-                if (zdo != null && ZoneOf.ContainsKey(zdo))
-                    File(zdo, ZoneSystem.IndexToSector(OutsideZones(zdo) ? ZoneSystem.SectorZero.Sector : sectorIndex.Sector));
+                // of unloaded ZDOs do not add them. It is filed as AddInstance files it, outside
+                // the zones under sector zero.
+                if (zdo != null && ZoneOf.ContainsKey(zdo)) File(zdo, ZoneOfZdo(zdo));
             }
         }
 
