@@ -337,12 +337,12 @@ internal static class LoadProbe
     {
         // Goes idle first so callbacks that arrive while the report runs are ignored.
         _phase = Idle;
-        var terrainMs = _zoneReadyMs < 0 ? "never" : (_zoneReadyMs / 1000).ToString("0.00") + "s";
-        var areaMs = _areaReadyMs < 0 ? "never" : (_areaReadyMs / 1000).ToString("0.00") + "s";
+        var terrainReady = _zoneReadyMs < 0 ? "never" : (_zoneReadyMs / 1000).ToString("0.00") + "s";
+        var areaReady = _areaReadyMs < 0 ? "never" : (_areaReadyMs / 1000).ToString("0.00") + "s";
         var cap = !SpawnBudget.LimitApplied ? "not patched"
             : _peakCap > 100 ? _peakCap.ToString() : "vanilla";
         SteadyFramePlugin.Log.LogWarning(
-            $"[probe] teleport {(_totalMs / 1000):0.00}s | terrain-ready {terrainMs} | area-ready {areaMs} | spawn cap {cap} | " +
+            $"[probe] teleport {(_totalMs / 1000):0.00}s | terrain-ready {terrainReady} | area-ready {areaReady} | spawn cap {cap} | " +
             $"arrival {ArrivalFloor.LastRelease} after {ArrivalFloor.LastHeld:0.00}s, host confirms {PortalInterest.ServerConfirms}");
         // Integer percent of the active area's ZDOs that sit in the 3x3; 0 when the area was
         // empty.
