@@ -313,9 +313,9 @@ internal static class LoadProbe
     {
         var phase = _phase;
         if (!Enabled || phase == Idle) return;
-        // The value is in ticks despite its name; ReportExtra converts it to ms.
-        _extra[phase].TryGetValue(name, out var ms);
-        _extra[phase][name] = ms + ticks;
+        // The value is in ticks; ReportExtra converts it to ms.
+        _extra[phase].TryGetValue(name, out var summed);
+        _extra[phase][name] = summed + ticks;
         _extraCalls[phase].TryGetValue(name, out var seen);
         _extraCalls[phase][name] = seen + 1;
     }
