@@ -12,7 +12,7 @@ internal static class PrefabSurvey
   /// </summary>
   public static void Report(List<KeyValuePair<GameObject, int>> ranked, int depth)
   {
-    SteadyFramePlugin.Log.LogWarning((object)"[survey] prefab anatomy: name xN piece=? renderers=N lods=N colliders=N scripts=N | cheapest lod: mesh verts submeshes materials instancing");
+    SteadyFramePlugin.Log.LogWarning("[survey] prefab anatomy: name xN piece=? renderers=N lods=N colliders=N scripts=N | cheapest lod: mesh verts submeshes materials instancing");
     for (int i = 0; i < ranked.Count && i < depth; i++)
     {
       Describe(ranked[i].Key, ranked[i].Value);
@@ -43,7 +43,7 @@ internal static class PrefabSurvey
     if (shown == null || shown.Length == 0)
     {
       sb.Append("no renderer");
-      SteadyFramePlugin.Log.LogWarning((object)sb.ToString());
+      SteadyFramePlugin.Log.LogWarning(sb.ToString());
       return;
     }
     sb.Append(shown.Length).Append(" renderer(s):");
@@ -71,7 +71,7 @@ internal static class PrefabSurvey
         }
       }
     }
-    SteadyFramePlugin.Log.LogWarning((object)sb.ToString());
+    SteadyFramePlugin.Log.LogWarning(sb.ToString());
   }
 
   /// <summary>
