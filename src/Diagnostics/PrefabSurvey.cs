@@ -47,8 +47,7 @@ internal static class PrefabSurvey
       return;
     }
     sb.Append(shown.Length).Append(" renderer(s):");
-    Renderer[] array = shown;
-    foreach (Renderer r in array)
+    foreach (Renderer r in shown)
     {
       // Null renderer and material slots are skipped rather than logged.
       if (!(r == null))
@@ -58,8 +57,7 @@ internal static class PrefabSurvey
         sb.Append(' ').Append((mesh != null) ? mesh.name : "none");
         sb.Append('/').Append((mesh != null) ? mesh.vertexCount : 0).Append('v');
         sb.Append('/').Append((mesh != null) ? mesh.subMeshCount : 0).Append("sub");
-        Material[] mats = r.sharedMaterials;
-        foreach (Material m in mats)
+        foreach (Material m in r.sharedMaterials)
         {
           if (!(m == null))
           {
