@@ -408,7 +408,7 @@ internal static class GpuGrass {
                 "An older SteadyFrame draws the grass on the GPU itself; left to it.");
             return;
         }
-        SharedElection.Elect(_slot, 5, (Func<object[], object[], bool>)WithChecks);
+        SharedElection.Elect(_slot, 5, WithChecks);
     }
 
     /// <summary>
@@ -420,7 +420,7 @@ internal static class GpuGrass {
     static void Install() {
         // True when another copy installs instead of this one.
         if (SharedElection.HandedOn(_slot, typeof(GpuGrass), 5,
-                (Func<object[], object[], bool>)WithChecks)) {
+                WithChecks)) {
             return;
         }
         _log = BepInEx.Logging.Logger.CreateLogSource("GPU grass");

@@ -1497,7 +1497,7 @@ namespace BrateRix.Shared
                         int half2 = m.Width / 2;
                         int gx = (int)Math.Floor((point.x - m.Position.x) / m.Scale + .5f) + half2;
                         int gz = (int)Math.Floor((point.z - m.Position.z) / m.Scale + .5f) + half2;
-                        float fx = (float)gx / (float)m.Width, fz = (float)gz / (float)m.Width;
+                        float fx = (float)gx / m.Width, fz = (float)gz / m.Width;
                         float a = m.Ocean[3] + (m.Ocean[2] - m.Ocean[3]) * fx;
                         float b = m.Ocean[0] + (m.Ocean[1] - m.Ocean[0]) * fx;
                         float depth = a + (b - a) * fz;

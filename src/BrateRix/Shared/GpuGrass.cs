@@ -1023,7 +1023,7 @@ namespace BrateRix.Shared
     // every mod carrying this file offers it; one copy is elected and installed
     internal static void Offer(string guid, Func<bool?> wanted, Func<bool> runs = null)
     {
-      Offers.Add(new object[] { Version, guid, (Action) Install, wanted, true, runs ?? (Func<bool>) (() => true) });
+      Offers.Add(new object[] { Version, guid, (Action) Install, wanted, true, runs ?? (() => true) });
     }
 
     /// <summary>
@@ -2459,7 +2459,7 @@ namespace BrateRix.Shared
           bestWeight = Weights[i];
         }
       }
-      return BiomeHelpers.ToBiome((Heightmap.BiomeIndex) (byte) best);
+      return BiomeHelpers.ToBiome((Heightmap.BiomeIndex) best);
     }
 
     /// <summary>
@@ -2588,7 +2588,7 @@ namespace BrateRix.Shared
             var halfWidth = map.Width / 2;
             var ix = (int) Math.Floor((p.x - map.Position.x) / map.Scale + 0.5f) + halfWidth;
             var iz = (int) Math.Floor((p.z - map.Position.z) / map.Scale + 0.5f) + halfWidth;
-            var tx = (float) ((double) ix / (float) map.Width);
+            var tx = (float) ix / map.Width;
             var tz = (float) iz / map.Width;
             var near = map.Ocean[3] + (map.Ocean[2] - map.Ocean[3]) * tx;
             var far = map.Ocean[0] + (map.Ocean[1] - map.Ocean[0]) * tx;
@@ -2605,7 +2605,7 @@ namespace BrateRix.Shared
           // Any of red, green or blue above 127 counts as cleared.
           if (!kind.OnCleared || !kind.OnUncleared)
           {
-            var paint = PixelOf(map, (float) (p.x - 0.5), (float) (p.z - 0.5));
+            var paint = PixelOf(map, p.x - 0.5f, p.z - 0.5f);
             var cleared = paint.r > 127 || paint.g > 127 || paint.b > 127;
             if (kind.OnCleared && !cleared || kind.OnUncleared && cleared)
               continue;
