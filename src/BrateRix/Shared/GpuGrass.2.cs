@@ -408,7 +408,7 @@ internal static class GpuGrass {
                 "An older SteadyFrame draws the grass on the GPU itself; left to it.");
             return;
         }
-        SharedElection.Elect(_slot, 5, WithChecks);
+        SharedElection.Elect(_slot, RunsAt, WithChecks);
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ internal static class GpuGrass {
 
     static void Install() {
         // True when another copy installs instead of this one.
-        if (SharedElection.HandedOn(_slot, typeof(GpuGrass), 5,
+        if (SharedElection.HandedOn(_slot, typeof(GpuGrass), RunsAt,
                 WithChecks)) {
             return;
         }

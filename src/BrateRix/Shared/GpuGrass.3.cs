@@ -598,7 +598,7 @@ namespace BrateRix.Shared
                 BepInEx.Logging.Logger.CreateLogSource("GPU grass").LogInfo("An older SteadyFrame draws the grass on the GPU itself; left to it.");
                 return;
             }
-            SharedElection.Elect(Slot, Version, WithChecks);
+            SharedElection.Elect(Slot, RunsAt, WithChecks);
         }
 
         /// <summary>
@@ -608,7 +608,7 @@ namespace BrateRix.Shared
 
         private static void Install()
         {
-            if (SharedElection.HandedOn(Slot, typeof(GpuGrass), Version, WithChecks)) return;
+            if (SharedElection.HandedOn(Slot, typeof(GpuGrass), RunsAt, WithChecks)) return;
             _log = BepInEx.Logging.Logger.CreateLogSource("GPU grass");
             _opinions = Offers.ConvertAll(o => (Func<bool?>)o[3]).ToArray();
             var harmony = new Harmony(HarmonyId);

@@ -2296,7 +2296,7 @@ namespace BrateRix.Shared
           InForest = clutter.m_inForest, ForestMin = clutter.m_forestTresholdMin, ForestMax = clutter.m_forestTresholdMax,
           FractalScale = clutter.m_fractalScale, FractalOffset = clutter.m_fractalOffset, FractalMin = clutter.m_fractalTresholdMin, FractalMax = clutter.m_fractalTresholdMax,
           MinAlt = clutter.m_minAlt, MaxAlt = clutter.m_maxAlt,
-          MinNormal = Mathf.Cos(0.017453292f * clutter.m_maxTilt), MaxNormal = Mathf.Cos(0.017453292f * clutter.m_minTilt),
+          MinNormal = Mathf.Cos(Mathf.Deg2Rad * clutter.m_maxTilt), MaxNormal = Mathf.Cos(Mathf.Deg2Rad * clutter.m_minTilt),
           MinOcean = clutter.m_minOceanDepth, MaxOcean = clutter.m_maxOceanDepth,
           MinVegetation = clutter.m_minVegetation, MaxVegetation = clutter.m_maxVegetation,
           OnCleared = clutter.m_onCleared, OnUncleared = clutter.m_onUncleared, SnapToWater = clutter.m_snapToWater, TerrainTilt = clutter.m_terrainTilt,
@@ -2623,8 +2623,8 @@ namespace BrateRix.Shared
           // A quaternion for the angle about the up axis, or about the ground normal with
           // TerrainTilt; the rows are its rotation matrix with each column scaled and the position
           // in w.
-          var sin = (float) Math.Sin(angle * 0.5f * 3.1415927f / 180f);
-          var cos = (float) Math.Cos(angle * 0.5f * 3.1415927f / 180f);
+          var sin = (float) Math.Sin(angle * 0.5f * Mathf.PI / 180f);
+          var cos = (float) Math.Cos(angle * 0.5f * Mathf.PI / 180f);
           var qx = kind.TerrainTilt ? normal.x * sin : 0f;
           var qy = kind.TerrainTilt ? normal.y * sin : sin;
           var qz = kind.TerrainTilt ? normal.z * sin : 0f;
