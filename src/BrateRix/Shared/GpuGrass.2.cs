@@ -2528,7 +2528,7 @@ internal static class GpuGrass {
 
         // The CPU side is copied in the same frame the reads are queued, so both describe the same
         // state.
-        var a = new Audit {
+        var audit = new Audit {
             IdTop = _idTop, Kinds = KindList.Count, Capacity = _capacity,
             VisibleCapacity = _visibleCapacity,
             Regrowths = _regrowths, Frame = Time.frameCount,
@@ -2537,12 +2537,12 @@ internal static class GpuGrass {
             KindNames = new string[KindList.Count]
         };
         for (int k = 0; k < KindList.Count; k++) {
-            a.Totals[k] = KindList[k].Total;
-            a.Bases[k] = KindBases[k];
-            a.KindNames[k] = KindList[k].Mesh != null ?
+            audit.Totals[k] = KindList[k].Total;
+            audit.Bases[k] = KindBases[k];
+            audit.KindNames[k] = KindList[k].Mesh != null ?
                 KindList[k].Mesh.name : "?";
         }
-        foreach (int id in FreeIds) { a.FreeIds.Add(id); }
+        foreach (int id in FreeIds) { audit.FreeIds.Add(id); }
         foreach (var kv in Patches) {
             var p = kv.Value;
             if (!p.Grass) { continue; }
@@ -2570,29 +2570,29 @@ internal static class GpuGrass {
                         src.m23);
                 }
             }
-            a.Patches.Add(ap);
+            audit.Patches.Add(ap);
         }
         foreach (var entry in Built.Values) {
-            foreach (var p in entry.Drawn) { AddBuilt(a, p); }
+            foreach (var p in entry.Drawn) { AddBuilt(audit, p); }
             if (entry.Job != null) {
-                foreach (var p in entry.Job.Replaces) { AddBuilt(a, p); }
+                foreach (var p in entry.Job.Replaces) { AddBuilt(audit, p); }
             }
         }
-        _audit = a;
+        _audit = audit;
         // Seven reads, matching Audit.Pending's starting value of 7. _kindBase is read only to
         // keep that count.
-        Read(_patches, a, (PatchGpu[] d) => a.Table = d);
-        Read(_objectToWorld, a, (Vector4[] d) => a.ObjectToWorld = d);
-        Read(_worldToObject, a, (Vector4[] d) => a.WorldToObject = d);
-        Read(_draw, a, (uint[] d) => a.Draw = d);
-        Read(_visible, a, (uint[] d) => a.Visible = d);
-        Read(_args, a, (uint[] d) => a.Args = d);
-        Read(_kindBase, a, (uint[] _) => { });
+        Read(_patches, audit, (PatchGpu[] d) => audit.Table = d);
+        Read(_objectToWorld, audit, (Vector4[] d) => audit.ObjectToWorld = d);
+        Read(_worldToObject, audit, (Vector4[] d) => audit.WorldToObject = d);
+        Read(_draw, audit, (uint[] d) => audit.Draw = d);
+        Read(_visible, audit, (uint[] d) => audit.Visible = d);
+        Read(_args, audit, (uint[] d) => audit.Args = d);
+        Read(_kindBase, audit, (uint[] _) => { });
     }
 
     // Patches built off the main thread, drawn or about to be replaced.
-    static void AddBuilt(Audit a, Patch p) {
-        a.Patches.Add(new AuditPatch {
+    static void AddBuilt(Audit audit, Patch p) {
+        audit.Patches.Add(new AuditPatch {
             Name = "(built off the main thread)", Position = p.Center,
             Id = p.Id, Slot = p.Slot, Capacity = p.Capacity,
             Count = p.Uploaded, Kind = p.Kind.Index,
@@ -2600,39 +2600,39 @@ internal static class GpuGrass {
         });
     }
 
-    static void Read<T>(GraphicsBuffer buffer, Audit a,
+    static void Read<T>(GraphicsBuffer buffer, Audit audit,
             Action<T[]> store) where T : struct {
         // A missing buffer counts as one failed read.
-        if (buffer == null) { Arrived(a, true); return; }
+        if (buffer == null) { Arrived(audit, true); return; }
         AsyncGPUReadback.Request(buffer, request => {
             if (!request.hasError) {
                 store(request.GetData<T>(0).ToArray());
             }
-            Arrived(a, request.hasError);
+            Arrived(audit, request.hasError);
         });
     }
 
-    static void Arrived(Audit a, bool failed) {
-        if (failed) { a.Failed++; }
+    static void Arrived(Audit audit, bool failed) {
+        if (failed) { audit.Failed++; }
         // Only the last read to arrive runs the check.
-        if (--a.Pending > 0) { return; }
+        if (--audit.Pending > 0) { return; }
         // Frees the slot for the next audit.
-        if (ReferenceEquals(_audit, a)) { _audit = null; }
-        if (a.Failed > 0) {
+        if (ReferenceEquals(_audit, audit)) { _audit = null; }
+        if (audit.Failed > 0) {
             SteadyFramePlugin.Log.LogInfo("[grass] GPU buffers check at " +
-                "frame " + a.Frame + ": " + a.Failed + " reads failed, " +
+                "frame " + audit.Frame + ": " + audit.Failed + " reads failed, " +
                 "skipped");
             return;
         }
         try {
-            Check(a);
+            Check(audit);
         } catch (Exception e) {
             SteadyFramePlugin.Log.LogError("[grass] GPU buffers check " +
                 "failed: " + e);
         }
     }
 
-    static void Check(Audit a) {
+    static void Check(Audit audit) {
         var problems = new Dictionary<string, (int Count, StringBuilder Detail)>();
         void Problem(string kind, string detail) {
             if (!problems.TryGetValue(kind,
@@ -2647,16 +2647,16 @@ internal static class GpuGrass {
         }
         string Describe(AuditPatch p) => "patch id " + p.Id + " '" + p.Name +
             "' at " + p.Position.ToString("F1") + ", kind " + p.Kind +
-            " (" + a.KindNames[p.Kind] + "), slot " + p.Slot + " cap " +
+            " (" + audit.KindNames[p.Kind] + "), slot " + p.Slot + " cap " +
             p.Capacity + ", count " + p.Count;
 
         // ---- Patches, and the matrices the shader is handed ------------
         var byId = new Dictionary<int, AuditPatch>();
         long count = 0, rowsChecked = 0;
-        foreach (var p in a.Patches) {
+        foreach (var p in audit.Patches) {
             byId[p.Id] = p;
             count += p.Count;
-            var g = a.Table[p.Id];
+            var g = audit.Table[p.Id];
             // Empty patches without a slot carry 0 on the card, as Store writes.
             uint slot = (uint)Math.Max(p.Slot, 0);
             if ((g.Flags & 1) == 0 || g.Count != p.Count ||
@@ -2666,17 +2666,17 @@ internal static class GpuGrass {
             }
             if (p.Count > 0) {
                 if (p.Slot < 0 || p.Count > p.Capacity ||
-                        p.Slot + p.Capacity > a.Capacity) {
+                        p.Slot + p.Capacity > audit.Capacity) {
                     Problem("table", Describe(p) + ": allocation out of bounds (buffer " +
-                        a.Capacity + ")");
+                        audit.Capacity + ")");
                 }
             }
             if (p.Count == 0 || p.Slot < 0) { continue; }
             for (int i = 0; i < p.Count; i++) {
                 int at = (p.Slot + i) * 3;
-                var r0 = a.ObjectToWorld[at];
-                var r1 = a.ObjectToWorld[at + 1];
-                var r2 = a.ObjectToWorld[at + 2];
+                var r0 = audit.ObjectToWorld[at];
+                var r1 = audit.ObjectToWorld[at + 1];
+                var r2 = audit.ObjectToWorld[at + 2];
                 // What the CPU uploaded, against what the buffer now holds.
                 if (p.Rows != null) {
                     rowsChecked++;
@@ -2691,9 +2691,9 @@ internal static class GpuGrass {
                     }
                 }
                 // World to object must be the inverse of object to world.
-                var w0 = a.WorldToObject[at];
-                var w1 = a.WorldToObject[at + 1];
-                var w2 = a.WorldToObject[at + 2];
+                var w0 = audit.WorldToObject[at];
+                var w1 = audit.WorldToObject[at + 1];
+                var w2 = audit.WorldToObject[at + 2];
                 float linear, offset;
                 InverseError(r0, r1, r2, w0, w1, w2, out linear, out offset);
                 var origin = new Vector3(r0.w, r1.w, r2.w);
@@ -2707,15 +2707,15 @@ internal static class GpuGrass {
                         offset.ToString("G3") + " m (offset)");
                 }
                 // Each instance inside its patch's sphere, at a sane scale.
-                var at3 = new Vector3(r0.w, r1.w, r2.w);
+                var position = new Vector3(r0.w, r1.w, r2.w);
                 float scale = Mathf.Max(new Vector3(r0.x, r1.x, r2.x).magnitude,
                     Mathf.Max(new Vector3(r0.y, r1.y, r2.y).magnitude,
                               new Vector3(r0.z, r1.z, r2.z).magnitude));
                 // 1 cm of slack on the sphere. Scales outside 0.01..20 are flagged.
-                if ((at3 - (Vector3)p.Sphere).magnitude > p.Sphere.w + 0.01f ||
+                if ((position - (Vector3)p.Sphere).magnitude > p.Sphere.w + 0.01f ||
                         !(scale < 20f) || !(scale > 0.01f)) {
                     Problem("sanity", Describe(p) + ", instance " + i + ": at " +
-                        at3.ToString("F2") + ", scale " +
+                        position.ToString("F2") + ", scale " +
                         scale.ToString("G3") + ", sphere " +
                         p.Sphere.ToString("F1"));
                 }
@@ -2724,7 +2724,7 @@ internal static class GpuGrass {
 
         // ---- Slots -----------------------------------------------------
         var order = new List<AuditPatch>();
-        foreach (var p in a.Patches) {
+        foreach (var p in audit.Patches) {
             if (p.Slot >= 0) { order.Add(p); }
         }
         order.Sort((x, y) => x.Slot.CompareTo(y.Slot));
@@ -2737,35 +2737,35 @@ internal static class GpuGrass {
         }
 
         // ---- Table entries no patch uses -------------------------------
-        for (int id = 0; id < a.IdTop; id++) {
+        for (int id = 0; id < audit.IdTop; id++) {
             if (byId.ContainsKey(id)) { continue; }
-            if ((a.Table[id].Flags & 1) != 0) {
-                Problem("table", "id " + id + " (free " + a.FreeIds.Contains(id) +
+            if ((audit.Table[id].Flags & 1) != 0) {
+                Problem("table", "id " + id + " (free " + audit.FreeIds.Contains(id) +
                     ") has no live patch but is active: count " +
-                    a.Table[id].Count + " slot " + a.Table[id].Slot + " kind " +
-                    a.Table[id].Kind);
+                    audit.Table[id].Count + " slot " + audit.Table[id].Slot + " kind " +
+                    audit.Table[id].Kind);
             }
         }
 
         // ---- Records and the visible list ------------------------------
-        var kindSum = new long[a.Kinds];
+        var kindSum = new long[audit.Kinds];
         long visible = 0;
-        for (int id = 0; id < a.IdTop; id++) {
+        for (int id = 0; id < audit.IdTop; id++) {
             // Each draw record is four uints: slot, survivor count, first visible place, and one
             // not read here.
-            uint slot = a.Draw[id * 4];
-            uint len = a.Draw[id * 4 + 1];
-            uint first = a.Draw[id * 4 + 2];
+            uint slot = audit.Draw[id * 4];
+            uint len = audit.Draw[id * 4 + 1];
+            uint first = audit.Draw[id * 4 + 2];
             if (len == 0) { continue; }
-            var g = a.Table[id];
+            var g = audit.Table[id];
             string who;
             if (byId.TryGetValue(id, out var owner)) {
                 who = Describe(owner);
             } else {
                 who = "id " + id + " (no live patch)";
             }
-            if (g.Kind >= (uint)a.Kinds) {
-                Problem("draws", who + ": kind " + g.Kind + " of " + a.Kinds);
+            if (g.Kind >= (uint)audit.Kinds) {
+                Problem("draws", who + ": kind " + g.Kind + " of " + audit.Kinds);
                 continue;
             }
             kindSum[g.Kind] += len;
@@ -2773,40 +2773,40 @@ internal static class GpuGrass {
                 Problem("draws", who + ": record slot " + slot + " count " +
                     len + ", table slot " + g.Slot + " count " + g.Count);
             }
-            long kindBase = a.Bases[g.Kind];
-            long kindEnd = kindBase + a.Totals[g.Kind];
+            long kindBase = audit.Bases[g.Kind];
+            long kindEnd = kindBase + audit.Totals[g.Kind];
             // A record's survivors lie inside its kind's slice of the list.
             if (first < kindBase || first + len > kindEnd ||
-                    first + len > a.Visible.Length) {
+                    first + len > audit.Visible.Length) {
                 Problem("draws", who + ": places " + first + ".." + (first + len) +
                     " outside its kind's " + kindBase + ".." + kindEnd +
-                    " (visible list " + a.Visible.Length + ")");
+                    " (visible list " + audit.Visible.Length + ")");
             } else {
                 for (uint i = 0; i < len; i++) {
                     visible++;
                     // A record's survivors are expected as consecutive slots from its start.
-                    if (a.Visible[first + i] != slot + i) {
+                    if (audit.Visible[first + i] != slot + i) {
                         Problem("visible", who + ": visible[" + (first + i) + "] = " +
-                            a.Visible[first + i] + ", expected " + (slot + i));
+                            audit.Visible[first + i] + ", expected " + (slot + i));
                         break;
                     }
                 }
             }
         }
-        for (int k = 0; k < a.Kinds; k++) {
-            uint n = a.Args[k * 5 + 1];
+        for (int k = 0; k < audit.Kinds; k++) {
+            uint n = audit.Args[k * 5 + 1];
             // A kind's drawn count must equal the records summed for it and stay within its total.
-            if (n != kindSum[k] || n > a.Totals[k]) {
-                Problem("args", "kind " + k + " (" + a.KindNames[k] + "): draws " +
+            if (n != kindSum[k] || n > audit.Totals[k]) {
+                Problem("args", "kind " + k + " (" + audit.KindNames[k] + "): draws " +
                     n + " instances, records sum " + kindSum[k] + ", total " +
-                    a.Totals[k]);
+                    audit.Totals[k]);
             }
         }
 
-        string headline = "frame " + a.Frame + ": " + a.Patches.Count +
+        string headline = "frame " + audit.Frame + ": " + audit.Patches.Count +
             " patches, " + count + " instances (" + rowsChecked +
-            " rows compared), " + a.Kinds + " kinds, slots " + a.Capacity +
-            " (grown " + a.Regrowths + "), " + visible + " visible entries";
+            " rows compared), " + audit.Kinds + " kinds, slots " + audit.Capacity +
+            " (grown " + audit.Regrowths + "), " + visible + " visible entries";
         if (problems.Count == 0) {
             SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers.Agreed();
             SteadyFramePlugin.Log.LogInfo(

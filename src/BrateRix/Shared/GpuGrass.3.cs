@@ -321,7 +321,7 @@ namespace BrateRix.Shared
         {
             if (!SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers.On || _audit != null || (Time.time < _nextAudit && !GrassSnapshot.TakeAudit())) return;
             _nextAudit = Time.time + AuditEvery;
-            var a = new Audit
+            var audit = new Audit
             {
                 IdTop = _idTop,
                 Kinds = KindList.Count,
@@ -335,11 +335,11 @@ namespace BrateRix.Shared
             };
             for (int k = 0; k < KindList.Count; k++)
             {
-                a.Totals[k] = KindList[k].Total;
-                a.Bases[k] = KindBases[k];
-                a.KindNames[k] = KindList[k].Mesh != null ? KindList[k].Mesh.name : "?";
+                audit.Totals[k] = KindList[k].Total;
+                audit.Bases[k] = KindBases[k];
+                audit.KindNames[k] = KindList[k].Mesh != null ? KindList[k].Mesh.name : "?";
             }
-            foreach (int id in FreeIds) a.FreeIds.Add(id);
+            foreach (int id in FreeIds) audit.FreeIds.Add(id);
             foreach (KeyValuePair<InstanceRenderer, Patch> pair in Patches)
             {
                 Patch p = pair.Value;
@@ -368,27 +368,27 @@ namespace BrateRix.Shared
                         entry.Rows[i * 3 + 2] = new Vector4(x.m20, x.m21, x.m22, x.m23);
                     }
                 }
-                a.Patches.Add(entry);
+                audit.Patches.Add(entry);
             }
             foreach (BuiltPatch b in Built.Values)
             {
-                foreach (Patch p in b.Drawn) AddBuilt(a, p);
-                if (b.Job != null) foreach (Patch p in b.Job.Replaces) AddBuilt(a, p);
+                foreach (Patch p in b.Drawn) AddBuilt(audit, p);
+                if (b.Job != null) foreach (Patch p in b.Job.Replaces) AddBuilt(audit, p);
             }
-            _audit = a;
-            Read<PatchGpu>(_patches, a, d => a.Table = d);
-            Read<Vector4>(_objectToWorld, a, d => a.ObjectToWorld = d);
-            Read<Vector4>(_worldToObject, a, d => a.WorldToObject = d);
-            Read<uint>(_draw, a, d => a.Draw = d);
-            Read<uint>(_visible, a, d => a.Visible = d);
-            Read<uint>(_args, a, d => a.Args = d);
+            _audit = audit;
+            Read<PatchGpu>(_patches, audit, d => audit.Table = d);
+            Read<Vector4>(_objectToWorld, audit, d => audit.ObjectToWorld = d);
+            Read<Vector4>(_worldToObject, audit, d => audit.WorldToObject = d);
+            Read<uint>(_draw, audit, d => audit.Draw = d);
+            Read<uint>(_visible, audit, d => audit.Visible = d);
+            Read<uint>(_args, audit, d => audit.Args = d);
             // The kind-base buffer is read only so the seven reads line up with Pending.
-            Read<uint>(_kindBase, a, _ => { });
+            Read<uint>(_kindBase, audit, _ => { });
         }
 
-        private static void AddBuilt(Audit a, Patch p)
+        private static void AddBuilt(Audit audit, Patch p)
         {
-            a.Patches.Add(new AuditPatch
+            audit.Patches.Add(new AuditPatch
             {
                 Name = "(built off the main thread)",
                 Position = p.Center,
@@ -401,36 +401,36 @@ namespace BrateRix.Shared
             });
         }
 
-        private static void Read<T>(GraphicsBuffer buffer, Audit a, Action<T[]> store) where T : struct
+        private static void Read<T>(GraphicsBuffer buffer, Audit audit, Action<T[]> store) where T : struct
         {
             if (buffer == null)
             {
-                Arrived(a, true);
+                Arrived(audit, true);
                 return;
             }
             AsyncGPUReadback.Request(buffer, req =>
             {
                 if (!req.hasError) store(req.GetData<T>().ToArray());
-                Arrived(a, req.hasError);
+                Arrived(audit, req.hasError);
             });
         }
 
-        private static void Arrived(Audit a, bool failed)
+        private static void Arrived(Audit audit, bool failed)
         {
-            if (failed) a.Failed++;
-            if (--a.Pending > 0) return;
+            if (failed) audit.Failed++;
+            if (--audit.Pending > 0) return;
             // A newer check may have replaced this one. Only its own slot is cleared.
-            if (ReferenceEquals(_audit, a)) _audit = null;
-            if (a.Failed > 0)
+            if (ReferenceEquals(_audit, audit)) _audit = null;
+            if (audit.Failed > 0)
             {
-                SteadyFramePlugin.Log.LogInfo($"[grass] GPU buffers check at frame {a.Frame}: {a.Failed} reads failed, skipped");
+                SteadyFramePlugin.Log.LogInfo($"[grass] GPU buffers check at frame {audit.Frame}: {audit.Failed} reads failed, skipped");
                 return;
             }
-            try { Check(a); }
+            try { Check(audit); }
             catch (Exception e) { SteadyFramePlugin.Log.LogError($"[grass] GPU buffers check failed: {e}"); }
         }
 
-        private static void Check(Audit a)
+        private static void Check(Audit audit)
         {
             var problems = new Dictionary<string, (int Count, StringBuilder Text)>();
             void Problem(string kind, string detail)
@@ -442,26 +442,26 @@ namespace BrateRix.Shared
             }
             string Describe(AuditPatch ap) =>
                 string.Format("patch id {0} '{1}' at {2:F1}, kind {3} ({4}), slot {5} cap {6}, count {7}",
-                    ap.Id, ap.Name, ap.Position, ap.Kind, a.KindNames[ap.Kind], ap.Slot, ap.Capacity, ap.Count);
+                    ap.Id, ap.Name, ap.Position, ap.Kind, audit.KindNames[ap.Kind], ap.Slot, ap.Capacity, ap.Count);
 
             var byId = new Dictionary<int, AuditPatch>();
             long instances = 0, compared = 0;
-            foreach (AuditPatch p in a.Patches)
+            foreach (AuditPatch p in audit.Patches)
             {
                 byId[p.Id] = p;
                 instances += p.Count;
-                PatchGpu g = a.Table[p.Id];
+                PatchGpu g = audit.Table[p.Id];
                 // Mirrors Store's Math.Max, so a patch without a run compares as slot 0.
                 uint slot = (uint)Math.Max(p.Slot, 0);
                 if ((g.Flags & 1u) == 0 || g.Count != p.Count || g.Slot != slot || g.Kind != p.Kind)
                     Problem("table", $"{Describe(p)}: GPU has flags {g.Flags} count {g.Count} slot {g.Slot} kind {g.Kind}");
-                if (p.Count > 0 && (p.Slot < 0 || p.Count > p.Capacity || p.Slot + p.Capacity > a.Capacity))
-                    Problem("table", $"{Describe(p)}: allocation out of bounds (buffer {a.Capacity})");
+                if (p.Count > 0 && (p.Slot < 0 || p.Count > p.Capacity || p.Slot + p.Capacity > audit.Capacity))
+                    Problem("table", $"{Describe(p)}: allocation out of bounds (buffer {audit.Capacity})");
                 if (p.Count == 0 || p.Slot < 0) continue;
                 for (int t = 0; t < p.Count; t++)
                 {
                     int v = (p.Slot + t) * 3;
-                    Vector4 r0 = a.ObjectToWorld[v], r1 = a.ObjectToWorld[v + 1], r2 = a.ObjectToWorld[v + 2];
+                    Vector4 r0 = audit.ObjectToWorld[v], r1 = audit.ObjectToWorld[v + 1], r2 = audit.ObjectToWorld[v + 2];
                     if (p.Rows != null)
                     {
                         compared++;
@@ -469,12 +469,12 @@ namespace BrateRix.Shared
                             Problem("rows", string.Format("{0}, instance {1}: GPU position ({2:F2}, {3:F2}, {4:F2}), ", Describe(p), t, r0.w, r1.w, r2.w) +
                                             string.Format("game ({0:F2}, {1:F2}, {2:F2})", p.Rows[t * 3].w, p.Rows[t * 3 + 1].w, p.Rows[t * 3 + 2].w));
                     }
-                    Vector4 w0 = a.WorldToObject[v], w1 = a.WorldToObject[v + 1], w2 = a.WorldToObject[v + 2];
+                    Vector4 w0 = audit.WorldToObject[v], w1 = audit.WorldToObject[v + 1], w2 = audit.WorldToObject[v + 2];
                     InverseError(r0, r1, r2, w0, w1, w2, out float linear, out float offset);
-                    float reach = new Vector3(r0.w, r1.w, r2.w).magnitude;
+                    float distance = new Vector3(r0.w, r1.w, r2.w).magnitude;
                     // The negated tests also report NaN. The offset tolerance grows with distance:
                     // at 1000 m it is about 0.01.
-                    if (!(linear < 0.001f) || !(offset < 1e-05f * (1f + reach)))
+                    if (!(linear < 0.001f) || !(offset < 1e-05f * (1f + distance)))
                         Problem("inverse", string.Format("{0}, instance {1}: world-to-object x object-to-world off identity by {2:G3} (3x3), {3:G3} m (offset)", Describe(p), t, linear, offset));
                     var at = new Vector3(r0.w, r1.w, r2.w);
                     float scale = Mathf.Max(new Vector3(r0.x, r1.x, r2.x).magnitude,
@@ -486,61 +486,61 @@ namespace BrateRix.Shared
                 }
             }
 
-            List<AuditPatch> placed = a.Patches.FindAll(x => x.Slot >= 0);
+            List<AuditPatch> placed = audit.Patches.FindAll(x => x.Slot >= 0);
             placed.Sort((x, y) => x.Slot.CompareTo(y.Slot));
             for (int i = 1; i < placed.Count; i++)
                 if (placed[i - 1].Slot + placed[i - 1].Capacity > placed[i].Slot)
                     Problem("slots", Describe(placed[i - 1]) + " overlaps " + Describe(placed[i]));
 
-            for (int id = 0; id < a.IdTop; id++)
-                if (!byId.ContainsKey(id) && (a.Table[id].Flags & 1u) != 0)
+            for (int id = 0; id < audit.IdTop; id++)
+                if (!byId.ContainsKey(id) && (audit.Table[id].Flags & 1u) != 0)
                     Problem("table", string.Format("id {0} (free {1}) has no live patch but is active: count {2} slot {3} kind {4}",
-                        id, a.FreeIds.Contains(id), a.Table[id].Count, a.Table[id].Slot, a.Table[id].Kind));
+                        id, audit.FreeIds.Contains(id), audit.Table[id].Count, audit.Table[id].Slot, audit.Table[id].Kind));
 
-            var sums = new long[a.Kinds];
+            var sums = new long[audit.Kinds];
             long visible = 0;
-            for (int id = 0; id < a.IdTop; id++)
+            for (int id = 0; id < audit.IdTop; id++)
             {
                 // Draw records are 4 uints per id: slot, count and start in the visible list.
-                uint slot = a.Draw[id * 4], count = a.Draw[id * 4 + 1], start = a.Draw[id * 4 + 2];
+                uint slot = audit.Draw[id * 4], count = audit.Draw[id * 4 + 1], start = audit.Draw[id * 4 + 2];
                 if (count == 0) continue;
-                PatchGpu g = a.Table[id];
+                PatchGpu g = audit.Table[id];
                 string who = byId.TryGetValue(id, out AuditPatch found) ? Describe(found) : $"id {id} (no live patch)";
-                if (g.Kind >= a.Kinds)
+                if (g.Kind >= audit.Kinds)
                 {
-                    Problem("draws", $"{who}: kind {g.Kind} of {a.Kinds}");
+                    Problem("draws", $"{who}: kind {g.Kind} of {audit.Kinds}");
                     continue;
                 }
                 sums[g.Kind] += count;
                 if (slot != g.Slot || count > g.Count)
                     Problem("draws", $"{who}: record slot {slot} count {count}, table slot {g.Slot} count {g.Count}");
-                long from = a.Bases[g.Kind], to = from + a.Totals[g.Kind];
-                if (start < from || start + count > to || start + count > a.Visible.Length)
-                    Problem("draws", string.Format("{0}: places {1}..{2} outside its kind's {3}..{4} (visible list {5})", who, start, start + count, from, to, a.Visible.Length));
+                long from = audit.Bases[g.Kind], to = from + audit.Totals[g.Kind];
+                if (start < from || start + count > to || start + count > audit.Visible.Length)
+                    Problem("draws", string.Format("{0}: places {1}..{2} outside its kind's {3}..{4} (visible list {5})", who, start, start + count, from, to, audit.Visible.Length));
                 else
                     for (uint j = 0; j < count; j++)
                     {
                         visible++;
                         // Expand is expected to write consecutive slots: the entry at start + j
                         // must be slot + j.
-                        if (a.Visible[start + j] != slot + j)
+                        if (audit.Visible[start + j] != slot + j)
                         {
-                            Problem("visible", $"{who}: visible[{start + j}] = {a.Visible[start + j]}, expected {slot + j}");
+                            Problem("visible", $"{who}: visible[{start + j}] = {audit.Visible[start + j]}, expected {slot + j}");
                             break;
                         }
                     }
             }
 
-            for (int k = 0; k < a.Kinds; k++)
+            for (int k = 0; k < audit.Kinds; k++)
             {
-                uint drawn = a.Args[k * 5 + 1];
+                uint drawn = audit.Args[k * 5 + 1];
                 // Args per kind must equal the sum of its records and never exceed its total.
-                if (drawn != sums[k] || drawn > a.Totals[k])
-                    Problem("args", string.Format("kind {0} ({1}): draws {2} instances, records sum {3}, total {4}", k, a.KindNames[k], drawn, sums[k], a.Totals[k]));
+                if (drawn != sums[k] || drawn > audit.Totals[k])
+                    Problem("args", string.Format("kind {0} ({1}): draws {2} instances, records sum {3}, total {4}", k, audit.KindNames[k], drawn, sums[k], audit.Totals[k]));
             }
 
-            string summary = string.Format("frame {0}: {1} patches, {2} instances ({3} rows compared), ", a.Frame, a.Patches.Count, instances, compared) +
-                             string.Format("{0} kinds, slots {1} (grown {2}), {3} visible entries", a.Kinds, a.Capacity, a.Regrowths, visible);
+            string summary = string.Format("frame {0}: {1} patches, {2} instances ({3} rows compared), ", audit.Frame, audit.Patches.Count, instances, compared) +
+                             string.Format("{0} kinds, slots {1} (grown {2}), {3} visible entries", audit.Kinds, audit.Capacity, audit.Regrowths, visible);
             if (problems.Count == 0)
             {
                 SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers.Agreed();

@@ -781,7 +781,7 @@ namespace BrateRix.Shared
     /// ranges, stray active ids, the draw records against the visible map and each kind's drawn
     /// count against its args.
     /// </summary>
-    private static void Check(Audit a)
+    private static void Check(Audit audit)
     {
       var problems = new Dictionary<string, (int Count, StringBuilder Details)>();
 
@@ -796,15 +796,15 @@ namespace BrateRix.Shared
       }
 
       string Describe(AuditPatch p) =>
-        $"patch id {p.Id} '{p.Name}' at {p.Position:F1}, kind {p.Kind} ({a.KindNames[p.Kind]}), slot {p.Slot} cap {p.Capacity}, count {p.Count}";
+        $"patch id {p.Id} '{p.Name}' at {p.Position:F1}, kind {p.Kind} ({audit.KindNames[p.Kind]}), slot {p.Slot} cap {p.Capacity}, count {p.Count}";
 
       var byId = new Dictionary<int, AuditPatch>();
       long instances = 0, compared = 0;
-      foreach (var patch in a.Patches)
+      foreach (var patch in audit.Patches)
       {
         byId[patch.Id] = patch;
         instances += patch.Count;
-        var gpu = a.Table[patch.Id];
+        var gpu = audit.Table[patch.Id];
         // Store writes a negative slot as 0, so the comparison does the same.
         var slot = (uint) Math.Max(patch.Slot, 0);
         // Value 1 in Flags marks an active entry; FlagsOf always sets it.
@@ -812,17 +812,17 @@ namespace BrateRix.Shared
           Problem("table", $"{Describe(patch)}: GPU has flags {gpu.Flags} count {gpu.Count} slot {gpu.Slot} kind {gpu.Kind}");
         // A patch with instances must lie wholly inside the buffer: slot 1,000 with capacity 64
         // needs at least 1,064 slots.
-        if (patch.Count > 0 && (patch.Slot < 0 || patch.Count > patch.Capacity || patch.Slot + patch.Capacity > a.Capacity))
-          Problem("table", $"{Describe(patch)}: allocation out of bounds (buffer {a.Capacity})");
+        if (patch.Count > 0 && (patch.Slot < 0 || patch.Count > patch.Capacity || patch.Slot + patch.Capacity > audit.Capacity))
+          Problem("table", $"{Describe(patch)}: allocation out of bounds (buffer {audit.Capacity})");
         if (patch.Count == 0 || patch.Slot < 0)
           continue;
         for (var i = 0; i < patch.Count; i++)
         {
           // Three rows per slot: instance 2 of a patch at slot 32 reads rows 102 to 104.
           var row = (patch.Slot + i) * 3;
-          var r0 = a.ObjectToWorld[row];
-          var r1 = a.ObjectToWorld[row + 1];
-          var r2 = a.ObjectToWorld[row + 2];
+          var r0 = audit.ObjectToWorld[row];
+          var r1 = audit.ObjectToWorld[row + 1];
+          var r2 = audit.ObjectToWorld[row + 2];
           if (patch.Rows != null)
           {
             compared++;
@@ -830,9 +830,9 @@ namespace BrateRix.Shared
               Problem("rows", $"{Describe(patch)}, instance {i}: GPU position ({r0.w:F2}, {r1.w:F2}, {r2.w:F2}), " +
                               $"game ({patch.Rows[i * 3].w:F2}, {patch.Rows[i * 3 + 1].w:F2}, {patch.Rows[i * 3 + 2].w:F2})");
           }
-          var w0 = a.WorldToObject[row];
-          var w1 = a.WorldToObject[row + 1];
-          var w2 = a.WorldToObject[row + 2];
+          var w0 = audit.WorldToObject[row];
+          var w1 = audit.WorldToObject[row + 1];
+          var w2 = audit.WorldToObject[row + 2];
           InverseError(r0, r1, r2, w0, w1, w2, out var linear, out var offset);
           var distance = new Vector3(r0.w, r1.w, r2.w).magnitude;
           // Written as !(x < limit) so a NaN counts as a problem. The offset tolerance grows with
@@ -851,7 +851,7 @@ namespace BrateRix.Shared
       // Sorted by slot, any range reaching past the next one's start overlaps it: 64 slots at 0
       // and anything starting at 32.
       var placed = new List<AuditPatch>();
-      foreach (var patch in a.Patches)
+      foreach (var patch in audit.Patches)
         if (patch.Slot >= 0)
           placed.Add(patch);
       placed.Sort((x, y) => x.Slot.CompareTo(y.Slot));
@@ -861,39 +861,39 @@ namespace BrateRix.Shared
 
       // An issued id with no live patch must read inactive, since ForgetPatch zeroes a freed id's
       // entry.
-      for (var id = 0; id < a.IdTop; id++)
-        if (!byId.ContainsKey(id) && (a.Table[id].Flags & 1u) != 0u)
-          Problem("table", $"id {id} (free {a.FreeIds.Contains(id)}) has no live patch but is active: count {a.Table[id].Count} slot {a.Table[id].Slot} kind {a.Table[id].Kind}");
+      for (var id = 0; id < audit.IdTop; id++)
+        if (!byId.ContainsKey(id) && (audit.Table[id].Flags & 1u) != 0u)
+          Problem("table", $"id {id} (free {audit.FreeIds.Contains(id)}) has no live patch but is active: count {audit.Table[id].Count} slot {audit.Table[id].Slot} kind {audit.Table[id].Kind}");
 
-      var drawn = new long[a.Kinds];
+      var drawn = new long[audit.Kinds];
       long visibleEntries = 0;
       // _draw holds four uints per id: slot, visible count and place in the visible map; a count
       // of 0 means nothing of it is drawn.
-      for (var id = 0; id < a.IdTop; id++)
+      for (var id = 0; id < audit.IdTop; id++)
       {
-        var slot = a.Draw[id * 4];
-        var count = a.Draw[id * 4 + 1];
-        var place = a.Draw[id * 4 + 2];
+        var slot = audit.Draw[id * 4];
+        var count = audit.Draw[id * 4 + 1];
+        var place = audit.Draw[id * 4 + 2];
         if (count == 0u)
           continue;
-        var gpu = a.Table[id];
+        var gpu = audit.Table[id];
         var name = byId.TryGetValue(id, out var patch) ? Describe(patch) : $"id {id} (no live patch)";
-        if (gpu.Kind >= a.Kinds)
+        if (gpu.Kind >= audit.Kinds)
         {
-          Problem("draws", $"{name}: kind {gpu.Kind} of {a.Kinds}");
+          Problem("draws", $"{name}: kind {gpu.Kind} of {audit.Kinds}");
           continue;
         }
         drawn[gpu.Kind] += count;
         // The record must point at the table's slot and draw no more than the table's count.
         if (slot != gpu.Slot || count > gpu.Count)
           Problem("draws", $"{name}: record slot {slot} count {count}, table slot {gpu.Slot} count {gpu.Count}");
-        long first = a.Bases[gpu.Kind];
-        var end = first + a.Totals[gpu.Kind];
+        long first = audit.Bases[gpu.Kind];
+        var end = first + audit.Totals[gpu.Kind];
         // A kind's entries lie between its base and base + total: with bases 0 and 300 and totals
         // 300 and 1,200, kind 1 owns 300 to 1,499.
-        if (place < first || place + count > end || place + count > a.Visible.Length)
+        if (place < first || place + count > end || place + count > audit.Visible.Length)
         {
-          Problem("draws", $"{name}: places {place}..{place + count} outside its kind's {first}..{end} (visible list {a.Visible.Length})");
+          Problem("draws", $"{name}: places {place}..{place + count} outside its kind's {first}..{end} (visible list {audit.Visible.Length})");
           continue;
         }
         for (var k = 0u; k < count; k++)
@@ -901,25 +901,25 @@ namespace BrateRix.Shared
           visibleEntries++;
           // The visible entries of one record are its consecutive slots; the first mismatch ends
           // that record's check.
-          if (a.Visible[place + k] != slot + k)
+          if (audit.Visible[place + k] != slot + k)
           {
-            Problem("visible", $"{name}: visible[{place + k}] = {a.Visible[place + k]}, expected {slot + k}");
+            Problem("visible", $"{name}: visible[{place + k}] = {audit.Visible[place + k]}, expected {slot + k}");
             break;
           }
         }
       }
 
-      for (var kind = 0; kind < a.Kinds; kind++)
+      for (var kind = 0; kind < audit.Kinds; kind++)
       {
         // The second uint of each five is the camera draw's instance count; it must equal what the
         // records add up to and not exceed the kind's total.
-        var args = a.Args[kind * 5 + 1];
-        if (args != drawn[kind] || args > a.Totals[kind])
-          Problem("args", $"kind {kind} ({a.KindNames[kind]}): draws {args} instances, records sum {drawn[kind]}, total {a.Totals[kind]}");
+        var args = audit.Args[kind * 5 + 1];
+        if (args != drawn[kind] || args > audit.Totals[kind])
+          Problem("args", $"kind {kind} ({audit.KindNames[kind]}): draws {args} instances, records sum {drawn[kind]}, total {audit.Totals[kind]}");
       }
 
-      var summary = $"frame {a.Frame}: {a.Patches.Count} patches, {instances} instances ({compared} rows compared), " +
-                    $"{a.Kinds} kinds, slots {a.Capacity} (grown {a.Regrowths}), {visibleEntries} visible entries";
+      var summary = $"frame {audit.Frame}: {audit.Patches.Count} patches, {instances} instances ({compared} rows compared), " +
+                    $"{audit.Kinds} kinds, slots {audit.Capacity} (grown {audit.Regrowths}), {visibleEntries} visible entries";
       // The verify setting is told whether the buffers agreed, and gets the report when they did
       // not.
       if (problems.Count == 0)
