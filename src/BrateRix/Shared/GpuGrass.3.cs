@@ -846,20 +846,20 @@ namespace BrateRix.Shared
             if (cam == null || planes == null) return;
             _frames++;
 
-            int nk = KindList.Count;
+            int kinds = KindList.Count;
             // The kinds' ranges are laid end to end in the visible list by prefix sum of their
             // totals. For example, totals 100, 50 and 0 give bases 0, 100 and 150, and a list of
             // 150 slots (at least 1).
             if (_kindsDirty)
             {
                 long offset = 0;
-                for (int k = 0; k < nk; k++)
+                for (int k = 0; k < kinds; k++)
                 {
                     KindList[k].Base = (int)offset;
                     KindBases[k] = (uint)offset;
                     offset += KindList[k].Total;
                 }
-                _kindBase.SetData(KindBases, 0, 0, nk);
+                _kindBase.SetData(KindBases, 0, 0, kinds);
                 Ensure(ref _visible, ref _visibleCapacity, (int)Math.Max(offset, 1), 4, "_GrassVisible");
                 _kindsDirty = false;
             }
@@ -867,7 +867,7 @@ namespace BrateRix.Shared
             // Args hold 5 uints per kind: index count, instance count, index start, base vertex
             // and start instance. The instance count is zeroed here and filled in by the cull
             // kernel.
-            for (int k = 0; k < nk; k++)
+            for (int k = 0; k < kinds; k++)
             {
                 Kind kind = KindList[k];
                 if (!kind.Gone)
@@ -903,7 +903,7 @@ namespace BrateRix.Shared
                 ArgsData[k * 5 + 3] = m.GetBaseVertex(0);
                 ArgsData[k * 5 + 4] = 0;
             }
-            _args.SetData(ArgsData, 0, 0, nk * 5);
+            _args.SetData(ArgsData, 0, 0, kinds * 5);
 
             for (int i = 0; i < 6; i++)
                 Planes[i] = new Vector4(planes[i].normal.x, planes[i].normal.y, planes[i].normal.z, planes[i].distance);
@@ -973,7 +973,7 @@ namespace BrateRix.Shared
             if (!_readbackPending && Time.realtimeSinceStartup >= _nextReport)
             {
                 _readbackPending = true;
-                AsyncGPUReadback.Request(_args, nk * 5 * sizeof(uint), 0, req =>
+                AsyncGPUReadback.Request(_args, kinds * 5 * sizeof(uint), 0, req =>
                 {
                     _readbackPending = false;
                     if (req.hasError) return;
@@ -1163,12 +1163,12 @@ namespace BrateRix.Shared
                     var matrices = new Matrix4x4[count];
                     for (int j = 0, s = b.First[k] * 3; j < count; j++, s += 3)
                     {
-                        Vector4 a = b.Rows[s], c = b.Rows[s + 1], d = b.Rows[s + 2];
+                        Vector4 r0 = b.Rows[s], r1 = b.Rows[s + 1], r2 = b.Rows[s + 2];
                         matrices[j] = new Matrix4x4
                         {
-                            m00 = a.x, m01 = a.y, m02 = a.z, m03 = a.w,
-                            m10 = c.x, m11 = c.y, m12 = c.z, m13 = c.w,
-                            m20 = d.x, m21 = d.y, m22 = d.z, m23 = d.w, m33 = 1,
+                            m00 = r0.x, m01 = r0.y, m02 = r0.z, m03 = r0.w,
+                            m10 = r1.x, m11 = r1.y, m12 = r1.z, m13 = r1.w,
+                            m20 = r2.x, m21 = r2.y, m22 = r2.z, m23 = r2.w, m33 = 1,
                         };
                     }
                     kinds.Add(new object[] { kind.Mesh, kind.Original, kind.Shadows, matrices });
@@ -1494,9 +1494,9 @@ namespace BrateRix.Shared
                     if (c.MinOcean != c.MaxOcean)
                     {
                         // bilinear over the four corner depths
-                        int half2 = m.Width / 2;
-                        int gx = (int)Math.Floor((point.x - m.Position.x) / m.Scale + .5f) + half2;
-                        int gz = (int)Math.Floor((point.z - m.Position.z) / m.Scale + .5f) + half2;
+                        int halfWidth = m.Width / 2;
+                        int gx = (int)Math.Floor((point.x - m.Position.x) / m.Scale + .5f) + halfWidth;
+                        int gz = (int)Math.Floor((point.z - m.Position.z) / m.Scale + .5f) + halfWidth;
                         float fx = (float)gx / m.Width, fz = (float)gz / m.Width;
                         float a = m.Ocean[3] + (m.Ocean[2] - m.Ocean[3]) * fx;
                         float b = m.Ocean[0] + (m.Ocean[1] - m.Ocean[0]) * fx;
@@ -1536,9 +1536,9 @@ namespace BrateRix.Shared
                     total++; count++;
                     // A conservative sphere: the largest scale times the mesh's extent, around
                     // each instance.
-                    float m8 = Mathf.Max(Mathf.Max(sx, sy), sz) * c.Extent;
-                    lo = Vector3.Min(lo, point - new Vector3(m8, m8, m8));
-                    hi = Vector3.Max(hi, point + new Vector3(m8, m8, m8));
+                    float reach = Mathf.Max(Mathf.Max(sx, sy), sz) * c.Extent;
+                    lo = Vector3.Min(lo, point - new Vector3(reach, reach, reach));
+                    hi = Vector3.Max(hi, point + new Vector3(reach, reach, reach));
                 }
                 job.Count[k] = count;
                 job.Min[k] = lo;
@@ -1802,27 +1802,27 @@ namespace BrateRix.Shared
         // new matrix buffers of the given capacity; the old contents are copied on the card
         private static void Grow(int capacity)
         {
-            GraphicsBuffer oldTo = _objectToWorld, oldW2o = _worldToObject;
-            int old = _capacity;
+            GraphicsBuffer oldObjectToWorld = _objectToWorld, oldWorldToObject = _worldToObject;
+            int oldCapacity = _capacity;
             _capacity = capacity;
             _objectToWorld = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity * 3, 16);
             _worldToObject = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity * 3, 16);
 
-            if (oldTo != null)
+            if (oldObjectToWorld != null)
             {
                 ComputeShader cs = GrassBundle.Kernels;
-                cs.SetInt("_CopyCount", old * 3);
-                cs.SetBuffer(_copy, "_CopySource", oldTo);
+                cs.SetInt("_CopyCount", oldCapacity * 3);
+                cs.SetBuffer(_copy, "_CopySource", oldObjectToWorld);
                 cs.SetBuffer(_copy, "_CopyDest", _objectToWorld);
                 // The copy uses groups of 256 rows, with the group count capped at 4096. For
                 // example, 524288 slots are 1572864 rows, which would be 6144 groups, so 4096 are
                 // dispatched.
-                cs.Dispatch(_copy, Math.Min(4096, (old * 3 + 255) / 256), 1, 1);
-                cs.SetBuffer(_copy, "_CopySource", oldW2o);
+                cs.Dispatch(_copy, Math.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
+                cs.SetBuffer(_copy, "_CopySource", oldWorldToObject);
                 cs.SetBuffer(_copy, "_CopyDest", _worldToObject);
-                cs.Dispatch(_copy, Math.Min(4096, (old * 3 + 255) / 256), 1, 1);
-                oldTo.Release();
-                oldW2o.Release();
+                cs.Dispatch(_copy, Math.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
+                oldObjectToWorld.Release();
+                oldWorldToObject.Release();
             }
 
             // The buffers are new objects, so the globals must be rebound or the shaders would
@@ -1880,12 +1880,12 @@ namespace BrateRix.Shared
         {
             // Cached by material reference, so a shader swapped later on the same material is not
             // seen until reset.
-            if (!GrassMaterials.TryGetValue(m, out bool right))
+            if (!GrassMaterials.TryGetValue(m, out bool grass))
             {
-                right = m.shader != null && m.shader.name == "Custom/Grass";
-                GrassMaterials[m] = right;
+                grass = m.shader != null && m.shader.name == "Custom/Grass";
+                GrassMaterials[m] = grass;
             }
-            return right;
+            return grass;
         }
 
         // ---- the hooks ----------------------------------------------------------------
