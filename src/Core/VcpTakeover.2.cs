@@ -142,7 +142,7 @@ namespace SteadyFrame.Core
             {
                 // Only fixes VCP reports with state 1 need a decision; other states are skipped
                 // here.
-                if (VcpApi.FixState(handover.Fix) != 1)
+                if (VcpApi.FixState(handover.Fix) != VcpApi.StateActive)
                 {
                     continue;
                 }
@@ -256,7 +256,7 @@ namespace SteadyFrame.Core
 
             // States 1 and 0 count as active; any other state does not.
             var state = VcpApi.FixState(fix);
-            return state == 1 || state == 0;
+            return state == VcpApi.StateActive || state == 0;
         }
     }
 }

@@ -154,7 +154,7 @@ namespace SteadyFrame.Core
 			string? turnOffBlocked = null;
             foreach (Handover h in handovers)
 			{
-				if (VcpApi.FixState(h.Fix) != 1) continue;
+				if (VcpApi.FixState(h.Fix) != VcpApi.StateActive) continue;
 				// A fix is ours only if it is wanted, went in, is not reported idle and VCP can
 				// disable it. Otherwise it yields if it has classes to remove, or else blocks
 				// every change in this module.
