@@ -165,10 +165,10 @@ namespace SteadyFrame.Core
 
             // Claimed and deferred fixes no longer count as blockers when asking whether anything
             // else would still make the module stand down.
-            var ours = new HashSet<string>(claimed.Concat(deferred).Select(h => h.Fix), StringComparer.Ordinal);
+            var settled = new HashSet<string>(claimed.Concat(deferred).Select(h => h.Fix), StringComparer.Ordinal);
             var stayingOn = marker != null
                 ? new List<string> { "MidnightsFX.ValheimCommunityPatch (" + marker + ")" }
-                : module.BlockersAfter(ours);
+                : module.BlockersAfter(settled);
 
             // All-or-nothing: if anything would still block, nothing is disabled or removed, so
             // VCP's full set stays in charge.

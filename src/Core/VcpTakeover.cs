@@ -181,12 +181,12 @@ namespace SteadyFrame.Core
 			}
             // Every handover still in play counts as settled, so BlockersAfter reports only what
             // would stand in the module's way beyond these fixes.
-            var kept = new HashSet<string>(replaceNow.Concat(yieldNow).Concat(shareNow).Select(h => h.Fix), StringComparer.Ordinal);
+            var settled = new HashSet<string>(replaceNow.Concat(yieldNow).Concat(shareNow).Select(h => h.Fix), StringComparer.Ordinal);
 			// A fix that can neither be ours nor yield names VCP itself as the blocker, and
 			// BlockersAfter is not asked.
 			var blockers = turnOffBlocked != null
 				? new List<string> { "MidnightsFX.ValheimCommunityPatch (" + turnOffBlocked + ")" }
-				: module.BlockersAfter(kept);
+				: module.BlockersAfter(settled);
 			// On any blocker nothing below runs: no share is installed, no class is removed and no
 			// VCP fix is turned off.
 			if (blockers.Count > 0)
