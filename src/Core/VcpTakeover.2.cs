@@ -136,7 +136,7 @@ namespace SteadyFrame.Core
 
             var claimed = new List<Handover>();
             var deferred = new List<Handover>();
-            string marker = null;
+            string turnOffBlocked = null;
 
             foreach (var handover in handovers)
             {
@@ -159,22 +159,22 @@ namespace SteadyFrame.Core
                 {
                     // The first fix that can be neither claimed nor yielded decides the outcome
                     // and is named in the log.
-                    marker = marker ?? handover.Fix;
+                    turnOffBlocked = turnOffBlocked ?? handover.Fix;
                 }
             }
 
             // Claimed and deferred fixes no longer count as blockers when asking whether anything
             // else would still make the module stand down.
             var settled = new HashSet<string>(claimed.Concat(deferred).Select(h => h.Fix), StringComparer.Ordinal);
-            var stayingOn = marker != null
-                ? new List<string> { "MidnightsFX.ValheimCommunityPatch (" + marker + ")" }
+            var blockers = turnOffBlocked != null
+                ? new List<string> { "MidnightsFX.ValheimCommunityPatch (" + turnOffBlocked + ")" }
                 : module.BlockersAfter(settled);
 
             // All-or-nothing: if anything would still block, nothing is disabled or removed, so
             // VCP's full set stays in charge.
-            if (stayingOn.Count > 0)
+            if (blockers.Count > 0)
             {
-                SteadyFramePlugin.Log.LogInfo("[vcp] [" + module.Name + "] VCP's fixes for it stay on, since this would still stand down: " + string.Join(", ", stayingOn) + ".");
+                SteadyFramePlugin.Log.LogInfo("[vcp] [" + module.Name + "] VCP's fixes for it stay on, since this would still stand down: " + string.Join(", ", blockers) + ".");
                 return;
             }
 
