@@ -158,8 +158,7 @@ namespace SteadyFrame.Core
 				// A fix is ours only if it is wanted, went in, is not reported idle and VCP can
 				// disable it. Otherwise it yields if it has classes to remove, or else blocks
 				// every change in this module.
-				bool ours = h.Wanted(cfg) && h.Ready();
-				if (ours && h.Idle?.Invoke() == null && VcpApi.CanDisable(h.Fix))
+				if (h.Wanted(cfg) && h.Ready() && h.Idle?.Invoke() == null && VcpApi.CanDisable(h.Fix))
 				{
                     (h.Share != null ? shareNow : replaceNow).Add(h);
 					continue;
@@ -232,8 +231,7 @@ namespace SteadyFrame.Core
 				{
 					// A failed disable is only logged. The fix goes into neither TurnedOff nor
 					// Kept, so StillActive keeps counting its patches.
-					bool off = VcpApi.Disable(h.Fix, "SteadyFrame's " + h.Module.Name + " module does the same job");
-					if (off) TurnedOff.Add(h.Fix);
+					if (VcpApi.Disable(h.Fix, "SteadyFrame's " + h.Module.Name + " module does the same job")) TurnedOff.Add(h.Fix);
 					else SteadyFramePlugin.Log.LogWarning($"[vcp] VCP did not turn off {h.Fix} although it said it could; [{module.Name}] stands down if it overlaps.");
 				}
 			}
