@@ -46,7 +46,7 @@ namespace SteadyFrame.Core
             var carried = 0;
             // Empty until the first header. Every mapped section is non-empty, so settings above
             // the first header never match.
-            var bySection = "";
+            var section = "";
             string[] lines;
             try
             {
@@ -70,14 +70,14 @@ namespace SteadyFrame.Core
                 // Transitions".
                 if (text[0] == '[' && text[text.Length - 1] == ']')
                 {
-                    bySection = text.Substring(1, text.Length - 2).Trim();
+                    section = text.Substring(1, text.Length - 2).Trim();
                     continue;
                 }
 
                 var split = text.IndexOf('=');
                 // An index of -1 means there is no '='; 0 means the name is empty. "Send boost =
                 // 2" splits into "Send boost" and "2".
-                if (split <= 0 || !keep.TryGetValue((bySection, text.Substring(0, split).Trim()), out var entry))
+                if (split <= 0 || !keep.TryGetValue((section, text.Substring(0, split).Trim()), out var entry))
                 {
                     continue;
                 }
