@@ -58,9 +58,7 @@ namespace SteadyFrame.Core
 
         public SteadySettings(ConfigFile cfg)
         {
-            // Binds the literal section name, which must stay equal to the General constant so the
-            // entry keeps its section.
-            Enabled = cfg.Bind("1 - General", "Enabled", true, Describe(
+            Enabled = cfg.Bind(General, "Enabled", true, Describe(
                 "Enable SteadyFrame. Turning it off stops everything that can stop at once; the rest stops after a restart. "
                 + "Started with it off, SteadyFrame changes nothing, and turning it on takes effect after a restart.",
                 0));
