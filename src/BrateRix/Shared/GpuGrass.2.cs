@@ -463,7 +463,7 @@ internal static class GpuGrass {
         var off = new List<string>();
         foreach (var fix in VcpGrassFixes) {
             // Only fixes reported in state 1 are switched off. The others are left as they are.
-            if (VcpApi.FixState(fix) != 1) { continue; }
+            if (VcpApi.FixState(fix) != VcpApi.StateActive) { continue; }
             if (VcpApi.Disable(fix,
                     "the grass is built and drawn on the GPU (shared GPU grass)")) {
                 off.Add(fix);

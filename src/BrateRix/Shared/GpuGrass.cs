@@ -1099,7 +1099,7 @@ namespace BrateRix.Shared
       var off = new List<string>();
       foreach (var fix in VcpGrassFixes)
       {
-        if (VcpApi.FixState(fix) != 1)
+        if (VcpApi.FixState(fix) != VcpApi.StateActive)
           continue;
         if (VcpApi.Disable(fix, "the grass is built and drawn on the GPU (shared GPU grass)"))
           off.Add(fix);
