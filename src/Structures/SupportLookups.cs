@@ -19,7 +19,7 @@ internal static class SupportLookups
     {
         // Non-colliders, destroyed colliders and inactive objects bypass the cache and use the
         // game lookup.
-        if (!Active || (collider as Collider) is not { } c || c == null || !c.gameObject.activeInHierarchy)
+        if (!Active || collider is not Collider c || c == null || !c.gameObject.activeInHierarchy)
             return collider.GetComponentInParent<WearNTear>();
         if (!Owners.TryGetValue(c, out var owner))
         {
@@ -78,7 +78,7 @@ internal static class SupportLookups
     {
         // Only arrays get a set, since ConditionalWeakTable is keyed on the array instance; other
         // collections are searched directly.
-        if (!Active || (colliders as Collider[]) is not { } cols)
+        if (!Active || colliders is not Collider[] cols)
             return colliders.Contains(collider);
         if (!OwnColliders.TryGetValue(cols, out var set))
         {
