@@ -45,19 +45,18 @@ namespace SteadyFrame.Housekeeping
 
             // Both the inner writer and its stream are flushed first, so that Length and GetBuffer
             // include every byte written so far.
-            var w = Writer(pkg);
-            w.Flush();
-            var s = Stream(pkg);
-            s.Flush();
+            Writer(pkg).Flush();
+            var stream = Stream(pkg);
+            stream.Flush();
             // GetBuffer returns the whole backing array, which is usually longer than the data;
             // only the first Length bytes are written. A package holding 300 bytes may have a
             // 512-byte buffer, and only 300 go out.
-            int length = (int)s.Length;
-            var ow = Writer(__instance);
+            int length = (int)stream.Length;
+            var outer = Writer(__instance);
             // The length prefix comes before the bytes, the same layout a byte-array write
             // produces, so a reader of the outer package sees no difference.
-            ow.Write(length);
-            ow.Write(s.GetBuffer(), 0, length);
+            outer.Write(length);
+            outer.Write(stream.GetBuffer(), 0, length);
             return false;
         }
     }
