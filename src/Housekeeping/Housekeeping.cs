@@ -65,7 +65,7 @@ namespace SteadyFrame.Housekeeping
     // enabled, and puts back what the game had when either is turned off.
     internal static class CollisionCallbacks
     {
-        static bool _was;   // what the game already had it set to
+        static bool _gameValue;   // what the game already had it set to
         static bool _applied;
         static bool _reported;
 
@@ -81,7 +81,7 @@ namespace SteadyFrame.Housekeeping
             {
                 // Saved before it is overwritten so that turning the setting off restores the
                 // game's value rather than forcing false.
-                _was = Physics.reuseCollisionCallbacks;
+                _gameValue = Physics.reuseCollisionCallbacks;
                 Physics.reuseCollisionCallbacks = true;
                 _applied = true;
                 // The game's original value is logged once per session, not every time the setting
@@ -90,12 +90,12 @@ namespace SteadyFrame.Housekeeping
                 {
                     _reported = true;
                     SteadyFramePlugin.Log.LogInfo("[housekeeping] collision data reuse was "
-                        + (_was ? "already on" : "off") + " in the game");
+                        + (_gameValue ? "already on" : "off") + " in the game");
                 }
             }
             else if (!wanted && _applied)
             {
-                Physics.reuseCollisionCallbacks = _was;
+                Physics.reuseCollisionCallbacks = _gameValue;
                 _applied = false;
             }
         }
