@@ -297,7 +297,7 @@ namespace SteadyFrame.Housekeeping
             // A single failure is logged as the plain message; the count is appended only when
             // there were several.
             ZLog.Log(_sendFailures > 1
-                ? (object)$"{message} ({_sendFailures} times in the last 10 s)" : message);
+                ? $"{message} ({_sendFailures} times in the last 10 s)" : message);
             _sendFailures = 0;
         }
 
