@@ -23,7 +23,7 @@ namespace SteadyFrame.Terrain
         {
             bool loop = TerrainPriority.On && VcpApi.TerrainLoopActive;
             if (loop && !_watching) _watching = VcpApi.OnTerrainBuilt(Built);
-            Vector2s? target = loop && LoadMode.Active ? ZoneSystem.GetZone(LoadMode.Target) : (Vector2s?)null;
+            Vector2s? target = loop && LoadMode.Active ? ZoneSystem.GetZone(LoadMode.Target) : null;
             // A new destination is a new claim; the old one is released first.
             if (_claimed && target != _target) Release();
             // Claimed already, or released once every zone was built; after a load, the next is new.
