@@ -41,7 +41,7 @@ namespace SteadyFrame.Housekeeping
         /// <summary>
         /// False while another mod has patched one of the checks; the snapshot then stands down.
         /// </summary>
-        private static bool _clean => !Others.Present;
+        private static bool Clean => !Others.Present;
 
         /// <summary>
         /// Whether the mod and this feature are switched on.
@@ -66,7 +66,7 @@ namespace SteadyFrame.Housekeeping
             list = null;
             count = 0;
             // Null tells the calling prefix to let the game's method run.
-            if (!_inUpdate || !_clean)
+            if (!_inUpdate || !Clean)
             {
                 return null;
             }
@@ -191,7 +191,7 @@ namespace SteadyFrame.Housekeeping
             {
                 // In verification mode the prefix got null and let the game run, so __result holds
                 // the game's answer.
-                if (!_verify || !_clean)
+                if (!_verify || !Clean)
                 {
                     return;
                 }
@@ -236,7 +236,7 @@ namespace SteadyFrame.Housekeeping
 
             private static void Postfix(Vector3 p, Mister ignore, bool __result)
             {
-                if (!_verify || !_clean)
+                if (!_verify || !Clean)
                 {
                     return;
                 }
@@ -288,7 +288,7 @@ namespace SteadyFrame.Housekeeping
 
             private static void Postfix(Mister __instance, float thickness, bool __result)
             {
-                if (!_verify || !_clean)
+                if (!_verify || !Clean)
                 {
                     return;
                 }
