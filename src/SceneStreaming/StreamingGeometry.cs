@@ -11,9 +11,9 @@ namespace SteadyFrame.SceneStreaming
         // outside the near one; otherwise both are circles and the distant band starts at 1.
         internal static Membership Of(int dx, int dy, int near, int total, bool classic)
         {
-            int availableX = dx < 0 ? -dx : dx;
-            int availableY = dy < 0 ? -dy : dy;
-            int chebyshev = availableX > availableY ? availableX : availableY;
+            int absX = dx < 0 ? -dx : dx;
+            int absY = dy < 0 ? -dy : dy;
+            int chebyshev = absX > absY ? absX : absY;
             int squared = dx * dx + dy * dy;
 
             // Example with near 2, not classic: (2,1) has squared 5 < 6.25, so it is Near. (2,2)
