@@ -152,8 +152,8 @@ namespace SteadyFrame.SceneStreaming
 
                 // The recorded area is the square of side 2 * total + 1 zones, for example 11 by
                 // 11 zones around the player for a total of 5.
-                int near = distance.TotalSimulationDistance;
-                _minX = zone.x - near; _maxX = zone.x + near; _minY = zone.y - near; _maxY = zone.y + near;
+                int total = distance.TotalSimulationDistance;
+                _minX = zone.x - total; _maxX = zone.x + total; _minY = zone.y - total; _maxY = zone.y + total;
                 _areaKnown = true;
                 // Recorded even when predicted idle under verification, so the verified pass
                 // becomes the new baseline.
