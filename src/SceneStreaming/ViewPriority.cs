@@ -28,7 +28,7 @@ namespace SteadyFrame.SceneStreaming
         private static int _viewFrame = -1;
         private static bool _haveView;
         private static Vector3 _eye, _forward;
-        private static readonly Dictionary<int, bool> _isPiece = new Dictionary<int, bool>();
+        private static readonly Dictionary<int, bool> _neverDefer = new Dictionary<int, bool>();
 
         public static float Weight(Vector3 refPos, Vector3 objPos, ZDO zdo)
         {
@@ -96,21 +96,21 @@ namespace SteadyFrame.SceneStreaming
         {
             bool cached;
             // The cache is never cleared, so a hash keeps its first answer.
-            if (_isPiece.TryGetValue(prefabHash, out cached)) return cached;
+            if (_neverDefer.TryGetValue(prefabHash, out cached)) return cached;
 
             // With no scene, the prefab counts as never deferred.
-            bool deferred = true;
+            bool neverDefer = true;
             if (ZNetScene.instance != null)
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab(prefabHash);
-                deferred = prefab == null
+                neverDefer = prefab == null
                     || prefab.GetComponent<Piece>() != null
                     || prefab.GetComponent<WearNTear>() != null
                     || prefab.GetComponent<TerrainComp>() != null
                     || prefab.GetComponent<TerrainModifier>() != null;
             }
-            _isPiece[prefabHash] = deferred;
-            return deferred;
+            _neverDefer[prefabHash] = neverDefer;
+            return neverDefer;
         }
 
         // Deferral on during a load uses the deferring comparer; otherwise the original
