@@ -34,17 +34,17 @@ namespace SteadyFrame.SceneStreaming
         {
             // The result takes DistanceSqr's place in the original, so a smaller key means earlier
             // creation.
-            float dist = Utils.DistanceSqr(refPos, objPos);
+            float distSqr = Utils.DistanceSqr(refPos, objPos);
             if (SteadyFramePlugin.Cfg == null || !SteadyFramePlugin.Cfg.Enabled.Value
                 || !LoadMode.Active)
-                return dist;
+                return distSqr;
 
             // Deferral is checked before the view penalty, so a deferred key is the plain distance
             // plus DeferMark, never multiplied.
             if (Deferrable(zdo, objPos))
             {
                 Deferred++;
-                return dist + DeferMark;
+                return distSqr + DeferMark;
             }
 
             // Camera.main is looked up once per frame, not once per object.
@@ -60,17 +60,17 @@ namespace SteadyFrame.SceneStreaming
                 }
             }
             if (!_haveView)
-                return dist;
+                return distSqr;
 
             var toObj = objPos - _eye;
             // An object at the eye has no usable direction, so it keeps its plain distance.
-            if (toObj.sqrMagnitude < 0.001f) return dist;
+            if (toObj.sqrMagnitude < 0.001f) return distSqr;
 
             float dot = Vector3.Dot(_forward, toObj.normalized); // -1 behind .. +1 ahead
             // dot -1 gives 4, dot 0 gives 2.5 and dot +1 gives 1. An object 10 units behind (100 ×
             // 4 = 400) ranks with one 20 units ahead (400).
             float penalty = Mathf.Lerp(BehindPenalty, 1f, (dot + 1f) * 0.5f);
-            return dist * penalty;
+            return distSqr * penalty;
         }
 
         // Only outside the 3×3 zones around the load's target, and only default-type
