@@ -208,11 +208,11 @@ namespace SteadyFrame.SceneStreaming
         private static void Execute(ZNetScene scene, Dictionary<ZDO, ZNetView> instances)
         {
             // With 600 candidates, 250 go; in a loading screen all 600 do.
-            int remaining = InLoadingScreen ? Removed.Count : System.Math.Min(Removed.Count, FrameBudget);
-            Backlog = remaining < Removed.Count;
-            LastRemoved = remaining;
+            int releasing = InLoadingScreen ? Removed.Count : System.Math.Min(Removed.Count, FrameBudget);
+            Backlog = releasing < Removed.Count;
+            LastRemoved = releasing;
 
-            for (int i = 0; i < remaining; i++)
+            for (int i = 0; i < releasing; i++)
             {
                 ZDO zdo = Removed[i];
                 // The indexer cannot miss: Collect kept only loaded objects, each once, and
