@@ -274,8 +274,8 @@ namespace SteadyFrame.SceneStreaming
 
             int missed = 0;
             int vanilla = 0;
-            int extraMissing = 0;
-            string firstMissing = null;
+            int extra = 0;
+            string firstDifference = null;
             // Vanilla's set is every instance in neither list. Each match is struck from Ours, so
             // what is left there afterwards was collected here but not by vanilla.
             foreach (KeyValuePair<ZDO, ZNetView> kv in instances)
@@ -290,18 +290,18 @@ namespace SteadyFrame.SceneStreaming
                     missed++;
                     // Only the first difference is described, and an extra only when nothing was
                     // missed.
-                    firstMissing = firstMissing ?? $"missed {(kv.Value != null ? kv.Value.name : "destroyed view")} at {kv.Key.GetPosition()}";
+                    firstDifference = firstDifference ?? $"missed {(kv.Value != null ? kv.Value.name : "destroyed view")} at {kv.Key.GetPosition()}";
                 }
             }
 
-            extraMissing = Ours.Count;
-            if (extraMissing > 0 && firstMissing == null)
+            extra = Ours.Count;
+            if (extra > 0 && firstDifference == null)
             {
                 foreach (ZDO key in Ours)
                 {
                     instances.TryGetValue(key, out ZNetView view);
                     InstanceIndex.TryGetFiled(key, out Vector2s filed);
-                    firstMissing = $"extra {(view != null ? view.name : "destroyed view")} (prefab {key.GetPrefab()}) at {key.GetPosition()}: " +
+                    firstDifference = $"extra {(view != null ? view.name : "destroyed view")} (prefab {key.GetPrefab()}) at {key.GetPosition()}: " +
                         $"filed {filed.x},{filed.y}, sector now {InstanceIndex.ZoneOfZdo(key).x},{InstanceIndex.ZoneOfZdo(key).y}, " +
                         $"position zone {ZoneSystem.GetZone(key.GetPosition()).x},{ZoneSystem.GetZone(key.GetPosition()).y}, " +
                         $"centre {ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()).x},{ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()).y}, " +
@@ -314,13 +314,13 @@ namespace SteadyFrame.SceneStreaming
 
             // Postfix uses this to file passes where vanilla removed nothing separately.
             _vanillaRemoved = vanilla;
-            if (missed == 0 && extraMissing == 0)
+            if (missed == 0 && extra == 0)
             {
                 check.Agreed();
             }
             else
             {
-                check.Diverged($"vanilla removes {vanilla}, zone unload missed {missed} and added {extraMissing}; {firstMissing}");
+                check.Diverged($"vanilla removes {vanilla}, zone unload missed {missed} and added {extra}; {firstDifference}");
             }
         }
 
