@@ -64,8 +64,7 @@ namespace SteadyFrame.SceneStreaming
             int afford = (int)(budget / msPerObject);
             // Example: a 4 ms budget at 0.3 ms per object affords 13 (truncated). With cap 10 and
             // vanilla 40 the limit is 13. At 0.05 ms per object it affords 80, which is cut to 40.
-            int limit = UnityEngine.Mathf.Clamp(afford, cap, vanilla);
-            return limit;
+            return UnityEngine.Mathf.Clamp(afford, cap, vanilla);
         }
     }
 

@@ -217,8 +217,7 @@ namespace SteadyFrame.SceneStreaming
                 ZDO zdo = Removed[i];
                 // The indexer cannot miss: Collect kept only loaded objects, each once, and
                 // Release removes only the one at hand.
-                ZNetView view = instances[zdo];
-                Release(instances, zdo, view);
+                Release(instances, zdo, instances[zdo]);
             }
 
             // The unreleased tail is dropped here; it is still loaded and indexed, so the next
