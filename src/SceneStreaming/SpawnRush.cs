@@ -74,9 +74,9 @@ namespace SteadyFrame.SceneStreaming
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            var mathf = AccessTools.Method(typeof(UnityEngine.Mathf), nameof(UnityEngine.Mathf.Max), new[] { typeof(int), typeof(int) });
+            var max = AccessTools.Method(typeof(UnityEngine.Mathf), nameof(UnityEngine.Mathf.Max), new[] { typeof(int), typeof(int) });
             var passLimit = AccessTools.Method(typeof(SpawnRush), nameof(SpawnRush.PassLimit));
-            if (mathf == null || passLimit == null)
+            if (max == null || passLimit == null)
             {
                 SteadyFramePlugin.Log.LogError("[portal] Mathf.Max(int,int) unavailable; catch-up limit disabled");
                 return code;
@@ -87,7 +87,7 @@ namespace SteadyFrame.SceneStreaming
             int calls = 0;
             foreach (CodeInstruction ins in code)
                 if ((ins.opcode == OpCodes.Call || ins.opcode == OpCodes.Callvirt)
-                    && ins.operand as System.Reflection.MethodInfo == mathf)
+                    && ins.operand as System.Reflection.MethodInfo == max)
                     calls++;
             if (calls != 1)
             {
@@ -99,7 +99,7 @@ namespace SteadyFrame.SceneStreaming
             foreach (CodeInstruction ins in code)
             {
                 if ((ins.opcode == OpCodes.Call || ins.opcode == OpCodes.Callvirt)
-                    && ins.operand as System.Reflection.MethodInfo == mathf)
+                    && ins.operand as System.Reflection.MethodInfo == max)
                 {
                     // Mathf.Max(int,int) and PassLimit both take (int, int) and return int, so the
                     // stack is unchanged.
