@@ -137,7 +137,7 @@ namespace SteadyFrame.Vegetation
                 for (int i = 2; i < code.Count; i++)
                     if (code[i].opcode == OpCodes.Stfld && Equals(code[i].operand, storedIn)
                         && code[i - 1].opcode == OpCodes.Newarr && Equals(code[i - 1].operand, typeof(Matrix4x4))
-                        && code[i - 2].LoadsConstant(1024L))
+                        && code[i - 2].LoadsConstant(Length))
                         allocations.Add(i - 2);
 
                 // Anything other than exactly one such allocation leaves the constructor as the game's.
