@@ -268,23 +268,23 @@ namespace SteadyFrame.Vegetation
                 }
 
                 // The camera's position: get_transform becomes CameraPosition, get_position is dropped.
-                foreach (var load in viaLocal) {
+                foreach (var at in viaLocal) {
                     // The camera is already on the stack. CameraPosition takes it and returns the
                     // Vector3 that transform.position would have given, so the get_position
                     // instruction turns into a nop.
-                    code[load].opcode = OpCodes.Call;
-                    code[load].operand = AccessTools.Method(typeof(GrassDraw), nameof(CameraPosition));
+                    code[at].opcode = OpCodes.Call;
+                    code[at].operand = AccessTools.Method(typeof(GrassDraw), nameof(CameraPosition));
                     // Turned into a nop rather than removed, so no label is lost.
-                    code[load + 1].opcode = OpCodes.Nop;
-                    code[load + 1].operand = null;
+                    code[at + 1].opcode = OpCodes.Nop;
+                    code[at + 1].operand = null;
                 }
 
                 // The renderer's own transform: get_transform becomes OwnTransform.
-                foreach (var load in viaParam) {
+                foreach (var at in viaParam) {
                     // The renderer is already on the stack as the argument. OwnTransform returns a
                     // Transform, so the following get_position still runs on it.
-                    code[load].opcode = OpCodes.Call;
-                    code[load].operand = AccessTools.Method(typeof(GrassDraw), nameof(OwnTransform));
+                    code[at].opcode = OpCodes.Call;
+                    code[at].operand = AccessTools.Method(typeof(GrassDraw), nameof(OwnTransform));
                 }
 
                 return code;
