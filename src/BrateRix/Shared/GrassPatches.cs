@@ -434,8 +434,8 @@ internal static class GrassPatches
     /// Left the radius: no longer waited for, and timed out from now.
     private void Leave(Vector2Int p)
     {
-      var created = _missing.IndexOf(p);
-      if (created >= 0) RemoveMissing(created);
+      var waiting = _missing.IndexOf(p);
+      if (waiting >= 0) RemoveMissing(waiting);
       if (_patches.TryGetValue(p, out var existing) && !_running.ContainsKey(p))
       {
         Timer(existing) = _lastDt;
@@ -467,21 +467,21 @@ internal static class GrassPatches
       }
       if (best < 0) return false;
 
-      var then = _missing[best];
-      var made = Generate(_cs, then, _size);
+      var chosen = _missing[best];
+      var made = Generate(_cs, chosen, _size);
       // A failed build leaves the cell missing, to be tried again next frame.
       if (made == null) return false;
 
       // A reset patch still standing in the cell is destroyed and freed before the new one takes
       // its key.
-      if (_patches.TryGetValue(then, out var old))
+      if (_patches.TryGetValue(chosen, out var old))
       {
         foreach (var o in Objects(old)) UnityEngine.Object.Destroy(o);
         Free(_cs, old);
-        _patches.Remove(then);
-        _running.Remove(then);
+        _patches.Remove(chosen);
+        _running.Remove(chosen);
       }
-      _patches.Add(then, made);
+      _patches.Add(chosen, made);
       RemoveMissing(best);
       return true;
     }
