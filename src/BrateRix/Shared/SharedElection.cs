@@ -15,9 +15,9 @@ internal static class SharedElection {
     internal static List<object[]> Offers(string slot) {
         // AppDomain data outlives any one assembly, so the list is found by slot name and never by
         // a static field of this class.
-        var log = AppDomain.CurrentDomain.GetData(slot) as List<object[]>;
-        if (log == null) AppDomain.CurrentDomain.SetData(slot, log = new List<object[]>());
-        return log;
+        var offers = AppDomain.CurrentDomain.GetData(slot) as List<object[]>;
+        if (offers == null) AppDomain.CurrentDomain.SetData(slot, offers = new List<object[]>());
+        return offers;
     }
 
     // Decide once everyone has bid: the highest priority wins, and a tie goes to the one
