@@ -124,7 +124,7 @@ namespace BrateRix.Shared
             _count++;
             // The request is taken and cleared here, so it serves exactly one check, whether or
             // not that check gets counted.
-            var every = _saveNext;
+            var imagesAsked = _saveNext;
             _saveNext = false;
 
             // First of all whether there is grass in view at all: with none, the
@@ -133,7 +133,7 @@ namespace BrateRix.Shared
             Compare(game, none, out var gameGrass, out _);
             // At 1280x720, that is 921600 pixels, 0.0005 is about 461 pixels of grass. Below that
             // the frame is skipped unless the images were asked for.
-            if (gameGrass < 0.0005f && !every)
+            if (gameGrass < 0.0005f && !imagesAsked)
             {
                 Log.LogInfo($"[grass] GPU check {_count}: grass covers {gameGrass * 100:0.000}% of the view, not counted");
                 return;
@@ -150,7 +150,7 @@ namespace BrateRix.Shared
 
             // Agreeing, and no pictures asked for: nothing to save.
             var agreed = copied <= ShaderTolerance && clustered <= ClusterTolerance;
-            if (agreed && !every)
+            if (agreed && !imagesAsked)
             {
                 Cfg.VerifyGpuGrass.Agreed();
                 return;
@@ -220,7 +220,7 @@ namespace BrateRix.Shared
         {
             // Measured by brightness, on the same scale the comparison is made on.
             var coverage = 0;
-            var grass = new bool[x.Length];
+            var differs = new bool[x.Length];
             for (int i = 0; i < x.Length; i++)
             {
                 var difference = Mathf.Max(Mathf.Abs(x[i].r - y[i].r), Mathf.Max(Mathf.Abs(x[i].g - y[i].g), Mathf.Abs(x[i].b - y[i].b)));
@@ -231,7 +231,7 @@ namespace BrateRix.Shared
                 var brightness = Mathf.Max(1f, Mathf.Max(x[i].r, Mathf.Max(x[i].g, x[i].b)));
                 if (difference / brightness > 0.002f)
                 {
-                    grass[i] = true;
+                    differs[i] = true;
                     coverage++;
                 }
             }
@@ -248,12 +248,12 @@ namespace BrateRix.Shared
             for (int x0 = 1; x0 < Width - 1; x0++)
             {
                 var i = y0 * Width + x0;
-                if (!grass[i]) continue;
+                if (!differs[i]) continue;
                 var neighbours = 0;
                 for (int dy = -1; dy <= 1; dy++)
                 for (int dx = -1; dx <= 1; dx++)
                 {
-                    if ((dx != 0 || dy != 0) && grass[i + dy * Width + dx]) neighbours++;
+                    if ((dx != 0 || dy != 0) && differs[i + dy * Width + dx]) neighbours++;
                 }
                 // A differing pixel counts as clustered only when at least 3 of its 8 neighbours
                 // differ too, so lone specks never add to the count.
