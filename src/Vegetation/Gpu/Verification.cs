@@ -142,18 +142,18 @@ internal static class GrassCheck
         if (!Frame) return;
         Frame = false;
         if (_main == null) return;
-        var a = Render(_game);
-        var b = Render(_shader);
-        var c = Render(Gpu);
+        var game = Render(_game);
+        var shader = Render(_shader);
+        var gpu = Render(Gpu);
         // Image C has no grass drawn; comparing it with A measures how much of the view grass
         // covers.
-        var d = Render(_none);
+        var none = Render(_none);
         _count++;
         // The save request is taken and cleared here so a single key press saves a single set of
         // images.
         var snap = _saveNext;
         _saveNext = false;
-        Compare(a, d, out var grass, out _);
+        Compare(game, none, out var grass, out _);
         // Below 0.05% coverage a check says nothing about the grass, so it is only logged and not
         // reported as agreed or diverged.
         if (grass < 0.0005f && !snap)
@@ -162,10 +162,10 @@ internal static class GrassCheck
                                           $"{grass * 100f:0.000}% of the view, not counted");
             return;
         }
-        Compare(a, b, out var shaderDiff, out _);
+        Compare(game, shader, out var shaderDiff, out _);
         // The GPU image is compared with B, not A, so differences from the carried-over shader are
         // not charged to the GPU path.
-        Compare(b, c, out var renderDiff, out var clustered);
+        Compare(shader, gpu, out var renderDiff, out var clustered);
         var results = $"check {_count}: grass covers {grass * 100f:0.000}% of the view; " +
                       $"carried-over shader differs on {shaderDiff * 100f:0.000}%, " +
                       $"GPU path on {renderDiff * 100f:0.000}% ({clustered} clustered pixels)";
@@ -179,10 +179,10 @@ internal static class GrassCheck
         }
         var dir = Path.Combine(Paths.CachePath, "SteadyFrame", "grass-check");
         Directory.CreateDirectory(dir);
-        Save(Path.Combine(dir, $"{_count:000}-A-game.png"), a);
-        Save(Path.Combine(dir, $"{_count:000}-B1-shader.png"), b);
-        Save(Path.Combine(dir, $"{_count:000}-B2-gpu.png"), c);
-        Save(Path.Combine(dir, $"{_count:000}-C-nograss.png"), d);
+        Save(Path.Combine(dir, $"{_count:000}-A-game.png"), game);
+        Save(Path.Combine(dir, $"{_count:000}-B1-shader.png"), shader);
+        Save(Path.Combine(dir, $"{_count:000}-B2-gpu.png"), gpu);
+        Save(Path.Combine(dir, $"{_count:000}-C-nograss.png"), none);
         if (agrees)
         {
             SteadyFramePlugin.Cfg.VerifyGpuGrass.Agreed();
@@ -269,11 +269,11 @@ internal static class GrassCheck
     private static void Save(string path, Color[] px)
     {
         var tex = new Texture2D(Width, Height, TextureFormat.RGBA32, false);
-        var framebuffer = QualitySettings.activeColorSpace == ColorSpace.Linear;
+        var linear = QualitySettings.activeColorSpace == ColorSpace.Linear;
         var pixels = new Color32[px.Length];
         for (var i = 0; i < px.Length; i++)
         {
-            var c = framebuffer ? px[i].gamma : px[i];
+            var c = linear ? px[i].gamma : px[i];
             // Values are clamped because the half-float source may hold HDR values above 1 that
             // would wrap in bytes, and alpha is forced to 1 so the PNG is opaque.
             pixels[i] = new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b), 1f);
