@@ -8,7 +8,6 @@ using HarmonyLib;
 using SteadyFrame.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
-using m = System.Math;
 
 namespace SteadyFrame.Vegetation.Gpu;
 
@@ -164,11 +163,11 @@ internal static class GpuGrass
             return false;
         }
         for (var i = 0; i < Classes; i++) Free[i] = new Stack<int>();
-        var k = GrassBundle.Kernels;
-        _cull = k.FindKernel("Cull");
-        _expand = k.FindKernel("Expand");
-        _invert = k.FindKernel("Invert");
-        _copy = k.FindKernel("Copy");
+        var kernels = GrassBundle.Kernels;
+        _cull = kernels.FindKernel("Cull");
+        _expand = kernels.FindKernel("Expand");
+        _invert = kernels.FindKernel("Invert");
+        _copy = kernels.FindKernel("Copy");
         _patches = new GraphicsBuffer(GraphicsBuffer.Target.Structured, MaxPatches, Marshal.SizeOf<PatchGpu>());
         // Zeroing the table clears the live bit on every record, so ids not yet in use are skipped
         // by the cull.
@@ -227,14 +226,14 @@ internal static class GpuGrass
         _worldToObject = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity * 3, 4 * 4);
         if (old != null)
         {
-            var k = GrassBundle.Kernels;
-            k.SetInt("_CopyCount", oldCapacity * 3);
-            k.SetBuffer(_copy, "_CopySource", old);
-            k.SetBuffer(_copy, "_CopyDest", _objectToWorld);
-            k.Dispatch(_copy, m.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
-            k.SetBuffer(_copy, "_CopySource", oldWorld);
-            k.SetBuffer(_copy, "_CopyDest", _worldToObject);
-            k.Dispatch(_copy, m.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
+            var kernels = GrassBundle.Kernels;
+            kernels.SetInt("_CopyCount", oldCapacity * 3);
+            kernels.SetBuffer(_copy, "_CopySource", old);
+            kernels.SetBuffer(_copy, "_CopyDest", _objectToWorld);
+            kernels.Dispatch(_copy, Math.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
+            kernels.SetBuffer(_copy, "_CopySource", oldWorld);
+            kernels.SetBuffer(_copy, "_CopyDest", _worldToObject);
+            kernels.Dispatch(_copy, Math.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
             old.Release();
             oldWorld!.Release();
         }
@@ -423,15 +422,15 @@ internal static class GpuGrass
         _uploads++;
         _uploadedInstances += total;
 
-        var at2 = r.transform.position;
+        var position = r.transform.position;
         OnePatch[0] = new PatchGpu
         {
             Sphere = new Vector4(p.Center.x, p.Center.y, p.Center.z, p.Radius),
-            Position = new Vector4(at2.x, at2.y, at2.z, r.m_lodMinDistance),
+            Position = new Vector4(position.x, position.y, position.z, r.m_lodMinDistance),
             LodMax = r.m_lodMaxDistance,
             Flags = 1 | (r.m_frustumCull ? 2u : 0u) | (r.m_useLod ? 4u : 0u) | (r.m_useXZLodDistance ? 8u : 0u),
             Count = (uint)total,
-            Slot = (uint)m.Max(p.Slot, 0),
+            Slot = (uint)Math.Max(p.Slot, 0),
             Kind = (uint)p.Kind.Index,
         };
         _patches.SetData(OnePatch, 0, p.Id, 1);
@@ -511,7 +510,7 @@ internal static class GpuGrass
     {
         if (buffer != null && capacity >= needed) return;
         buffer?.Release();
-        capacity = m.Max(needed, m.Max(capacity * 2, 1024));
+        capacity = Math.Max(needed, Math.Max(capacity * 2, 1024));
         buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity, stride);
         if (global != null) Shader.SetGlobalBuffer(global, buffer);
     }
@@ -524,7 +523,7 @@ internal static class GpuGrass
     {
         if (!_ready) return;
         // Inverses of the matrices uploaded this pass.
-        var k = GrassBundle.Kernels;
+        var kernels = GrassBundle.Kernels;
         // This step runs even while drawing is off, because Before keeps uploading. Without it,
         // the inverses of those uploads would be stale when drawing resumes. One group is
         // dispatched per record.
@@ -532,11 +531,11 @@ internal static class GpuGrass
         {
             Ensure(ref _invertRecords, ref _invertRecordCapacity, _inverts, sizeof(uint) * 4, null);
             _invertRecords.SetData(_invertData, 0, 0, _inverts * 4);
-            k.SetBuffer(_invert, "_Records", _invertRecords);
-            k.SetBuffer(_invert, "_ObjectToWorld", _objectToWorld);
-            k.SetBuffer(_invert, "_WorldToObject", _worldToObject);
-            k.SetInt("_RecordCount", _inverts);
-            k.Dispatch(_invert, _inverts, 1, 1);
+            kernels.SetBuffer(_invert, "_Records", _invertRecords);
+            kernels.SetBuffer(_invert, "_ObjectToWorld", _objectToWorld);
+            kernels.SetBuffer(_invert, "_WorldToObject", _worldToObject);
+            kernels.SetInt("_RecordCount", _inverts);
+            kernels.Dispatch(_invert, _inverts, 1, 1);
             _inverts = 0;
         }
 
@@ -561,7 +560,7 @@ internal static class GpuGrass
                 placed += KindList[i].Total;
             }
             _kindBase.SetData(KindBases, 0, 0, kinds);
-            Ensure(ref _visible, ref _visibleCapacity, (int)m.Max(placed, 1L), sizeof(uint), "_GrassVisible");
+            Ensure(ref _visible, ref _visibleCapacity, (int)Math.Max(placed, 1L), sizeof(uint), "_GrassVisible");
             _kindsDirty = false;
         }
 
@@ -603,20 +602,20 @@ internal static class GpuGrass
         for (var i = 0; i < 6; i++)
             Planes[i] = new Vector4(planes[i].normal.x, planes[i].normal.y, planes[i].normal.z, planes[i].distance);
         var eye = camera.transform.position;
-        k.SetVectorArray("_Planes", Planes);
-        k.SetVector("_Camera", new Vector4(eye.x, eye.y, eye.z, deltaTime));
-        k.SetInt("_PatchCount", _idTop);
-        k.SetBuffer(_cull, "_Patches", _patches);
-        k.SetBuffer(_cull, "_State", _state);
-        k.SetBuffer(_cull, "_Draw", _draw);
-        k.SetBuffer(_cull, "_Args", _args);
-        k.SetBuffer(_cull, "_KindBase", _kindBase);
+        kernels.SetVectorArray("_Planes", Planes);
+        kernels.SetVector("_Camera", new Vector4(eye.x, eye.y, eye.z, deltaTime));
+        kernels.SetInt("_PatchCount", _idTop);
+        kernels.SetBuffer(_cull, "_Patches", _patches);
+        kernels.SetBuffer(_cull, "_State", _state);
+        kernels.SetBuffer(_cull, "_Draw", _draw);
+        kernels.SetBuffer(_cull, "_Args", _args);
+        kernels.SetBuffer(_cull, "_KindBase", _kindBase);
         // Cull runs 64 patches per group and writes each patch's record into _draw. Expand then
         // runs one group per patch to fill its entries of the visible list.
-        k.Dispatch(_cull, (_idTop + 63) / 64, 1, 1);
-        k.SetBuffer(_expand, "_Draw", _draw);
-        k.SetBuffer(_expand, "_Visible", _visible);
-        k.Dispatch(_expand, _idTop, 1, 1);
+        kernels.Dispatch(_cull, (_idTop + 63) / 64, 1, 1);
+        kernels.SetBuffer(_expand, "_Draw", _draw);
+        kernels.SetBuffer(_expand, "_Visible", _visible);
+        kernels.Dispatch(_expand, _idTop, 1, 1);
 
         foreach (var kind in KindList)
         {
