@@ -73,7 +73,7 @@ internal static class GrassPatches
 
     try
     {
-      var dataType = (Type)AccessTools.Inner(typeof(ClutterSystem), "PatchData");
+      var dataType = AccessTools.Inner(typeof(ClutterSystem), "PatchData");
       var update = AccessTools.Method(typeof(ClutterSystem), "UpdateGrass",
         [typeof(float), typeof(bool), typeof(Vector3)]);
       if (dataType == null || update == null)
