@@ -218,24 +218,24 @@ internal static class GpuGrass
     /// </summary>
     static void Grow(int capacity)
     {
-        var old = _objectToWorld;
-        var oldWorld = _worldToObject;
+        var oldObjectToWorld = _objectToWorld;
+        var oldWorldToObject = _worldToObject;
         var oldCapacity = _capacity;
         _capacity = capacity;
         _objectToWorld = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity * 3, 4 * 4);
         _worldToObject = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity * 3, 4 * 4);
-        if (old != null)
+        if (oldObjectToWorld != null)
         {
             var kernels = GrassBundle.Kernels;
             kernels.SetInt("_CopyCount", oldCapacity * 3);
-            kernels.SetBuffer(_copy, "_CopySource", old);
+            kernels.SetBuffer(_copy, "_CopySource", oldObjectToWorld);
             kernels.SetBuffer(_copy, "_CopyDest", _objectToWorld);
             kernels.Dispatch(_copy, Math.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
-            kernels.SetBuffer(_copy, "_CopySource", oldWorld);
+            kernels.SetBuffer(_copy, "_CopySource", oldWorldToObject);
             kernels.SetBuffer(_copy, "_CopyDest", _worldToObject);
             kernels.Dispatch(_copy, Math.Min(4096, (oldCapacity * 3 + 255) / 256), 1, 1);
-            old.Release();
-            oldWorld!.Release();
+            oldObjectToWorld.Release();
+            oldWorldToObject!.Release();
         }
         Shader.SetGlobalBuffer("_GrassObjectToWorld", _objectToWorld);
         Shader.SetGlobalBuffer("_GrassWorldToObject", _worldToObject);
