@@ -683,7 +683,7 @@ internal static class GpuGrass
         // one.
         if (!SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers.On || _audit != null || (Time.time < _nextAudit && !GrassSnapshot.TakeAudit())) return;
         _nextAudit = Time.time + AuditEvery;
-        var a = new Audit
+        var audit = new Audit
         {
             IdTop = _idTop,
             Kinds = KindList.Count,
@@ -697,11 +697,11 @@ internal static class GpuGrass
         };
         for (var i = 0; i < KindList.Count; i++)
         {
-            a.Totals[i] = KindList[i].Total;
-            a.Bases[i] = KindBases[i];
-            a.KindNames[i] = KindList[i].Mesh != null ? KindList[i].Mesh.name : "?";
+            audit.Totals[i] = KindList[i].Total;
+            audit.Bases[i] = KindBases[i];
+            audit.KindNames[i] = KindList[i].Mesh != null ? KindList[i].Mesh.name : "?";
         }
-        foreach (var id in FreeIds) a.FreeIds.Add(id);
+        foreach (var id in FreeIds) audit.FreeIds.Add(id);
         // Copied by value on the main thread.
         foreach (var kv in Patches)
         {
@@ -733,46 +733,46 @@ internal static class GpuGrass
                     ap.Rows[j * 3 + 2] = new Vector4(q.m20, q.m21, q.m22, q.m23);
                 }
             }
-            a.Patches.Add(ap);
+            audit.Patches.Add(ap);
         }
-        _audit = a;
-        Read(_patches, a, (PatchGpu[] d) => a.Table = d);
-        Read(_objectToWorld, a, (Vector4[] d) => a.ObjectToWorld = d);
-        Read(_worldToObject, a, (Vector4[] d) => a.WorldToObject = d);
-        Read(_draw, a, (uint[] d) => a.Draw = d);
-        Read(_visible, a, (uint[] d) => a.Visible = d);
-        Read(_args, a, (uint[] d) => a.Args = d);
-        Read(_kindBase, a, (uint[] _) => { }); // only for its Failed count
+        _audit = audit;
+        Read(_patches, audit, (PatchGpu[] d) => audit.Table = d);
+        Read(_objectToWorld, audit, (Vector4[] d) => audit.ObjectToWorld = d);
+        Read(_worldToObject, audit, (Vector4[] d) => audit.WorldToObject = d);
+        Read(_draw, audit, (uint[] d) => audit.Draw = d);
+        Read(_visible, audit, (uint[] d) => audit.Visible = d);
+        Read(_args, audit, (uint[] d) => audit.Args = d);
+        Read(_kindBase, audit, (uint[] _) => { }); // only for its Failed count
     }
 
-    static void Read<T>(GraphicsBuffer buffer, Audit a, Action<T[]> store) where T : struct
+    static void Read<T>(GraphicsBuffer buffer, Audit audit, Action<T[]> store) where T : struct
     {
         // A missing buffer counts as a failed read, so Pending still reaches zero and the audit is
         // released.
-        if (buffer == null) { Arrived(a, true); return; }
+        if (buffer == null) { Arrived(audit, true); return; }
         AsyncGPUReadback.Request(buffer, req =>
         {
             if (!req.hasError) store(req.GetData<T>().ToArray());
-            Arrived(a, req.hasError);
+            Arrived(audit, req.hasError);
         });
     }
 
-    static void Arrived(Audit a, bool failed)
+    static void Arrived(Audit audit, bool failed)
     {
-        if (failed) a.Failed++;
-        if (--a.Pending > 0) return;
+        if (failed) audit.Failed++;
+        if (--audit.Pending > 0) return;
         // The audit is cleared before checking, so a throwing check does not block later audits.
-        if (ReferenceEquals(_audit, a)) _audit = null;
-        if (a.Failed > 0)
+        if (ReferenceEquals(_audit, audit)) _audit = null;
+        if (audit.Failed > 0)
         {
-            SteadyFramePlugin.Log.LogInfo($"[grass] GPU buffers check at frame {a.Frame}: {a.Failed} reads failed, skipped");
+            SteadyFramePlugin.Log.LogInfo($"[grass] GPU buffers check at frame {audit.Frame}: {audit.Failed} reads failed, skipped");
             return;
         }
-        try { Check(a); }
+        try { Check(audit); }
         catch (Exception ex) { SteadyFramePlugin.Log.LogError($"[grass] GPU buffers check failed: {ex}"); }
     }
 
-    static void Check(Audit a)
+    static void Check(Audit audit)
     {
         var problems = new Dictionary<string, (int count, StringBuilder detail)>();
         void Problem(string kind, string detail)
@@ -782,28 +782,28 @@ internal static class GpuGrass
             problems[kind] = (p.count + 1, p.detail);
         }
         string Patch(AuditPatch p)
-            => $"patch id {p.Id} '{p.Name}' at {p.Position:F1}, kind {p.Kind} ({a.KindNames[p.Kind]}), slot {p.Slot} cap {p.Capacity}, count {p.Count}";
+            => $"patch id {p.Id} '{p.Name}' at {p.Position:F1}, kind {p.Kind} ({audit.KindNames[p.Kind]}), slot {p.Slot} cap {p.Capacity}, count {p.Count}";
 
         // 1. Table, allocations and the instance matrices against the game.
         var byId = new Dictionary<int, AuditPatch>();
         long instances = 0, compared = 0;
-        foreach (var p in a.Patches)
+        foreach (var p in audit.Patches)
         {
             byId[p.Id] = p;
             instances += p.Count;
-            var e = a.Table![p.Id];
+            var e = audit.Table![p.Id];
             var slot = (uint)Math.Max(p.Slot, 0);
             if ((e.Flags & 1) == 0 || e.Count != p.Count || e.Slot != slot || e.Kind != p.Kind)
                 Problem("table", $"{Patch(p)}: GPU has flags {e.Flags} count {e.Count} slot {e.Slot} kind {e.Kind}");
-            if (p.Count > 0 && (p.Slot < 0 || p.Count > p.Capacity || p.Slot + p.Capacity > a.Capacity))
-                Problem("table", $"{Patch(p)}: allocation out of bounds (buffer {a.Capacity})");
+            if (p.Count > 0 && (p.Slot < 0 || p.Count > p.Capacity || p.Slot + p.Capacity > audit.Capacity))
+                Problem("table", $"{Patch(p)}: allocation out of bounds (buffer {audit.Capacity})");
             if (p.Count == 0 || p.Slot < 0) continue;
             for (var i = 0; i < p.Count; i++)
             {
                 var o = (p.Slot + i) * 3;
-                var rowA = a.ObjectToWorld![o];
-                var rowB = a.ObjectToWorld[o + 1];
-                var rowC = a.ObjectToWorld[o + 2];
+                var rowA = audit.ObjectToWorld![o];
+                var rowB = audit.ObjectToWorld[o + 1];
+                var rowC = audit.ObjectToWorld[o + 2];
                 if (p.Rows != null)
                 {
                     compared++;
@@ -812,9 +812,9 @@ internal static class GpuGrass
                             $"game ({p.Rows[i * 3].w:F2}, {p.Rows[i * 3 + 1].w:F2}, {p.Rows[i * 3 + 2].w:F2})");
                 }
                 // The inverse the Invert kernel wrote must undo the row.
-                var rowI = a.WorldToObject![o];
-                var rowJ = a.WorldToObject[o + 1];
-                var rowK = a.WorldToObject[o + 2];
+                var rowI = audit.WorldToObject![o];
+                var rowJ = audit.WorldToObject[o + 1];
+                var rowK = audit.WorldToObject[o + 2];
                 InverseError(rowA, rowB, rowC, rowI, rowJ, rowK, out var linear, out var offset);
                 var magnitude = new Vector3(rowA.w, rowB.w, rowC.w).magnitude;
                 // Written as negations so that a NaN fails the test. The offset tolerance grows
@@ -834,61 +834,61 @@ internal static class GpuGrass
 
         // 2. The id and slot structure both draw buffers read.
         var alive = new List<AuditPatch>();
-        foreach (var p in a.Patches) if (p.Slot >= 0) alive.Add(p);
+        foreach (var p in audit.Patches) if (p.Slot >= 0) alive.Add(p);
         alive.Sort((x, y) => x.Slot.CompareTo(y.Slot));
         for (var i = 1; i < alive.Count; i++)
             if (alive[i - 1].Slot + alive[i - 1].Capacity > alive[i].Slot)
                 Problem("slots", Patch(alive[i - 1]) + " overlaps " + Patch(alive[i]));
-        for (var id = 0; id < a.IdTop; id++)
+        for (var id = 0; id < audit.IdTop; id++)
         {
-            if (byId.ContainsKey(id) || (a.Table![id].Flags & 1) == 0) continue;
-            Problem("table", $"id {id} (free {a.FreeIds.Contains(id)}) has no live patch but is active: " +
-                $"count {a.Table[id].Count} slot {a.Table[id].Slot} kind {a.Table[id].Kind}");
+            if (byId.ContainsKey(id) || (audit.Table![id].Flags & 1) == 0) continue;
+            Problem("table", $"id {id} (free {audit.FreeIds.Contains(id)}) has no live patch but is active: " +
+                $"count {audit.Table[id].Count} slot {audit.Table[id].Slot} kind {audit.Table[id].Kind}");
         }
 
         // 3. The culling output: per-patch records against the table and the
         //    visible list, and the per-kind totals the draw call reads.
-        var drawn = new long[a.Kinds];
+        var drawn = new long[audit.Kinds];
         long listed = 0;
-        for (var id = 0; id < a.IdTop; id++)
+        for (var id = 0; id < audit.IdTop; id++)
         {
             // Each _draw record is four uints: slot, count and base in the visible list.
-            var count = a.Draw![id * 4 + 1];
-            var base_ = a.Draw![id * 4 + 2];
+            var count = audit.Draw![id * 4 + 1];
+            var base_ = audit.Draw![id * 4 + 2];
             if (count == 0) continue;
-            var e = a.Table![id];
+            var e = audit.Table![id];
             var who = byId.TryGetValue(id, out var ap) ? Patch(ap) : $"id {id} (no live patch)";
-            if (e.Kind >= a.Kinds) { Problem("draws", $"{who}: kind {e.Kind} of {a.Kinds}"); continue; }
+            if (e.Kind >= audit.Kinds) { Problem("draws", $"{who}: kind {e.Kind} of {audit.Kinds}"); continue; }
             drawn[e.Kind] += count;
-            if (a.Draw![id * 4] != e.Slot || count > e.Count)
-                Problem("draws", $"{who}: record slot {a.Draw[id * 4]} count {count}, table slot {e.Slot} count {e.Count}");
-            var lo = a.Bases![e.Kind];
-            var hi = lo + a.Totals![e.Kind];
-            if (base_ < lo || base_ + count > hi || base_ + count > a.Visible!.Length)
+            if (audit.Draw![id * 4] != e.Slot || count > e.Count)
+                Problem("draws", $"{who}: record slot {audit.Draw[id * 4]} count {count}, table slot {e.Slot} count {e.Count}");
+            var lo = audit.Bases![e.Kind];
+            var hi = lo + audit.Totals![e.Kind];
+            if (base_ < lo || base_ + count > hi || base_ + count > audit.Visible!.Length)
             {
-                Problem("draws", $"{who}: places {base_}..{base_ + count} outside its kind's {lo}..{hi} (visible list {a.Visible!.Length})");
+                Problem("draws", $"{who}: places {base_}..{base_ + count} outside its kind's {lo}..{hi} (visible list {audit.Visible!.Length})");
                 continue;
             }
             for (uint i = 0; i < count; i++)
             {
                 listed++;
                 // Each visible entry must name the patch's slot plus the instance index, in order.
-                if (a.Visible![base_ + i] != a.Draw![id * 4] + i)
+                if (audit.Visible![base_ + i] != audit.Draw![id * 4] + i)
                 {
-                    Problem("visible", $"{who}: visible[{base_ + i}] = {a.Visible[base_ + i]}, expected {a.Draw[id * 4] + i}");
+                    Problem("visible", $"{who}: visible[{base_ + i}] = {audit.Visible[base_ + i]}, expected {audit.Draw[id * 4] + i}");
                     break;
                 }
             }
         }
-        for (var k = 0; k < a.Kinds; k++)
+        for (var k = 0; k < audit.Kinds; k++)
         {
-            var drawnDeclared = a.Args![k * 5 + 1];
-            if (drawnDeclared != drawn[k] || drawnDeclared > a.Totals![k])
-                Problem("args", $"kind {k} ({a.KindNames[k]}): draws {drawnDeclared} instances, records sum {drawn[k]}, total {a.Totals[k]}");
+            var drawnDeclared = audit.Args![k * 5 + 1];
+            if (drawnDeclared != drawn[k] || drawnDeclared > audit.Totals![k])
+                Problem("args", $"kind {k} ({audit.KindNames[k]}): draws {drawnDeclared} instances, records sum {drawn[k]}, total {audit.Totals[k]}");
         }
 
-        var summary = $"frame {a.Frame}: {a.Patches.Count} patches, {instances} instances ({compared} rows compared), " +
-            $"{a.Kinds} kinds, slots {a.Capacity} (grown {a.Regrowths}), {listed} visible entries";
+        var summary = $"frame {audit.Frame}: {audit.Patches.Count} patches, {instances} instances ({compared} rows compared), " +
+            $"{audit.Kinds} kinds, slots {audit.Capacity} (grown {audit.Regrowths}), {listed} visible entries";
         if (problems.Count == 0)
         {
             SteadyFramePlugin.Cfg.VerifyGpuGrassBuffers.Agreed();
