@@ -13,7 +13,7 @@ namespace SteadyFrame.Transitions
     /// </summary>
     internal static class PortalInterest
     {
-        private const string RpcName = "VFB_PortalInterest";
+        private const string InterestRpc = "VFB_PortalInterest";
         private const string ReadyRpc = "VFB_ArrivalReady";
         private const string HelloRpc = "VFB_Hello";
         private const string HelloAckRpc = "VFB_HelloAck";
@@ -72,7 +72,7 @@ namespace SteadyFrame.Transitions
             _ready.Clear();
             ServerConfirms = false;
 
-            rpc.Register<Vector3>(RpcName, RPC_Interest);
+            rpc.Register<Vector3>(InterestRpc, RPC_Interest);
             rpc.Register(HelloRpc, RPC_Hello);
             rpc.Register(HelloAckRpc, RPC_HelloAck);
             rpc.Register<Vector3>(ReadyRpc, RPC_Ready);
@@ -113,7 +113,7 @@ namespace SteadyFrame.Transitions
         {
             _nextSendAt = Time.realtimeSinceStartup + 1f;
             _lastSent = target;
-            ZRoutedRpc.instance.InvokeRoutedRPC(RpcName, target);
+            ZRoutedRpc.instance.InvokeRoutedRPC(InterestRpc, target);
         }
 
         /// <summary>

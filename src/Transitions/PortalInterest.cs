@@ -24,7 +24,7 @@ namespace SteadyFrame.Transitions
     internal static class PortalInterest
     {
         // Channel-distinct from every vanilla route.
-        private const string RpcName = "VFB_PortalInterest";
+        private const string InterestRpc = "VFB_PortalInterest";
         private const string ReadyRpc = "VFB_ArrivalReady";
         private const string HelloRpc = "VFB_Hello";
         private const string HelloAckRpc = "VFB_HelloAck";
@@ -149,7 +149,7 @@ namespace SteadyFrame.Transitions
             _ready.Clear();
             ServerConfirms = false;
 
-            rpc.Register<Vector3>(RpcName, RPC_Interest);
+            rpc.Register<Vector3>(InterestRpc, RPC_Interest);
             rpc.Register(HelloRpc, RPC_Hello);
             rpc.Register(HelloAckRpc, RPC_HelloAck);
             rpc.Register<Vector3>(ReadyRpc, RPC_Ready);
@@ -247,7 +247,7 @@ namespace SteadyFrame.Transitions
             // This throttles only the warm path; the teleport-start path does not check it.
             _nextSendAt = _sentAt + 1f;
             _lastSent = target;
-            ZRoutedRpc.instance.InvokeRoutedRPC(RpcName, target);
+            ZRoutedRpc.instance.InvokeRoutedRPC(InterestRpc, target);
         }
 
         /// <summary>
