@@ -9,7 +9,7 @@ namespace SteadyFrame.Transitions
 {
     internal static class TeleportCooldown
     {
-        private const float Vanilla = 2f;
+        internal const float Vanilla = 2f;
 
         internal static bool Applied { get; set; }
 
@@ -43,7 +43,7 @@ namespace SteadyFrame.Transitions
                 // 2f values in TeleportTo stay as they are.
                 if (code[i].opcode != OpCodes.Ldfld || (code[i].operand as FieldInfo) != field) continue;
                 var next = code[i + 1];
-                if (next.opcode == OpCodes.Ldc_R4 && next.operand is float value && Mathf.Approximately(value, 2f))
+                if (next.opcode == OpCodes.Ldc_R4 && next.operand is float value && Mathf.Approximately(value, TeleportCooldown.Vanilla))
                 {
                     next.opcode = OpCodes.Call;
                     next.operand = hook;
@@ -65,8 +65,8 @@ namespace SteadyFrame.Transitions
 
     internal static class TeleportGates
     {
-        private const float VanillaFloorGate = 2f;
-        private const float VanillaDistantGate = 8f;
+        internal const float VanillaFloorGate = 2f;
+        internal const float VanillaDistantGate = 8f;
 
         private static bool Enabled => SteadyFramePlugin.Cfg != null && SteadyFramePlugin.Cfg.Enabled.Value;
 
@@ -130,8 +130,8 @@ namespace SteadyFrame.Transitions
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var code = new List<CodeInstruction>(instructions);
-            int floor = TeleportGates.Count(code, 2f);
-            int distant = TeleportGates.Count(code, 8f);
+            int floor = TeleportGates.Count(code, TeleportGates.VanillaFloorGate);
+            int distant = TeleportGates.Count(code, TeleportGates.VanillaDistantGate);
             // Both gates must appear exactly once, or neither is touched, so the game is never
             // left with only half of the rewrite.
             if (floor != 1 || distant != 1)
@@ -140,8 +140,8 @@ namespace SteadyFrame.Transitions
                 return code;
             }
 
-            TeleportGates.Replace(code, 2f, nameof(TeleportGates.FloorGrace));
-            TeleportGates.Replace(code, 8f, nameof(TeleportGates.DistantGate));
+            TeleportGates.Replace(code, TeleportGates.VanillaFloorGate, nameof(TeleportGates.FloorGrace));
+            TeleportGates.Replace(code, TeleportGates.VanillaDistantGate, nameof(TeleportGates.DistantGate));
             // Depends on the 15f constant still being in place, so it runs after the gate swaps,
             // which change only the 2f and 8f constants.
             TeleportGates.AbortGuarded = GuardAbortBranch(code);
