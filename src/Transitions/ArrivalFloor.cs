@@ -21,7 +21,7 @@ namespace SteadyFrame.Transitions
     /// </summary>
     internal static class ArrivalFloor
     {
-        const float VanillaDeadline = 15f;
+        internal const float VanillaDeadline = 15f;
 
         static bool _armed;              // a wait is in progress
         static Vector3 _point;

@@ -157,7 +157,7 @@ namespace SteadyFrame.Transitions
 
             int timeout = -1;
             for (int i = 0; i < code.Count; i++)
-                if (code[i].opcode == OpCodes.Ldc_R4 && code[i].operand is float f && f == 15f)
+                if (code[i].opcode == OpCodes.Ldc_R4 && code[i].operand is float f && f == ArrivalFloor.VanillaDeadline)
                 {
                     timeout = i;
                     break;
