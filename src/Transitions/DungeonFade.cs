@@ -16,7 +16,7 @@ namespace SteadyFrame.Transitions
     /// </summary>
     internal static class DungeonFade
     {
-        private static float _fadeOutUntil;
+        private static float _fadeInUntil;
 
         internal static float Seconds
         {
@@ -45,10 +45,10 @@ namespace SteadyFrame.Transitions
             // fade-in window forward.
             if (player.IsTeleporting() && !LoadMode.ReadDistantNow())
             {
-                _fadeOutUntil = Time.time + quick;
+                _fadeInUntil = Time.time + quick;
                 return quick * 0.8f;
             }
-            if (Time.time < _fadeOutUntil)
+            if (Time.time < _fadeInUntil)
             {
                 return quick;
             }
