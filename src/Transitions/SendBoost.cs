@@ -138,7 +138,7 @@ namespace SteadyFrame.Transitions
 
         private static int BudgetSite(List<CodeInstruction> code, int queue)
         {
-            int sites = -1;
+            int first = -1;
             int subtractions = 0;
             for (int i = 0; i + 2 < code.Count; i++)
             {
@@ -148,11 +148,11 @@ namespace SteadyFrame.Transitions
                     || (code[i + 2].opcode != OpCodes.Sub && code[i + 2].opcode != OpCodes.Sub_Ovf))
                     continue;
                 subtractions++;
-                if (sites < 0) sites = i;
+                if (first < 0) first = i;
             }
             // With the send queue known, the first site subtracting it is the budget; without it, only a single
             // candidate is trusted.
-            return (queue >= 0 || subtractions == 1) ? sites : -1;
+            return (queue >= 0 || subtractions == 1) ? first : -1;
         }
 
         private static int GateSite(List<CodeInstruction> code, int queue)
