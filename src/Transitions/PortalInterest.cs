@@ -599,8 +599,7 @@ namespace SteadyFrame.Transitions
             // behind for the life of the server.
             if (_servedAt.Count > _present.Count)
             {
-                var stale = new List<long>(_servedAt.Keys);
-                foreach (var uid in stale)
+                foreach (var uid in new List<long>(_servedAt.Keys))
                 {
                     if (!_present.Contains(uid))
                     {
